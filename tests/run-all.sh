@@ -6,4 +6,6 @@ cd "$(dirname "$0")/.."
 # --- Outliner (net48, Mono, Xvfb) ---
 
 # --- Configurator (net10.0, Avalonia headless) ---
+dotnet build src/Cortex.csproj
+dotnet test tests/Configurator.Tests
 

@@ -12,7 +12,7 @@ public partial class AboutWindow : Window
         DataContext = new AboutWindowViewModel(GetVersionText(), Close);
     }
 
-    private static string GetVersionText()
+    internal static string GetVersionText()
     {
         // GetEntryAssembly returns null under unmanaged hosts; this assembly's version is then
         // used.

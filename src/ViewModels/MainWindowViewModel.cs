@@ -1,0 +1,9 @@
+namespace Cortex.ViewModels;
+
+/// <summary>
+/// The main window's view model, and the DataContext of its tabs (ConnectorTabView, SettingsTabView,
+/// CanMessagesTabView, IoFlowTabView).
+/// </summary>
+public partial class MainWindowViewModel : ViewModelBase
+{
+}
