@@ -1644,6 +1644,7 @@ namespace Cortex
 			this.TreeView1.CheckBoxes = true;
 			this.TreeView1.ImageList = this.NeuronList;
 			this.TreeView1.Location = new System.Drawing.Point(-1, 0);
+			this.TreeView1.ImageIndex = 0;
 			this.TreeView1.SelectedImageIndex = 1;
 			this.TreeView1.ShowRootLines = false;
 			this.TreeView1.Size = new System.Drawing.Size(242, 269);
@@ -1655,11 +1656,13 @@ namespace Cortex
 			this.Toolbar.Buttons.Add(this.ToolBarButton4);
 			this.Toolbar.Buttons.Add(this.ToolBarButton3);
 			this.Toolbar.ImageList = this.imgToolbar;
+			this.Toolbar.Dock = System.Windows.Forms.DockStyle.Bottom;
 			this.imgToolbar.ImageSize = new System.Drawing.Size(16, 16);
 			this.TextBox1.Font = new System.Drawing.Font("Times New Roman", 9f, System.Drawing.FontStyle.Regular);
 			this.TextBox1.Location = new System.Drawing.Point(0, 272);
 			this.TextBox1.Size = new System.Drawing.Size(240, 21);
 			this.TextBox1.Text = "";
+			this.TextBox1.Visible = false;
 			this.SaveFileDialog1.FileName = "doc1";
 			this.ClientSize = new System.Drawing.Size(250, 337);
 			this.Controls.Add(this.TextBox1);
@@ -1899,7 +1902,7 @@ namespace Cortex
 			MenuItem9.Enabled = false;
 			// This is the default folder. An autoload below replaces it with the folder of the
 			// loaded file.
-			RegReader.SavePath = "\\My Documents\\";
+			RegReader.SavePath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\";
 			imgToolbar.Images.Add(RegReader.GetIcon("icon1"));
 			imgToolbar.Images.Add(RegReader.GetIcon("icon2"));
 			imgToolbar.Images.Add(RegReader.GetIcon("icon3"));
@@ -1931,11 +1934,11 @@ namespace Cortex
 				{
 					RegReader.ReadFileToArray(RegReader.AutoLoadPath);
 					int i = 0;
-					// Scans from the end for the last backslash. On a match, i is its 1-based
+					// Scans from the end for the last backslash or slash. On a match, i is its 1-based
 					// position. If there is none, the loop ends with i = 0.
 					for (i = Strings.Len(RegReader.AutoLoadPath); i >= 1; i += -1)
 					{
-						if (Strings.Mid(RegReader.AutoLoadPath, i, 1) == @"\")
+						if (Strings.Mid(RegReader.AutoLoadPath, i, 1) == @"\" | Strings.Mid(RegReader.AutoLoadPath, i, 1) == "/")
 						{
 							break;
 						}
@@ -1999,6 +2002,8 @@ namespace Cortex
 				rctScreen = InputPanel1.VisibleDesktop;
 				TreeView1.Height = rctScreen.Height + 1 - 26;
 			}
+			// The text box is within reach only while the panel is open, as on the device.
+			TextBox1.Visible = InputPanel1.Enabled;
 			// The text box is moved only when the panel closes. On opening, DoEdit positions it.
 			if (InputPanel1.Enabled == false)
 			{
@@ -2160,7 +2165,7 @@ namespace Cortex
 				int i = 0;
 				for (i = Strings.Len(OpenFileDialog1.FileName); i >= 1; i += -1)
 				{
-					if (Strings.Mid(OpenFileDialog1.FileName, i, 1) == @"\")
+					if (Strings.Mid(OpenFileDialog1.FileName, i, 1) == @"\" | Strings.Mid(OpenFileDialog1.FileName, i, 1) == "/")
 					{
 						break;
 					}
@@ -2215,7 +2220,7 @@ namespace Cortex
 				int i = 0;
 				for (i = Strings.Len(SaveFileDialog1.FileName); i >= 1; i += -1)
 				{
-					if (Strings.Mid(SaveFileDialog1.FileName, i, 1) == @"\")
+					if (Strings.Mid(SaveFileDialog1.FileName, i, 1) == @"\" | Strings.Mid(SaveFileDialog1.FileName, i, 1) == "/")
 					{
 						break;
 					}

@@ -20,7 +20,7 @@ namespace Cortex
         private const int LOCALE_IDIGITS = 17;
         private const int LOCALE_ICURRDIGITS = 25;
 
-        public static string lstName;
+        public static string lstName = "";
         public static string SavePath;
         public static string[] TreeArray;
         public static int NodeCounter;
@@ -209,7 +209,7 @@ namespace Cortex
         /// </summary>
         public static string GetCurrentPath()
         {
-            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase.ToString());
+            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         }
 
         /// <summary>
