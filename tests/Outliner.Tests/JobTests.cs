@@ -132,6 +132,17 @@ namespace Outliner.Tests
             Assert.True(File.Exists(RegReader.AutoLoadPath));
         }
 
+        [Fact]
+        public void CorRoundTripKeepsDepthTicksAndExpansion()
+        {
+            using var app = new App();
+            var nodes = new[] { "0|0|R|1", "1|1|A|1", "2|0|A1|0", "3|1|A1x|0", "1|0|B|1", "2|1|B1|0" };
+            app.Load("R", nodes);
+            Assert.Equal("R(A+(A1(A1x+)),B(B1+))", App.Dump(app.Root));
+            app.Form.mnuSave.PerformClick();
+            Assert.Equal(new[] { "header" }.Concat(nodes), File.ReadAllLines(App.Cor("R")));
+        }
+
         [Theory]
         [InlineData("MenuItem25", false, "R(a,b(x,y+),c+)")]
         [InlineData("MenuItem27", false, "R(c+,b(y+,x),a)")]
