@@ -1934,8 +1934,8 @@ namespace Cortex
 				{
 					RegReader.ReadFileToArray(RegReader.AutoLoadPath);
 					int i = 0;
-					// Scans from the end for the last backslash or slash. On a match, i is its 1-based
-					// position. If there is none, the loop ends with i = 0.
+					// Scans from the end for the last backslash or slash. On a match, i is its
+					// 1-based position. If there is none, the loop ends with i = 0.
 					for (i = Strings.Len(RegReader.AutoLoadPath); i >= 1; i += -1)
 					{
 						if (Strings.Mid(RegReader.AutoLoadPath, i, 1) == @"\" | Strings.Mid(RegReader.AutoLoadPath, i, 1) == "/")

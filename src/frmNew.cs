@@ -215,7 +215,8 @@ namespace Cortex {
 	 //
 	 private void Button1_Click(object sender, System.EventArgs e) {
         // The name is used exactly as typed and only checked for existence here; no file is
-        // created. For input "test" the path checked is SavePath + "test.cor", where New Brain writes it.
+        // created. For input "test" the path checked is SavePath + "test.cor", where New Brain
+        // writes it.
         if (File.Exists(RegReader.SavePath + TextBox1.Text + ".cor")) {
             // Answering No leaves the dialog open and RegReader.lstName unchanged, so the user can
             // edit the name or cancel.
