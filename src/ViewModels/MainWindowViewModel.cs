@@ -6,4 +6,8 @@ namespace Cortex.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel : ViewModelBase
 {
+    public MainWindowViewModel()
+    {
+        RebuildConnectorPins();
+    }
 }

@@ -1,7 +1,14 @@
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Cortex.Controls;
 using Cortex.Models;
 using Cortex.Services;
 using Cortex.ViewModels;
+using Cortex.Views;
 using Xunit;
 
 namespace Configurator.Tests;
@@ -98,20 +105,44 @@ public sealed class ConfigurationFileTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void RestoringABackupStagesItsSettings()
+    public void FileRestoreBackupStagesTheChosenBackup()
     {
         var store = new ConfigurationBackupStore(_folder);
         var source = new DataStructures();
         source.ChannelsStaticData[13].ChanType = OutputChannel.ChannelType.Intermittent;
         Assert.True(store.TryCreateBackup(ConfigFileSerializer.SerializeSettings(source), out _));
         var vm = new MainWindowViewModel { BackupStore = store };
+        var main = new MainWindow { DataContext = vm };
+        main.Show();
 
-        Assert.True(vm.RestoreBackup(Assert.Single(store.GetBackups())));
+        main.FindControl<MenuItem>("RestoreBackupMenuItem")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var dialog = Assert.IsType<ConfigurationBackupDialogWindow>(Assert.Single(main.OwnedWindows));
+        Assert.Contains(dialog.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == store.GetBackups()[0].TimeText);
+        dialog.FindControl<Button>("RestoreButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
 
         Assert.Equal(OutputChannel.ChannelType.Intermittent, vm.Configuration.ChannelsStaticData[13].ChanType);
         Assert.Equal("Intermittent output", vm.ConnectorPins.Single(pin => pin.PinNumber == 35).ConfiguredType);
+        Assert.StartsWith("Restored the backup of ", main.FindControl<TextBlock>("StatusLine")!.Text);
         Assert.False(vm.RestoreBackup(new ConfigurationBackupEntry("../elsewhere.pdm", DateTimeOffset.UtcNow)));
         Assert.Equal("Could not read the backup: The selected configuration backup is invalid. (Parameter 'backup')", vm.StatusMessage);
+    }
+
+    [AvaloniaFact]
+    public void TheConnectorTabDrawsThePinsOfTheWindow()
+    {
+        var vm = new MainWindowViewModel();
+        var main = new MainWindow { DataContext = vm };
+        main.Show();
+
+        var diagram = main.GetVisualDescendants().OfType<ConnectorDiagramControl>().Single();
+        Assert.Same(vm.ConnectorPins, diagram.Pins);
+        Assert.Same(vm.ConnectorPins, main.GetVisualDescendants().OfType<DataGrid>().Single().ItemsSource);
+        // Pin 18 sits at the view's horizontal centre, 16.9 units below its vertical centre.
+        var size = diagram.Bounds.Size;
+        double scale = Math.Min(size.Width / ConnectorPinCatalog.ViewWidth, size.Height / ConnectorPinCatalog.ViewHeight);
+        Assert.Equal(18, diagram.HitTestPin(new Point(size.Width / 2, size.Height / 2 + 16.9 * scale))?.PinNumber);
+        Assert.Null(diagram.HitTestPin(new Point(size.Width / 2, size.Height / 2)));
     }
 
     [AvaloniaFact]
