@@ -13,4 +13,6 @@ HOME="$home" MONO_IOMAP=all xvfb-run -a timeout 600 mono "$runner" tests/Outline
 rm -rf "$home"
 
 # --- Configurator (net10.0, Avalonia headless) ---
+dotnet build src/Cortex.csproj
+dotnet test tests/Configurator.Tests
 
