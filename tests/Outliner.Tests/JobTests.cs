@@ -255,10 +255,9 @@ namespace Outliner.Tests
         [Fact]
         public void HelpOpensTheHelpPageInABrowser()
         {
-            string bin = Path.Combine(Path.GetTempPath(), "cortex-browser");
+            string bin = Path.Combine(Path.GetTempPath(), "cortex-browser-" + Process.GetCurrentProcess().Id);
             string opened = Path.Combine(bin, "opened");
             Directory.CreateDirectory(bin);
-            File.Delete(opened);
             File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > " + opened + "\n");
             Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
             Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
@@ -267,6 +266,7 @@ namespace Outliner.Tests
             for (int i = 0; i < 50 && !File.Exists(opened); i++) Thread.Sleep(100);
             Assert.Equal(Path.Combine(App.ExeDir, "Help.htm"), File.ReadAllText(opened).Trim());
             Assert.True(File.Exists(Path.Combine(App.ExeDir, "Help.htm")));
+            Directory.Delete(bin, true);
         }
 
         [Fact]
