@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Cortex.Models;
 using Cortex.Services;
 using Cortex.Services.Serial;
+using Cortex.ViewModels.IoFlow;
 
 namespace Cortex.ViewModels;
 
@@ -51,8 +52,6 @@ public partial class MainWindowViewModel
         if (ControllerLink is null)
             return new ControllerLockStatus(false, false, false, 0, "No controller is connected.");
         _controller = new ControllerSession(ControllerLink);
-        IoFlowGraph.SetCustomCanTxStateAction = SetCustomCanTxStateAsync;
-        IoFlowGraph.SetCustomCanTxModeAction = SetCustomCanTxMode;
         return await CompleteUnlockAsync(await ControllerLink.ConnectAsync());
     }
 
@@ -94,13 +93,23 @@ public partial class MainWindowViewModel
         }
 
         IsControllerConnected = true;
-        IoFlowGraph.ControllerChannels = _controllerConfiguration.ChannelsStaticData;
-        IoFlowGraph.PopulateFromCurrentSettings();
+        IoFlowGraph = CreateIoFlowGraph();
         StatusMessage = "Read the configuration from the controller.";
         RefreshControllerMismatch();
         _liveTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Background,
             async (_, _) => await RefreshLiveDataAsync());
         _liveTimer.Start();
+    }
+
+    /// <summary>
+    /// Every graph sends its CAN TX changes through the controller and compares live values with
+    /// the channels the controller stores.
+    /// </summary>
+    partial void OnIoFlowGraphChanged(IoFlowGraphViewModel value)
+    {
+        value.SetCustomCanTxStateAction = SetCustomCanTxStateAsync;
+        value.SetCustomCanTxModeAction = SetCustomCanTxMode;
+        value.ControllerChannels = IsControllerConnected ? _controllerConfiguration.ChannelsStaticData : null;
     }
 
     /// <summary>
@@ -193,7 +202,8 @@ public partial class MainWindowViewModel
             StatusMessage = $"Saved to the controller; no backup was made: {ex.Message}";
             return true;
         }
-        StatusMessage = BackupStore.TryCreateBackup(ConfigFileSerializer.SerializeSettings(Configuration), out string? error)
+        string backup = ConfigFileSerializer.SerializeSettings(Configuration, CreateIoFlowGraphConfigSnapshot());
+        StatusMessage = BackupStore.TryCreateBackup(backup, out string? error)
             ? "Saved to the controller; a backup was made."
             : $"Saved to the controller; the backup failed: {error}";
         return true;

@@ -100,7 +100,7 @@ public sealed class ControllerStandIn : IControllerLink
         if (BinaryPrimitives.ReadUInt32LittleEndian(request.AsSpan(2)) == 0)
             return Refuse("The Custom CAN transaction has no transaction ID.");
         if (BinaryPrimitives.ReadUInt32LittleEndian(request.AsSpan(6)) != Revision)
-            return Refuse($"The controller's configuration changed (revision {Revision}); read it again before saving.");
+            return Refuse($"The controller's configuration changed since it was read (now revision {Revision}).");
 
         ConfigSnapshot snapshot = ConfigFileSerializer.CreateSettingsSnapshot(settings);
         snapshot.CustomCanSignalMetadata = null;
