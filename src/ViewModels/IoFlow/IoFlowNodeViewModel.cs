@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia;
 using Avalonia.Threading;
-using Cortex.Services.IoFlow;
 
 namespace Cortex.ViewModels.IoFlow;
 

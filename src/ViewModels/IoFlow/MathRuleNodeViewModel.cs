@@ -35,8 +35,8 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       // -1 marks a standalone node that has no owner channel rule slot.
       RuleIndex = -1;
       Rule = CreateDefaultRule();
-      OperandAConnector = new IoFlowConnectorEndpoint(this, isOutput: false, isEnabled: true);
-      OperandBConnector = new IoFlowConnectorEndpoint(this, isOutput: false, isEnabled: false);
+      OperandAConnector = new IoFlowConnectorEndpoint(this, isOutput: false, operandA: true);
+      OperandBConnector = new IoFlowConnectorEndpoint(this, isOutput: false, operandA: false);
       _operandIndexOptionsProvider = operandIndexOptionsProvider ?? DefaultOperandIndexOptionsProvider;
       OperandAIndexOptions = [];
       OperandBIndexOptions = [];
@@ -68,8 +68,8 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       OwnerChannel = ownerChannel;
       RuleIndex = ruleIndex;
       Rule = rule;
-      OperandAConnector = new IoFlowConnectorEndpoint(this, isOutput: false, isEnabled: true);
-      OperandBConnector = new IoFlowConnectorEndpoint(this, isOutput: false, isEnabled: false);
+      OperandAConnector = new IoFlowConnectorEndpoint(this, isOutput: false, operandA: true);
+      OperandBConnector = new IoFlowConnectorEndpoint(this, isOutput: false, operandA: false);
       _operandIndexOptionsProvider = operandIndexOptionsProvider ?? DefaultOperandIndexOptionsProvider;
       OperandAIndexOptions = [];
       OperandBIndexOptions = [];
