@@ -107,7 +107,7 @@ public partial class MainWindowViewModel
     {
         try
         {
-            File.WriteAllText(path, ConfigFileSerializer.SerializeSettings(Configuration));
+            File.WriteAllText(path, ConfigFileSerializer.SerializeSettings(Configuration, CreateIoFlowGraphConfigSnapshot()));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -158,6 +158,8 @@ public partial class MainWindowViewModel
             StatusMessage = ex.Message;
             return false;
         }
+
+        ReloadIoFlowGraph(snapshot!.IoFlowGraph);
 
         return true;
     }

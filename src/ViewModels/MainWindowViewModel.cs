@@ -1,3 +1,5 @@
+using Cortex.Services;
+
 namespace Cortex.ViewModels;
 
 /// <summary>
@@ -6,8 +8,12 @@ namespace Cortex.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel : ViewModelBase
 {
-    public MainWindowViewModel()
+    /// <param name="ioFlowGraphStore">Where the I/O Flow layout is kept; the store's default path
+    /// unless given.</param>
+    public MainWindowViewModel(IoFlowGraphStore? ioFlowGraphStore = null)
     {
         RebuildConnectorPins();
+        _ioFlowGraphStore = ioFlowGraphStore ?? new IoFlowGraphStore();
+        InitializeIoFlowGraph();
     }
 }

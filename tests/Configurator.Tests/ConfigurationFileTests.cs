@@ -57,7 +57,8 @@ public sealed class ConfigurationFileTests : IDisposable
         var vm = new MainWindowViewModel();
         var channel = vm.Configuration.ChannelsStaticData[2];
         channel.Name = ['F', 'a', 'n'];
-        channel.ChanType = OutputChannel.ChannelType.MATH;
+        // An input pin on a MATH channel is cleared when the I/O Flow graph reloads, so this one is digital.
+        channel.ChanType = OutputChannel.ChannelType.Digital;
         channel.InputControlPin = InputPinCatalog.DIChannelInputPins[3];
         channel.MathRuleCount = 2;
         channel.MathRootRule = 1;
@@ -78,7 +79,7 @@ public sealed class ConfigurationFileTests : IDisposable
         Assert.DoesNotContain("secret", File.ReadAllText(path));
         var read = other.Configuration.ChannelsStaticData[2];
         Assert.Equal("Fan", new string(read.Name));
-        Assert.Equal((OutputChannel.ChannelType.MATH, channel.InputControlPin, (byte)2, (byte)1, (byte)5, 1500u),
+        Assert.Equal((OutputChannel.ChannelType.Digital, channel.InputControlPin, (byte)2, (byte)1, (byte)5, 1500u),
             (read.ChanType, read.InputControlPin, read.MathRuleCount, read.MathRootRule, read.MathFollowChannel, read.DelayedOffTime));
         Assert.Equal((byte)OutputChannel.MathOperandType.CanSignal, read.MathRules[1].OperandAType);
         Assert.Equal(3950f, other.Configuration.AnalogueInputsStaticData[4].NtcBeta);
