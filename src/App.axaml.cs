@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
+using Cortex.Stubs;
 using Cortex.ViewModels;
 using Cortex.Views;
 
@@ -18,7 +19,12 @@ public partial class App : Application
             var splash = new SplashWindow();
             desktop.MainWindow = splash;
             splash.Show();
-            Dispatcher.UIThread.Post(async () => desktop.MainWindow = await ShowMainWindowAsync(splash));
+            Dispatcher.UIThread.Post(async () =>
+            {
+                var mainWindow = await ShowMainWindowAsync(splash);
+                desktop.MainWindow = mainWindow;
+                await mainWindow.ConnectControllerAsync();
+            });
         }
 
         base.OnFrameworkInitializationCompleted();
@@ -32,7 +38,8 @@ public partial class App : Application
     {
         splash.SetProgress(10, "Loading configuration...");
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
-        var viewModel = new MainWindowViewModel();
+        // No other controller is reachable, so the start connects to the stand-in.
+        var viewModel = new MainWindowViewModel { ControllerLink = new ControllerStandIn() };
 
         splash.SetProgress(60, "Opening main window...");
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);

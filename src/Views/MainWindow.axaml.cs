@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Cortex.Models;
+using Cortex.Services.Serial;
 using Cortex.ViewModels;
 
 namespace Cortex.Views;
@@ -11,6 +12,12 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The view model's dialogs (the I/O Flow confirmations) open over this window.
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is MainWindowViewModel viewModel)
+                viewModel.DialogOwner = this;
+        };
     }
 
     private async void OnAboutClick(object? sender, RoutedEventArgs e) => await new AboutWindow().ShowDialog(this);
@@ -52,5 +59,33 @@ public partial class MainWindow : Window
             .ShowDialog<ConfigurationBackupEntry?>(this);
         if (entry != null)
             ViewModel.RestoreBackup(entry);
+    }
+
+    /// <summary>
+    /// Connects to the controller, asking for the PIN while it stays locked (again with its
+    /// message and retry time after a refusal); a recover shows the new recovery code.
+    /// </summary>
+    public async Task ConnectControllerAsync()
+    {
+        ControllerLockStatus status = await ViewModel.ConnectControllerAsync();
+        while (status.IsLocked)
+        {
+            var result = await new PinUnlockDialogWindow(status.AllowRecovery, status.RetryAfterMs, status.StatusMessage)
+                .ShowDialog<PinUnlockDialogResult?>(this);
+            if (result is not { IsConfirmed: true })
+                return;
+            status = await ViewModel.UnlockControllerAsync(result);
+            if (status.RecoveryCode is string recoveryCode)
+                await new RecoveryCodeDialogWindow(recoveryCode).ShowDialog<bool>(this);
+        }
+    }
+
+    private async void OnSaveToControllerClick(object? sender, RoutedEventArgs e) => await ViewModel.SaveToControllerAsync();
+
+    private async void OnSetPinClick(object? sender, RoutedEventArgs e)
+    {
+        var result = await new PinSetupDialogWindow(ViewModel.IsControllerPinEnabled).ShowDialog<PinSetupDialogResult?>(this);
+        if (result is { IsConfirmed: true } && await ViewModel.SetControllerPinAsync(result.Pin) is string recoveryCode)
+            await new RecoveryCodeDialogWindow(recoveryCode).ShowDialog<bool>(this);
     }
 }
