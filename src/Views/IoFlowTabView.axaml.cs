@@ -4,19 +4,33 @@ using Avalonia.Animation;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using Cortex.Controls;
+using Cortex.Models;
+using Cortex.ViewModels;
 using Cortex.ViewModels.IoFlow;
+using LiveChartsCore;
+using LiveChartsCore.Defaults;
+using LiveChartsCore.Measure;
+using LiveChartsCore.SkiaSharpView;
+using LiveChartsCore.SkiaSharpView.Avalonia;
+using LiveChartsCore.SkiaSharpView.Painting;
 using Nodify.Avalonia;
 using Nodify.Avalonia.Connections;
+using SkiaSharp;
 
 namespace Cortex.Views;
 
@@ -890,5 +904,1035 @@ public partial class IoFlowTabView : UserControl
             ToolTip.SetTip(item, tip);
         }
         return item;
+    }
+
+	private static Control BuildSegment(TemplatedControl parent, INameScope scope)
+	{
+		var segment = new Border { Name = "PART_Segment" };
+		scope.Register("PART_Segment", segment);
+		segment.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+		segment.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
+		segment.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
+		segment.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
+		segment.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+
+		var content = new ContentPresenter();
+		segment.Child = content;
+		content.Name = "SegmentContent";
+		scope.Register("SegmentContent", content);
+		content.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+		content.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+		content.Bind(ContentPresenter.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+		content.Bind(ContentPresenter.HorizontalContentAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
+		content.Bind(ContentPresenter.VerticalContentAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty));
+		return segment;
+	}
+
+	private static Control BuildConnector(TemplatedControl parent, INameScope scope)
+	{
+		var panel = new Panel();
+		// Transparent here lets the full panel take pointer input, not only the narrow bar.
+		panel.SetValue(Panel.BackgroundProperty, Brushes.Transparent, BindingPriority.Template);
+
+		var connector = new Border();
+		panel.Children.Add(connector);
+		connector.Name = "Connector";
+		scope.Register("Connector", connector);
+		connector.SetValue(Layoutable.WidthProperty, 6.0, BindingPriority.Template);
+		connector.SetValue(Layoutable.HeightProperty, 18.0, BindingPriority.Template);
+		// A radius of 3, half the 6 width, fully rounds the bar's ends.
+		connector.SetValue(Border.CornerRadiusProperty, new CornerRadius(3.0), BindingPriority.Template);
+		connector.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
+		connector.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
+		connector.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+		connector.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
+		connector.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
+		return panel;
+	}
+
+	private Control BuildCanvasTabHeader(object? item, INameScope scope)
+	{
+		var header = new Grid();
+		header.Classes.Add("canvasTabHeader");
+		// A transparent background makes the whole header hit-testable, so a right-click anywhere
+		// on the tab opens the menu.
+		header.Background = Brushes.Transparent;
+		ToolTip.SetTip(header, "Right-click this tab to rename it or delete it. Only empty canvases can be deleted.");
+		// 2000 ms, so the hint only appears when the pointer rests on the tab.
+		ToolTip.SetShowDelay(header, 2000);
+
+		var contextMenu = new ContextMenu();
+		header.ContextMenu = contextMenu;
+
+		var renameItem = new MenuItem();
+		contextMenu.Items.Add(renameItem);
+		renameItem.Header = "Rename";
+		// The menu item's Tag carries this header's own name editor, resolved through the passed
+		// item scope, so the rename handler edits this tab and not another one.
+		renameItem.Bind(Control.TagProperty, new Binding("#CanvasNameEditor") { NameScope = new WeakReference<INameScope?>(scope) });
+		renameItem.Click += OnRenameCanvasClick;
+
+		var deleteItem = new MenuItem();
+		contextMenu.Items.Add(deleteItem);
+		deleteItem.Header = "Delete";
+		// The item's DataContext is the canvas itself, so the delete command is reached through
+		// the named tab control's DataContext instead.
+		deleteItem.Bind(MenuItem.CommandProperty, new Binding("#IoFlowCanvasTabs.DataContext.IoFlowGraph.DeleteCanvasTabCommand") { NameScope = new WeakReference<INameScope?>(scope) });
+		// An empty binding passes the tab's own item as the command parameter.
+		deleteItem.Bind(MenuItem.CommandParameterProperty, new Binding());
+
+		var canvasName = new TextBlock();
+		header.Children.Add(canvasName);
+		canvasName.Bind(TextBlock.TextProperty, new Binding("Name"));
+		canvasName.FontSize = 14.0;
+		canvasName.VerticalAlignment = VerticalAlignment.Center;
+
+		// The editor shares the grid cell with the name text and stays hidden until a rename shows
+		// it.
+		var editor = new TextBox();
+		header.Children.Add(editor);
+		editor.Name = "CanvasNameEditor";
+		scope.Register("CanvasNameEditor", editor);
+		editor.Classes.Add("canvasNameEditor");
+		editor.FontSize = 14.0;
+		editor.IsVisible = false;
+		editor.MinWidth = 120.0;
+		editor.KeyDown += OnCanvasNameKeyDown;
+		editor.LostFocus += OnCanvasNameLostFocus;
+		return header;
+	}
+
+	private static Control BuildNodeCard(object? item, INameScope scope)
+	{
+		return new IoFlowNodeCard();
+	}
+
+    public IoFlowTabView() => InitializeComponent();
+
+    /// <summary>
+    /// Builds a new, independent panel on every call and keeps no reference to it. The bindings
+    /// have no source, so they resolve against the DataContext inherited where the panel is placed.
+    /// That context must expose Title, AvailableSources, SelectedSource and LiveStatusText.
+    /// </summary>
+    private static Control BuildDigitalInputProperties()
+    {
+        var root = new Border();
+        root.Classes.Add("ioFlowProperties");
+
+        var content = new StackPanel { Spacing = 6d };
+        root.Child = content;
+
+        var titleGroup = new Border();
+        titleGroup.Classes.Add("settingGroup");
+        content.Children.Add(titleGroup);
+
+        var title = new TextBlock();
+        title.Classes.Add("nodePropertiesTitle");
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleGroup.Child = title;
+
+        var channelGroup = new Border();
+        channelGroup.Classes.Add("settingGroup");
+        content.Children.Add(channelGroup);
+
+        var channelPanel = new StackPanel { Spacing = 6d };
+        channelGroup.Child = channelPanel;
+
+        var channelLabel = new TextBlock { Text = "Digital input channel" };
+        channelLabel.Classes.Add("ioFlowFieldLabel");
+        channelPanel.Children.Add(channelLabel);
+
+        var sourceSelector = new ComboBox();
+        sourceSelector.Classes.Add("nodeSourceSelector");
+        sourceSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableSources"));
+        // Each item in AvailableSources must expose Label, or its entry shows blank.
+        sourceSelector.DisplayMemberBinding = new Binding("Label");
+        // TwoWay writes the user's pick back to SelectedSource. A value not found among
+        // AvailableSources shows no selection.
+        sourceSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSource") { Mode = BindingMode.TwoWay });
+        ToolTip.SetTip(sourceSelector, "Select the physical input. Existing wires follow this node; channels already on the canvas are excluded.");
+        channelPanel.Children.Add(sourceSelector);
+
+        var modeGroup = new Border();
+        modeGroup.Classes.Add("settingGroup");
+        content.Children.Add(modeGroup);
+
+        var modePanel = new StackPanel { Spacing = 6d };
+        modeGroup.Child = modePanel;
+
+        var modeLabel = new TextBlock { Text = "Electrical mode" };
+        modeLabel.Classes.Add("ioFlowFieldLabel");
+        modePanel.Children.Add(modeLabel);
+
+        // Plain text with no binding, so the mode cannot be changed here.
+        modePanel.Children.Add(new TextBlock { Text = "Active high (fixed)" });
+
+        var stateGroup = new Border();
+        stateGroup.Classes.Add("settingGroup");
+        content.Children.Add(stateGroup);
+
+        var statePanel = new StackPanel { Spacing = 6d };
+        stateGroup.Child = statePanel;
+
+        var stateLabel = new TextBlock { Text = "Live state" };
+        stateLabel.Classes.Add("ioFlowFieldLabel");
+        statePanel.Children.Add(stateLabel);
+
+        var stateText = new TextBlock();
+        // Updates only when the context raises change notification for LiveStatusText.
+        stateText.Bind(TextBlock.TextProperty, new Binding("LiveStatusText"));
+        statePanel.Children.Add(stateText);
+
+        return root;
+    }
+
+    /// <summary>
+    /// Builds the properties panel shown for an analogue input node.
+    /// </summary>
+    private static Control CreateAnalogueInputPropertiesPanel()
+    {
+        // Every binding path here is relative to the DataContext the panel inherits. That context
+        // must expose Title, AvailableSources, SelectedSource, the live texts,
+        // FilteredAnalogueUnits, AnalogueCalibrationPointOptions and Input.
+        var title = new TextBlock();
+        title.Classes.Add("nodePropertiesTitle");
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+
+        var sourceSelector = new ComboBox
+        {
+            DisplayMemberBinding = new Binding("Label")
+        };
+        sourceSelector.Classes.Add("nodeSourceSelector");
+        sourceSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableSources"));
+        // Two-way, so picking a channel writes SelectedSource back. This retargets the node to
+        // another physical input rather than editing the current one.
+        sourceSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSource") { Mode = BindingMode.TwoWay });
+        ToolTip.SetTip(sourceSelector, "Select the physical input and edit its existing settings. Connected operands and outputs follow this node.");
+
+        // These two are display only. The text arrives already formatted from the bound
+        // properties.
+        var liveVoltage = new TextBlock();
+        liveVoltage.Bind(TextBlock.TextProperty, new Binding("LiveVoltageText"));
+
+        var liveValue = new TextBlock();
+        liveValue.Bind(TextBlock.TextProperty, new Binding("LiveValueText"));
+
+        // The selection is matched by comparing each item's Type with Input.ChanType. Items must
+        // expose a Type whose values equal the ones ChanType holds, or nothing appears selected.
+        var typeSelector = new ComboBox
+        {
+            DisplayMemberBinding = new Binding("Label"),
+            SelectedValueBinding = new Binding("Type")
+        };
+        // The channel types come from the DataContext of the nearest UserControl ancestor, not
+        // from the node this panel is bound to. The list therefore fills only once the panel sits
+        // inside such a control.
+        typeSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.AnalogueChannelTypes")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        });
+        typeSelector.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("Input.ChanType") { Mode = BindingMode.TwoWay });
+        ToolTip.SetTip(typeSelector, "Select the analogue input mode used to interpret this source signal.");
+
+        // Items are matched on their Units member against Input.Units. Unlike the type list, the
+        // items come from the panel's own DataContext.
+        var unitsSelector = new ComboBox
+        {
+            DisplayMemberBinding = new Binding("Label"),
+            SelectedValueBinding = new Binding("Units")
+        };
+        unitsSelector.Bind(Visual.IsVisibleProperty, new Binding("Input.IsUnitsSelectable"));
+        unitsSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredAnalogueUnits"));
+        unitsSelector.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("Input.Units") { Mode = BindingMode.TwoWay });
+        ToolTip.SetTip(unitsSelector, "Select engineering units for this analogue input.");
+
+        var calibrationPointsSelector = new ComboBox();
+        calibrationPointsSelector.Bind(Visual.IsVisibleProperty, new Binding("Input.IsCalibrationMode"));
+        calibrationPointsSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("AnalogueCalibrationPointOptions"));
+        // With no display binding, each option shows as its own text. The options must be values
+        // equal to Input.CalibrationPoints for the current choice to show as selected.
+        calibrationPointsSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Input.CalibrationPoints") { Mode = BindingMode.TwoWay });
+        ToolTip.SetTip(calibrationPointsSelector, "Choose whether this analogue input uses two-point or three-point calibration.");
+
+        var calibrationGrid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,Auto,Auto"),
+            ColumnSpacing = 8,
+            RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto")
+        };
+        calibrationGrid.Bind(Visual.IsVisibleProperty, new Binding("Input.IsCalibrationMode"));
+        // Row 0 holds the headers and rows 1 to 3 hold one calibration point each. The columns are
+        // point number, volts and scaled value.
+        calibrationGrid.Children.Add(CreateAnalogueGridLabel("Pt", 0, 0));
+        calibrationGrid.Children.Add(CreateAnalogueGridLabel("Volts", 0, 1));
+        calibrationGrid.Children.Add(CreateAnalogueGridLabel("Value", 0, 2));
+        calibrationGrid.Children.Add(CreateAnalogueGridLabel("1", 1, 0));
+        calibrationGrid.Children.Add(CreateAnalogueCalibrationBox(1, 1, "Input.CalibrationVolt1", "Voltage at calibration point 1."));
+        calibrationGrid.Children.Add(CreateAnalogueCalibrationBox(1, 2, "Input.CalibrationValue1", "Scaled value at calibration point 1."));
+        calibrationGrid.Children.Add(CreateAnalogueGridLabel("2", 2, 0));
+        calibrationGrid.Children.Add(CreateAnalogueCalibrationBox(2, 1, "Input.CalibrationVolt2", "Voltage at calibration point 2."));
+        calibrationGrid.Children.Add(CreateAnalogueCalibrationBox(2, 2, "Input.CalibrationValue2", "Scaled value at calibration point 2."));
+        // Row 3 is always defined but only shown for three-point calibration. Its Auto height
+        // collapses when the label and boxes are hidden. The hidden boxes stay bound, so the third
+        // point's values are kept while two-point mode is active.
+        var thirdPointLabel = CreateAnalogueGridLabel("3", 3, 0);
+        thirdPointLabel.Bind(Visual.IsVisibleProperty, new Binding("Input.IsThreePointCalibration"));
+        calibrationGrid.Children.Add(thirdPointLabel);
+        calibrationGrid.Children.Add(CreateAnalogueCalibrationBox(3, 1, "Input.CalibrationVolt3", "Voltage at calibration point 3 for three-point calibration.", "Input.IsThreePointCalibration"));
+        calibrationGrid.Children.Add(CreateAnalogueCalibrationBox(3, 2, "Input.CalibrationValue3", "Scaled value at calibration point 3 for three-point calibration.", "Input.IsThreePointCalibration"));
+
+        var rangeGrid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,*"),
+            ColumnSpacing = 8,
+            RowDefinitions = new RowDefinitions("Auto,Auto")
+        };
+        rangeGrid.Bind(Visual.IsVisibleProperty, new Binding("Input.IsCalibrationMode"));
+        // With no row or column set, this label lands in row 0, column 0. The maximum label and
+        // both boxes are placed explicitly around it.
+        rangeGrid.Children.Add(CreateAnalogueFieldLabel("Range minimum"));
+        var rangeMaxLabel = CreateAnalogueFieldLabel("Range maximum");
+        Grid.SetColumn(rangeMaxLabel, 1);
+        rangeGrid.Children.Add(rangeMaxLabel);
+        var rangeMin = CreateAnalogueTextBox("analogueRangeMin", "Input.ConfigRangeMin");
+        Grid.SetRow(rangeMin, 1);
+        rangeGrid.Children.Add(rangeMin);
+        var rangeMax = CreateAnalogueTextBox("analogueRangeMax", "Input.ConfigRangeMax");
+        Grid.SetRow(rangeMax, 1);
+        Grid.SetColumn(rangeMax, 1);
+        rangeGrid.Children.Add(rangeMax);
+
+        var content = new StackPanel { Spacing = 6 };
+        content.Children.Add(CreateAnalogueSettingGroup(title));
+        content.Children.Add(CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+            CreateAnalogueFieldLabel("Analogue input channel"),
+            sourceSelector)));
+        content.Children.Add(CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+            CreateAnalogueFieldLabel("Live voltage"),
+            liveVoltage,
+            CreateAnalogueFieldLabel("Live value"),
+            liveValue)));
+        content.Children.Add(CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+            CreateAnalogueFieldLabel("Input type"),
+            typeSelector)));
+        content.Children.Add(CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+            CreateAnalogueFieldLabel("Units", "Input.IsUnitsSelectable"),
+            unitsSelector), "Input.IsUnitsSelectable"));
+        content.Children.Add(CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+            CreateAnalogueFieldLabel("Calibration points", "Input.IsCalibrationMode"),
+            calibrationPointsSelector,
+            calibrationGrid), "Input.IsCalibrationMode"));
+        // The range fields are tied to the same flag as the calibration block, so they appear and
+        // disappear together with it.
+        content.Children.Add(CreateAnalogueSettingGroup(rangeGrid, "Input.IsCalibrationMode"));
+        content.Children.Add(CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+            CreateAnalogueFieldLabel("NTC Beta"),
+            CreateAnalogueTextBox("analogueNtcBeta", "Input.NtcBeta")), "Input.IsNtcMode"));
+        content.Children.Add(CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+            CreateAnalogueFieldLabel("NTC resistance at 25°C (ohms)"),
+            CreateAnalogueTextBox("analogueNtcResistance", "Input.NtcNominalResistance")), "Input.IsNtcMode"));
+        content.Children.Add(CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+            CreateAnalogueFieldLabel("Pull-up resistor", "Input.AllowPullResistors"),
+            CreateAnaloguePullSwitch("Input.PullUpEnable", "Enable an internal pull-up resistor for this input.")), "Input.AllowPullResistors"));
+        content.Children.Add(CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+            CreateAnalogueFieldLabel("Pull-down resistor", "Input.AllowPullResistors"),
+            CreateAnaloguePullSwitch("Input.PullDownEnable", "Enable an internal pull-down resistor for this input.")), "Input.AllowPullResistors"));
+
+        var root = new Border { Child = content };
+        root.Classes.Add("ioFlowProperties");
+        return root;
+    }
+
+    /// <summary>
+    /// A null path leaves the group always visible. Otherwise the path hides the whole group,
+    /// including its label.
+    /// </summary>
+    private static Border CreateAnalogueSettingGroup(Control child, string? visibilityPath = null)
+    {
+        var group = new Border();
+        group.Classes.Add("settingGroup");
+        if (visibilityPath != null)
+        {
+            group.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
+        }
+
+        group.Child = child;
+        return group;
+    }
+
+    private static StackPanel CreateAnalogueFieldStack(params Control[] children)
+    {
+        var stack = new StackPanel { Spacing = 6 };
+        foreach (var child in children)
+        {
+            stack.Children.Add(child);
+        }
+
+        return stack;
+    }
+
+    /// <summary>
+    /// The optional visibility path lets a label hide with its field even when the surrounding
+    /// group is shown.
+    /// </summary>
+    private static TextBlock CreateAnalogueFieldLabel(string text, string? visibilityPath = null)
+    {
+        var label = new TextBlock();
+        label.Classes.Add("ioFlowFieldLabel");
+        if (visibilityPath != null)
+        {
+            label.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
+        }
+
+        label.Text = text;
+        return label;
+    }
+
+    private static TextBlock CreateAnalogueGridLabel(string text, int row, int column)
+    {
+        var label = new TextBlock
+        {
+            Text = text,
+            HorizontalAlignment = HorizontalAlignment.Center
+        };
+        Grid.SetRow(label, row);
+        Grid.SetColumn(label, column);
+        return label;
+    }
+
+    /// <summary>
+    /// The fixed width keeps the three calibration columns aligned. The optional path hides only
+    /// this box and leaves the grid cell in place.
+    /// </summary>
+    private static TextBox CreateAnalogueCalibrationBox(int row, int column, string path, string tip, string? visibilityPath = null)
+    {
+        var box = new TextBox { Width = 80 };
+        Grid.SetRow(box, row);
+        Grid.SetColumn(box, column);
+        box.Bind(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+        if (visibilityPath != null)
+        {
+            box.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
+        }
+
+        ToolTip.SetTip(box, tip);
+        return box;
+    }
+
+    private static TextBox CreateAnalogueTextBox(string styleClass, string path)
+    {
+        var box = new TextBox();
+        box.Classes.Add(styleClass);
+        box.Bind(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+        return box;
+    }
+
+    private static ToggleSwitch CreateAnaloguePullSwitch(string path, string tip)
+    {
+        var toggle = new ToggleSwitch();
+        // The switch is hidden under the same flag as its group. Reusing it outside that group
+        // still keeps it out of view when pull resistors are not allowed.
+        toggle.Bind(Visual.IsVisibleProperty, new Binding("Input.AllowPullResistors"));
+        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+        toggle.OffContent = "Off";
+        toggle.OnContent = "On";
+        ToolTip.SetTip(toggle, tip);
+        return toggle;
+    }
+
+    /// <summary>
+    /// Each call builds a new tree, since a control can have only one parent.
+    /// </summary>
+    private static Control BuildSystemCanInputProperties()
+    {
+        // ARGB value; the leading FF makes it fully opaque. Being immutable, one brush is shared
+        // by both hints.
+        var hintBrush = new ImmutableSolidColorBrush(0xFFD0C3E8);
+
+        var title = new TextBlock();
+        title.Classes.Add("nodePropertiesTitle");
+        // Binding has no source, so Title is read from the inherited DataContext; the title shows
+        // nothing until such a context is set.
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+
+        var titleGroup = new Border { Child = title };
+        titleGroup.Classes.Add("settingGroup");
+
+        var hints = new StackPanel { Spacing = 6d };
+        hints.Children.Add(new TextBlock
+        {
+            Foreground = hintBrush,
+            TextWrapping = TextWrapping.Wrap,
+            Text = "System CAN input. Connect this node to output channels."
+        });
+        hints.Children.Add(new TextBlock
+        {
+            Foreground = hintBrush,
+            TextWrapping = TextWrapping.Wrap,
+            Text = "For Custom CAN logic rule inputs, add decoded CAN RX signal nodes."
+        });
+
+        var hintGroup = new Border { Child = hints };
+        hintGroup.Classes.Add("settingGroup");
+
+        var content = new StackPanel { Spacing = 6d };
+        content.Children.Add(titleGroup);
+        content.Children.Add(hintGroup);
+
+        var root = new Border { Child = content };
+        root.Classes.Add("ioFlowProperties");
+        return root;
+    }
+
+    private partial class XamlClosure_6
+    {
+        /// <summary>
+        /// Builds the selection summary line. The text binds to SelectionSummary on the current
+        /// DataContext.
+        /// </summary>
+        public static object Build_10(IServiceProvider serviceProvider)
+        {
+            return new global::Avalonia.Controls.TextBlock
+            {
+                // A path that does not resolve leaves the text empty rather than throwing, so
+                // renaming the property breaks this silently.
+                [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("SelectionSummary")
+            };
+        }
+
+        public static object Build_11(IServiceProvider serviceProvider)
+        {
+            return new global::Avalonia.Controls.Border
+            {
+                // Appearance comes from styles that select these class names. Renaming a class
+                // drops its styling.
+                Classes = { "ioFlowProperties" },
+                Child = new global::Avalonia.Controls.StackPanel
+                {
+                    Spacing = 6,
+                    Children =
+                    {
+                        new global::Avalonia.Controls.Border
+                        {
+                            Classes = { "settingGroup" },
+                            Child = new global::Avalonia.Controls.TextBlock
+                            {
+                                Classes = { "nodePropertiesTitle" },
+                                [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Title")
+                            }
+                        },
+                        new global::Avalonia.Controls.Border
+                        {
+                            Classes = { "settingGroup" },
+                            Child = new global::Avalonia.Controls.TextBlock
+                            {
+                                // Because this brush is set locally, it takes precedence over
+                                // style setters.
+                                Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(4291871720),
+                                TextWrapping = global::Avalonia.Media.TextWrapping.Wrap,
+                                Text = "Ignition input source. Connect this node to output channels."
+                            }
+                        }
+                    }
+                }
+            };
+        }
+    }
+
+    /// <summary>
+    /// One column per available input channel type, so every type sits in a single row and the row
+    /// re-splits when the count changes.
+    /// </summary>
+    private static Control BuildInputChannelTypePanel()
+    {
+        var grid = new UniformGrid();
+        grid.Bind(UniformGrid.ColumnsProperty, new Binding("AvailableInputChannelTypes.Count"));
+        return grid;
+    }
+
+    private static Control BuildLabelItem()
+    {
+        var label = new TextBlock
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextAlignment = TextAlignment.Center,
+            TextWrapping = TextWrapping.Wrap
+        };
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        return label;
+    }
+
+    /// <summary>
+    /// Builds the title, source and live-value groups in that order. Every binding resolves against
+    /// the node set as DataContext, so a context without these properties leaves the fields blank.
+    /// </summary>
+    private static Control BuildNodeProperties()
+    {
+        var root = new Border();
+        // Class names are style selectors, so renaming one here drops its styling.
+        root.Classes.Add("ioFlowProperties");
+
+        var content = new StackPanel { Spacing = 8d };
+        root.Child = content;
+
+        var titleGroup = new Border();
+        titleGroup.Classes.Add("settingGroup");
+        content.Children.Add(titleGroup);
+
+        var title = new TextBlock();
+        title.Classes.Add("nodePropertiesTitle");
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleGroup.Child = title;
+
+        var sourceGroup = new Border();
+        sourceGroup.Classes.Add("settingGroup");
+        content.Children.Add(sourceGroup);
+
+        var sourcePanel = new StackPanel { Spacing = 6d };
+        sourceGroup.Child = sourcePanel;
+
+        var sourceDescription = new TextBlock();
+        sourceDescription.Classes.Add("ioFlowFieldLabel");
+        sourceDescription.Bind(TextBlock.TextProperty, new Binding("SourceDescription"));
+        sourceDescription.TextWrapping = TextWrapping.Wrap;
+        sourcePanel.Children.Add(sourceDescription);
+
+        var sourceLabel = new TextBlock { Text = "Source assignment" };
+        sourceLabel.Classes.Add("ioFlowFieldLabel");
+        sourcePanel.Children.Add(sourceLabel);
+
+        var sourceSelector = new ComboBox();
+        sourceSelector.Classes.Add("nodeSourceSelector");
+        sourceSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableSources"));
+        // Each source is shown by its Label, not by its ToString().
+        sourceSelector.DisplayMemberBinding = new Binding("Label");
+        // TwoWay writes the user's pick back to SelectedSource instead of relying on the
+        // property's default binding mode.
+        sourceSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSource") { Mode = BindingMode.TwoWay });
+        ToolTip.SetTip(sourceSelector, "Select the decoded CAN RX signal or system value. Connected operands follow this node.");
+        sourcePanel.Children.Add(sourceSelector);
+
+        var liveGroup = new Border();
+        liveGroup.Classes.Add("settingGroup");
+        content.Children.Add(liveGroup);
+
+        var livePanel = new StackPanel { Spacing = 6d };
+        liveGroup.Child = livePanel;
+
+        var liveLabel = new TextBlock { Text = "Live value" };
+        liveLabel.Classes.Add("ioFlowFieldLabel");
+        livePanel.Children.Add(liveLabel);
+
+        var liveValue = new TextBlock();
+        liveValue.Bind(TextBlock.TextProperty, new Binding("LiveValueText"));
+        liveValue.TextWrapping = TextWrapping.Wrap;
+        livePanel.Children.Add(liveValue);
+
+        return root;
+    }
+
+    private partial class XamlClosure_6
+    {
+        /// <summary>
+        /// Builds the properties panel for one rule and returns its root Border. Bindings without
+        /// an explicit source resolve against the DataContext that this root inherits, which must
+        /// expose Title, Rule, the live texts and the Show and Supports flags.
+        /// </summary>
+        public static object Build_16(IServiceProvider serviceProvider)
+        {
+            Border CreateGroup()
+            {
+                Border group = new Border();
+                group.Classes.Add("settingGroup");
+                return group;
+            }
+
+            TextBlock CreateLabel(string text)
+            {
+                TextBlock label = new TextBlock();
+                label.Classes.Add("ioFlowFieldLabel");
+                label.Text = text;
+                return label;
+            }
+
+            TextBlock CreateLiveValue(string path, bool styled)
+            {
+                TextBlock value = new TextBlock();
+                // The output usage text passes false here, so it is left out of the mathLiveValue
+                // style.
+                if (styled)
+                {
+                    value.Classes.Add("mathLiveValue");
+                }
+                // Live values are display-only, using the default binding mode; wrapping keeps
+                // long usage text inside the panel width.
+                value.Bind(TextBlock.TextProperty, new Binding(path));
+                value.TextWrapping = TextWrapping.Wrap;
+                return value;
+            }
+
+            // Resolves the path against the nearest UserControl ancestor instead of the panel's
+            // DataContext. The path therefore has to start with DataContext to reach that
+            // control's view model.
+            Binding CreateParentBinding(string path)
+            {
+                return new Binding(path)
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+                    {
+                        AncestorType = typeof(UserControl)
+                    }
+                };
+            }
+
+            Border border = new Border();
+            border.Classes.Add("ioFlowProperties");
+
+            StackPanel stackPanel = new StackPanel { Spacing = 6.0 };
+            border.Child = stackPanel;
+
+            // Title
+            Border titleGroup = CreateGroup();
+            stackPanel.Children.Add(titleGroup);
+            TextBlock titleText = new TextBlock();
+            titleText.Classes.Add("nodePropertiesTitle");
+            titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+            titleGroup.Child = titleText;
+
+            // Operand A live value
+            Border operandAGroup = CreateGroup();
+            stackPanel.Children.Add(operandAGroup);
+            StackPanel operandAPanel = new StackPanel { Spacing = 6.0 };
+            operandAGroup.Child = operandAPanel;
+            operandAPanel.Children.Add(CreateLabel("Operand A - live value"));
+            operandAPanel.Children.Add(CreateLiveValue("LiveOperandAText", true));
+
+            // Operand B live value
+            Border operandBGroup = CreateGroup();
+            stackPanel.Children.Add(operandBGroup);
+            // For operations that take only one operand, ShowOperandB hides the B live value here
+            // and the B source group further down.
+            operandBGroup.Bind(Visual.IsVisibleProperty, new Binding("ShowOperandB"));
+            StackPanel operandBPanel = new StackPanel { Spacing = 6.0 };
+            operandBGroup.Child = operandBPanel;
+            operandBPanel.Children.Add(CreateLabel("Operand B - live value"));
+            operandBPanel.Children.Add(CreateLiveValue("LiveOperandBText", true));
+
+            // Rule result
+            Border ruleResultGroup = CreateGroup();
+            stackPanel.Children.Add(ruleResultGroup);
+            StackPanel ruleResultPanel = new StackPanel { Spacing = 6.0 };
+            ruleResultGroup.Child = ruleResultPanel;
+            ruleResultPanel.Children.Add(CreateLabel("Rule result"));
+            ruleResultPanel.Children.Add(CreateLiveValue("LiveRuleResultText", true));
+
+            // Output / rule usage
+            Border outputGroup = CreateGroup();
+            stackPanel.Children.Add(outputGroup);
+            StackPanel outputPanel = new StackPanel { Spacing = 6.0 };
+            outputGroup.Child = outputPanel;
+            outputPanel.Children.Add(CreateLabel("Output / rule usage"));
+            // This shows where the result is used, which is a different property from the rule
+            // result above it.
+            outputPanel.Children.Add(CreateLiveValue("LiveResultText", false));
+
+            // Operation
+            Border operationGroup = CreateGroup();
+            stackPanel.Children.Add(operationGroup);
+            StackPanel operationPanel = new StackPanel { Spacing = 6.0 };
+            operationGroup.Child = operationPanel;
+            operationPanel.Children.Add(CreateLabel("Operation"));
+            ComboBox operationComboBox = new ComboBox();
+            operationPanel.Children.Add(operationComboBox);
+            // The operation list comes from the nearest UserControl's DataContext rather than this
+            // panel's own, so every rule panel shares one list.
+            operationComboBox.Bind(ItemsControl.ItemsSourceProperty, CreateParentBinding("DataContext.MathOperations"));
+            // SelectedIndex is written straight into Rule.Operation, so the order of
+            // MathOperations must match the numbering of Rule.Operation. Reordering that list
+            // changes which operation a stored rule runs.
+            operationComboBox.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("Rule.Operation") { Mode = BindingMode.TwoWay });
+            ToolTip.SetTip(operationComboBox, "Select the logic or arithmetic operation this rule will perform.");
+
+            // Hysteresis
+            Border hysteresisGroup = CreateGroup();
+            stackPanel.Children.Add(hysteresisGroup);
+            // The whole hysteresis group, including the toggle, disappears for operations that do
+            // not support it.
+            hysteresisGroup.Bind(Visual.IsVisibleProperty, new Binding("SupportsHysteresis"));
+            StackPanel hysteresisPanel = new StackPanel { Spacing = 6.0 };
+            hysteresisGroup.Child = hysteresisPanel;
+
+            TextBlock hysteresisLabel = CreateLabel("Hysteresis");
+            hysteresisLabel.Bind(Visual.IsVisibleProperty, new Binding("SupportsHysteresis"));
+            hysteresisPanel.Children.Add(hysteresisLabel);
+
+            ToggleSwitch toggleSwitch = new ToggleSwitch();
+            hysteresisPanel.Children.Add(toggleSwitch);
+            toggleSwitch.Classes.Add("mathHysteresis");
+            toggleSwitch.Bind(Visual.IsVisibleProperty, new Binding("SupportsHysteresis"));
+            toggleSwitch.Bind(ToggleButton.IsCheckedProperty, new Binding("Rule.IsHysteresisEnabled") { Mode = BindingMode.TwoWay });
+            toggleSwitch.OffContent = "Disabled";
+            toggleSwitch.OnContent = "Enabled";
+            ToolTip.SetTip(toggleSwitch, "Use separate ON and OFF thresholds for comparison rules to reduce chatter.");
+
+            // This is a 2x2 layout. Labels go in row 0 and text boxes in row 1, with ON in column
+            // 0 and OFF in column 1.
+            Grid grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,*"),
+                ColumnSpacing = 8.0,
+                RowDefinitions = new RowDefinitions("Auto,Auto")
+            };
+            hysteresisPanel.Children.Add(grid);
+            // The threshold editors depend on their own flag, separate from SupportsHysteresis, so
+            // they can be hidden while the toggle stays visible.
+            grid.Bind(Visual.IsVisibleProperty, new Binding("IsHysteresisConfigurationEnabled"));
+
+            // This label relies on the default Grid row 0 and column 0.
+            grid.Children.Add(CreateLabel("ON threshold"));
+
+            TextBlock offThresholdLabel = CreateLabel("OFF threshold");
+            Grid.SetColumn(offThresholdLabel, 1);
+            grid.Children.Add(offThresholdLabel);
+
+            TextBox onThresholdBox = new TextBox();
+            grid.Children.Add(onThresholdBox);
+            onThresholdBox.Classes.Add("mathOnThreshold");
+            // Only the row is set here; the column stays at the default 0, under the ON label.
+            Grid.SetRow(onThresholdBox, 1);
+            onThresholdBox.Bind(TextBox.TextProperty, new Binding("Rule.OnThreshold") { Mode = BindingMode.TwoWay });
+
+            TextBox offThresholdBox = new TextBox();
+            grid.Children.Add(offThresholdBox);
+            offThresholdBox.Classes.Add("mathOffThreshold");
+            Grid.SetRow(offThresholdBox, 1);
+            Grid.SetColumn(offThresholdBox, 1);
+            offThresholdBox.Bind(TextBox.TextProperty, new Binding("Rule.OffThreshold") { Mode = BindingMode.TwoWay });
+
+            // Operand A source
+            Border operandASourceGroup = CreateGroup();
+            stackPanel.Children.Add(operandASourceGroup);
+            StackPanel operandASourcePanel = new StackPanel { Spacing = 6.0 };
+            operandASourceGroup.Child = operandASourcePanel;
+            operandASourcePanel.Children.Add(CreateLabel("Operand A source"));
+
+            ComboBox operandASourceComboBox = new ComboBox();
+            operandASourcePanel.Children.Add(operandASourceComboBox);
+            operandASourceComboBox.Classes.Add("mathOperandASource");
+            // Both operand pickers share one option list, but each writes its own selected
+            // property. Choosing a B source therefore leaves the A selection as it is.
+            operandASourceComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("ConnectedSourceOptions"));
+            // Every source option must expose a Label property, or its entry renders blank.
+            operandASourceComboBox.DisplayMemberBinding = new Binding("Label");
+            // The combo box shows a selection only when the bound value is one of the items in
+            // ConnectedSourceOptions.
+            operandASourceComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedOperandASource") { Mode = BindingMode.TwoWay });
+            ToolTip.SetTip(operandASourceComboBox, "Choose a connected source or a constant. Wire other sources to the A/B connectors to use them.");
+
+            TextBlock operandAConstantLabel = CreateLabel("Operand A constant");
+            // The constant label and box show only while ShowOperandAConstant is true, which the
+            // tooltip ties to the constant choice in the picker.
+            operandAConstantLabel.Bind(Visual.IsVisibleProperty, new Binding("ShowOperandAConstant"));
+            operandASourcePanel.Children.Add(operandAConstantLabel);
+
+            TextBox operandAConstantBox = new TextBox();
+            operandASourcePanel.Children.Add(operandAConstantBox);
+            operandAConstantBox.Bind(Visual.IsVisibleProperty, new Binding("ShowOperandAConstant"));
+            operandAConstantBox.Bind(TextBox.TextProperty, new Binding("Rule.OperandAConstant") { Mode = BindingMode.TwoWay });
+            ToolTip.SetTip(operandAConstantBox, "Numeric constant used for operand A.");
+
+            // Operand B source
+            Border operandBSourceGroup = CreateGroup();
+            stackPanel.Children.Add(operandBSourceGroup);
+            operandBSourceGroup.Bind(Visual.IsVisibleProperty, new Binding("ShowOperandB"));
+            StackPanel operandBSourcePanel = new StackPanel { Spacing = 6.0 };
+            operandBSourceGroup.Child = operandBSourcePanel;
+
+            TextBlock operandBSourceLabel = CreateLabel("Operand B source");
+            operandBSourceLabel.Bind(Visual.IsVisibleProperty, new Binding("ShowOperandB"));
+            operandBSourcePanel.Children.Add(operandBSourceLabel);
+
+            ComboBox operandBSourceComboBox = new ComboBox();
+            operandBSourcePanel.Children.Add(operandBSourceComboBox);
+            operandBSourceComboBox.Classes.Add("mathOperandBSource");
+            operandBSourceComboBox.Bind(Visual.IsVisibleProperty, new Binding("ShowOperandB"));
+            operandBSourceComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("ConnectedSourceOptions"));
+            operandBSourceComboBox.DisplayMemberBinding = new Binding("Label");
+            operandBSourceComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedOperandBSource") { Mode = BindingMode.TwoWay });
+            ToolTip.SetTip(operandBSourceComboBox, "Choose a connected source or a constant. Reassigning B does not change A.");
+
+            TextBlock operandBConstantLabel = CreateLabel("Operand B constant");
+            operandBConstantLabel.Bind(Visual.IsVisibleProperty, new Binding("ShowOperandBConstant"));
+            operandBSourcePanel.Children.Add(operandBConstantLabel);
+
+            TextBox operandBConstantBox = new TextBox();
+            operandBSourcePanel.Children.Add(operandBConstantBox);
+            operandBConstantBox.Bind(Visual.IsVisibleProperty, new Binding("ShowOperandBConstant"));
+            operandBConstantBox.Bind(TextBox.TextProperty, new Binding("Rule.OperandBConstant") { Mode = BindingMode.TwoWay });
+            ToolTip.SetTip(operandBConstantBox, "Numeric constant used for operand B.");
+
+            return border;
+        }
+    }
+
+    private partial class XamlClosure_6
+    {
+        public static object Build_9(IServiceProvider serviceProvider)
+        {
+            var root = new Border();
+            root.Classes.Add("ioFlowProperties");
+
+            var content = new StackPanel();
+            root.Child = content;
+            content.Spacing = 8;
+
+            var titleGroup = new Border();
+            content.Children.Add(titleGroup);
+            titleGroup.Classes.Add("settingGroup");
+            var title = new TextBlock();
+            titleGroup.Child = title;
+            title.Classes.Add("nodePropertiesTitle");
+            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+
+            var stateGroup = new Border();
+            content.Children.Add(stateGroup);
+            stateGroup.Classes.Add("settingGroup");
+            var stateGrid = new Grid();
+            stateGroup.Child = stateGrid;
+            stateGrid.ColumnDefinitions = new ColumnDefinitions("Auto,*");
+            stateGrid.RowDefinitions = new RowDefinitions("Auto,Auto");
+            stateGrid.ColumnSpacing = 10;
+            stateGrid.RowSpacing = 6;
+
+            var modeLabel = new TextBlock();
+            stateGrid.Children.Add(modeLabel);
+            Grid.SetRow(modeLabel, 0);
+            Grid.SetColumn(modeLabel, 0);
+            modeLabel.Classes.Add("ioFlowFieldLabel");
+            modeLabel.VerticalAlignment = VerticalAlignment.Center;
+            modeLabel.Text = "Current mode";
+
+            var modeText = new TextBlock();
+            stateGrid.Children.Add(modeText);
+            Grid.SetRow(modeText, 0);
+            Grid.SetColumn(modeText, 1);
+            modeText.TextWrapping = TextWrapping.Wrap;
+            modeText.Bind(TextBlock.TextProperty, new Binding("ModeText"));
+
+            var stateLabel = new TextBlock();
+            stateGrid.Children.Add(stateLabel);
+            Grid.SetRow(stateLabel, 1);
+            Grid.SetColumn(stateLabel, 0);
+            stateLabel.Classes.Add("ioFlowFieldLabel");
+            stateLabel.VerticalAlignment = VerticalAlignment.Center;
+            stateLabel.Text = "State";
+
+            var enabledSwitch = new ToggleSwitch();
+            stateGrid.Children.Add(enabledSwitch);
+            enabledSwitch.Classes.Add("canTxEnabled");
+            Grid.SetRow(enabledSwitch, 1);
+            Grid.SetColumn(enabledSwitch, 1);
+            enabledSwitch.Bind(ToggleButton.IsCheckedProperty, new Binding("Message.IsEnabled") { Mode = BindingMode.TwoWay });
+            enabledSwitch.OffContent = "Disabled";
+            enabledSwitch.OnContent = "Enabled";
+            ToolTip.SetTip(enabledSwitch, "Enable or disable this stored TX message without deleting its output-channel assignment. Save to controller to apply.");
+
+            var messageGroup = new Border();
+            content.Children.Add(messageGroup);
+            messageGroup.Classes.Add("settingGroup");
+            var messagePanel = new StackPanel();
+            messageGroup.Child = messagePanel;
+            messagePanel.Spacing = 6;
+
+            var messageLabel = new TextBlock();
+            messagePanel.Children.Add(messageLabel);
+            messageLabel.Classes.Add("ioFlowFieldLabel");
+            messageLabel.Text = "Stored TX message";
+
+            var messageComboBox = new ComboBox();
+            messagePanel.Children.Add(messageComboBox);
+            messageComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableMessages"));
+            messageComboBox.SelectedValueBinding = new Binding("Index");
+            messageComboBox.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("SelectedMessageIndex") { Mode = BindingMode.TwoWay });
+            messageComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_10(serviceProvider));
+
+            var txModeGroup = new Border();
+            content.Children.Add(txModeGroup);
+            txModeGroup.Classes.Add("settingGroup");
+            var txModePanel = new StackPanel();
+            txModeGroup.Child = txModePanel;
+            txModePanel.Spacing = 6;
+
+            var txModeLabel = new TextBlock();
+            txModePanel.Children.Add(txModeLabel);
+            txModeLabel.Classes.Add("ioFlowFieldLabel");
+            txModeLabel.Text = "TX mode";
+
+            var periodicSwitch = new ToggleSwitch();
+            txModePanel.Children.Add(periodicSwitch);
+            periodicSwitch.HorizontalAlignment = HorizontalAlignment.Left;
+            periodicSwitch.Bind(ToggleButton.IsCheckedProperty, new Binding("EditIsPeriodic") { Mode = BindingMode.TwoWay });
+            periodicSwitch.OffContent = "One-shot";
+            periodicSwitch.OnContent = "Periodic";
+            ToolTip.SetTip(periodicSwitch, "One-shot transmits once when triggered; periodic repeats at the configured interval while active.");
+
+            var periodGroup = new Border();
+            content.Children.Add(periodGroup);
+            periodGroup.Classes.Add("settingGroup");
+            periodGroup.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("EditIsPeriodic"));
+            var periodPanel = new StackPanel();
+            periodGroup.Child = periodPanel;
+            periodPanel.Spacing = 6;
+
+            var periodLabel = new TextBlock();
+            periodPanel.Children.Add(periodLabel);
+            periodLabel.Classes.Add("ioFlowFieldLabel");
+            periodLabel.Text = "Period (ms)";
+
+            var periodGrid = new Grid();
+            periodPanel.Children.Add(periodGrid);
+            periodGrid.Classes.Add("sliderWithValue");
+            periodGrid.ColumnDefinitions = new ColumnDefinitions("*,Auto");
+            periodGrid.ColumnSpacing = 8;
+
+            var periodSlider = new Slider();
+            periodGrid.Children.Add(periodSlider);
+            periodSlider.Bind(RangeBase.MinimumProperty, new Binding("PeriodMinimum"));
+            periodSlider.Bind(RangeBase.MaximumProperty, new Binding("PeriodMaximum"));
+            periodSlider.Bind(Slider.TickFrequencyProperty, new Binding("PeriodStep"));
+            periodSlider.Bind(RangeBase.SmallChangeProperty, new Binding("PeriodStep"));
+            periodSlider.Bind(RangeBase.LargeChangeProperty, new Binding("PeriodStep"));
+            periodSlider.IsSnapToTickEnabled = true;
+            periodSlider.Bind(RangeBase.ValueProperty, new Binding("EditTimeoutMs") { Mode = BindingMode.TwoWay });
+            ToolTip.SetTip(periodSlider, "Periodic TX: 100 to 30,000 ms in 100 ms steps.");
+
+            var periodEditor = new SliderValueEditor();
+            periodGrid.Children.Add(periodEditor);
+            periodEditor.MinWidth = 62;
+            periodEditor.Bind(SliderValueEditor.TextProperty, new Binding("EditTimeoutMs") { StringFormat = "{0} ms" });
+
+            var hintGroup = new Border();
+            content.Children.Add(hintGroup);
+            hintGroup.Classes.Add("settingGroup");
+            var hintPanel = new StackPanel();
+            hintGroup.Child = hintPanel;
+            hintPanel.Spacing = 6;
+
+            var validationText = new TextBlock();
+            hintPanel.Children.Add(validationText);
+            validationText.Foreground = new ImmutableSolidColorBrush(0xFFD7B66B);
+            validationText.TextWrapping = TextWrapping.Wrap;
+            validationText.Bind(TextBlock.TextProperty, new Binding("ValidationMessage"));
+            validationText.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("HasValidationMessage"));
+
+            var hintText = new TextBlock();
+            hintPanel.Children.Add(hintText);
+            hintText.Foreground = new ImmutableSolidColorBrush(0xFFD0C3E8);
+            hintText.TextWrapping = TextWrapping.Wrap;
+            hintText.Text = "Connect an output channel to assign its trigger. Configure the stored message in CAN Messages. Save to controller to persist changes.";
+
+            return root;
+        }
     }
 }
