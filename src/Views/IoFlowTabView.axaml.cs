@@ -203,7 +203,7 @@ public partial class IoFlowTabView : UserControl
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
             },
         });
-        // The item template is replaced by BuildSegmentedChoiceItemTemplate, so the state rules
+        // The item template is replaced by BuildSegment, so the state rules
         // below set Background, BorderBrush and Foreground on the item itself. The 120 ms brush
         // transition animates those Background changes.
         Styles.Add(new Style(x => x.OfType<ListBox>().Class("segmentedChoice").Descendant().OfType<ListBoxItem>())
@@ -221,7 +221,7 @@ public partial class IoFlowTabView : UserControl
                 new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch),
                 new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
                 new Setter(TemplatedControl.TemplateProperty,
-                    new FuncControlTemplate<ListBoxItem>(BuildSegmentedChoiceItemTemplate)),
+                    new FuncControlTemplate<ListBoxItem>(BuildSegment)),
                 new Setter(Animatable.TransitionsProperty, new Transitions
                 {
                     new BrushTransition
@@ -364,7 +364,7 @@ public partial class IoFlowTabView : UserControl
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
                 new Setter(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center),
                 new Setter(TemplatedControl.TemplateProperty,
-                    new FuncControlTemplate<Connector>(BuildConnectorTemplate)),
+                    new FuncControlTemplate<Connector>(BuildConnector)),
             },
         });
         Styles.Add(new Style(x => x.Is<Connector>().Class("ioFlowConnector").Class(":isconnected"))
@@ -553,7 +553,7 @@ public partial class IoFlowTabView : UserControl
         // SelectedCanvas selects its tab.
         tabStrip.Bind(SelectingItemsControl.SelectedItemProperty,
             new Binding("IoFlowGraph.SelectedCanvas") { Mode = BindingMode.TwoWay });
-        tabStrip.ItemTemplate = new FuncDataTemplate<IoFlowCanvasViewModel>(BuildCanvasTabTemplate);
+        tabStrip.ItemTemplate = new FuncDataTemplate<IoFlowCanvasViewModel>(BuildCanvasTabHeader);
 
         var addCanvasButton = new Button { Name = "IoFlowAddCanvasTab" };
         nameScope.Register("IoFlowAddCanvasTab", addCanvasButton);
@@ -663,6 +663,18 @@ public partial class IoFlowTabView : UserControl
         var moveToCanvasItem = new MenuItem { Name = "IoFlowMoveToCanvasMenu" };
         nameScope.Register("IoFlowMoveToCanvasMenu", moveToCanvasItem);
         moveToCanvasItem.Header = "Move selected nodes to canvas";
+        // One sub-item per canvas; the item's own canvas is the command parameter.
+        moveToCanvasItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("IoFlowGraph.Canvases"));
+        moveToCanvasItem.DisplayMemberBinding = new Binding("Name");
+        moveToCanvasItem.Styles.Add(new Style(x => x.Name("IoFlowMoveToCanvasMenu").Child().OfType<MenuItem>())
+        {
+            Setters =
+            {
+                new Setter(MenuItem.CommandProperty,
+                    new Binding("DataContext.IoFlowGraph.MoveSelectedNodesToCanvasCommand") { Source = this }),
+                new Setter(MenuItem.CommandParameterProperty, new Binding()),
+            },
+        });
         menu.Items.Add(moveToCanvasItem);
 
         menu.Items.Add(CreateMenuItem("Auto arrange", "IoFlowGraph.AutoArrangeNodesCommand",
@@ -749,7 +761,7 @@ public partial class IoFlowTabView : UserControl
             },
         };
         // Accepts any item type, so one template-building method serves every node view model.
-        editor.ItemTemplate = new FuncDataTemplate<object>(BuildNodeTemplate);
+        editor.ItemTemplate = new FuncDataTemplate<object>(BuildNodeCard);
         return editor;
     }
 
@@ -770,14 +782,14 @@ public partial class IoFlowTabView : UserControl
         // type gets the default presentation.
         nodeProperties.Bind(ContentControl.ContentProperty, new Binding("IoFlowGraph.SelectedNode"));
         nodeProperties.HorizontalContentAlignment = HorizontalAlignment.Stretch;
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<DigitalInputNodeViewModel>(BuildDigitalInputNodeProperties));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<AnalogueInputNodeViewModel>(BuildAnalogueInputNodeProperties));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanInputNodeViewModel>(BuildCanInputNodeProperties));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanTxNodeViewModel>(BuildCanTxNodeProperties));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<IgnitionOnNodeViewModel>(BuildIgnitionOnNodeProperties));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<DigitalInputNodeViewModel>((_, _) => BuildDigitalInputProperties()));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<AnalogueInputNodeViewModel>((_, _) => CreateAnalogueInputPropertiesPanel()));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanInputNodeViewModel>((_, _) => BuildSystemCanInputProperties()));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanTxNodeViewModel>((_, _) => (Control)XamlClosure_6.Build_9(null!)));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<IgnitionOnNodeViewModel>((_, _) => (Control)XamlClosure_6.Build_11(null!)));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<OutputNodeViewModel>(BuildOutputNodeProperties));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathSourceNodeViewModel>(BuildMathSourceNodeProperties));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathRuleNodeViewModel>(BuildMathRuleNodeProperties));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathSourceNodeViewModel>((_, _) => BuildNodeProperties()));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathRuleNodeViewModel>((_, _) => (Control)XamlClosure_6.Build_16(null!)));
 
         var noSelectionHint = new TextBlock();
         Grid.SetRow(noSelectionHint, 1);
@@ -967,17 +979,16 @@ public partial class IoFlowTabView : UserControl
 		var renameItem = new MenuItem();
 		contextMenu.Items.Add(renameItem);
 		renameItem.Header = "Rename";
-		// The menu item's Tag carries this header's own name editor, resolved through the passed
-		// item scope, so the rename handler edits this tab and not another one.
-		renameItem.Bind(Control.TagProperty, new Binding("#CanvasNameEditor") { NameScope = new WeakReference<INameScope?>(scope) });
+		// The menu item's Tag carries this header's own name editor (set below, once it exists),
+		// so the rename handler edits this tab and not another one.
 		renameItem.Click += OnRenameCanvasClick;
 
 		var deleteItem = new MenuItem();
 		contextMenu.Items.Add(deleteItem);
 		deleteItem.Header = "Delete";
 		// The item's DataContext is the canvas itself, so the delete command is reached through
-		// the named tab control's DataContext instead.
-		deleteItem.Bind(MenuItem.CommandProperty, new Binding("#IoFlowCanvasTabs.DataContext.IoFlowGraph.DeleteCanvasTabCommand") { NameScope = new WeakReference<INameScope?>(scope) });
+		// the view's own DataContext instead.
+		deleteItem.Bind(MenuItem.CommandProperty, new Binding("DataContext.IoFlowGraph.DeleteCanvasTabCommand") { Source = this });
 		// An empty binding passes the tab's own item as the command parameter.
 		deleteItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
@@ -993,6 +1004,7 @@ public partial class IoFlowTabView : UserControl
 		header.Children.Add(editor);
 		editor.Name = "CanvasNameEditor";
 		scope.Register("CanvasNameEditor", editor);
+		renameItem.Tag = editor;
 		editor.Classes.Add("canvasNameEditor");
 		editor.FontSize = 14.0;
 		editor.IsVisible = false;
@@ -1934,5 +1946,291 @@ public partial class IoFlowTabView : UserControl
 
             return root;
         }
+    }
+
+    /// <summary>
+    /// The selection glow takes the node's border colour. Its blur and spread are divided by the
+    /// editor zoom, so the glow keeps the same size on screen at any zoom.
+    /// </summary>
+    private static readonly IMultiValueConverter NodeSelectionShadowConverter =
+        new FuncMultiValueConverter<object?, BoxShadows>(values =>
+        {
+            var zoom = values.Count > 0 && values[0] is double z && z > 0 ? z : 1d;
+            var color = values.Count > 1 && values[1] is string hex && Color.TryParse(hex, out var parsed)
+                ? parsed
+                : Color.FromUInt32(0xFFC8A7FF);
+            return new BoxShadows(new BoxShadow
+            {
+                Blur = 18 / zoom,
+                Spread = 3 / zoom,
+                Color = color,
+            });
+        });
+
+    private IoFlowGraphViewModel? IoFlowGraph => (DataContext as MainWindowViewModel)?.IoFlowGraph;
+
+    private void OnIoFlowUndoKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Z && e.KeyModifiers == KeyModifiers.Control && IoFlowGraph?.UndoCommand is { } undo
+            && undo.CanExecute(null))
+        {
+            undo.Execute(null);
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>
+    /// Delete removes the selected connection when there is one, else the selected nodes.
+    /// </summary>
+    private void OnIoFlowEditorKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Delete || IoFlowGraph is not { } graph)
+        {
+            return;
+        }
+
+        System.Windows.Input.ICommand command = graph.SelectedConnection is not null
+            ? graph.RemoveSelectedConnectionCommand
+            : graph.RemoveSelectedNodesCommand;
+        if (command.CanExecute(null))
+        {
+            command.Execute(null);
+        }
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Each container follows its node's Location both ways, so nodes sit where the view model
+    /// puts them and drags write back. Its rendered size is handed to the node for auto arrange.
+    /// </summary>
+    private void OnIoFlowContainerPrepared(object? sender, ContainerPreparedEventArgs e)
+    {
+        e.Container.Bind(ItemContainer.LocationProperty, new Binding("Location") { Mode = BindingMode.TwoWay });
+        e.Container.SizeChanged += OnIoFlowContainerSizeChanged;
+    }
+
+    private void OnIoFlowContainerClearing(object? sender, ContainerClearingEventArgs e)
+    {
+        e.Container.SizeChanged -= OnIoFlowContainerSizeChanged;
+        e.Container.ClearValue(ItemContainer.LocationProperty);
+    }
+
+    private static void OnIoFlowContainerSizeChanged(object? sender, SizeChangedEventArgs e)
+    {
+        if (sender is Control { DataContext: IoFlowNodeViewModel node })
+        {
+            node.MeasuredSize = e.NewSize;
+        }
+    }
+
+    /// <summary>
+    /// Shows the tab's inline name editor (carried in the menu item's Tag) filled with the name.
+    /// </summary>
+    private void OnRenameCanvasClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { Tag: TextBox editor } && editor.DataContext is IoFlowCanvasViewModel canvas)
+        {
+            editor.Text = canvas.Name;
+            editor.IsVisible = true;
+            // Focus is taken once the closing menu has handed focus back.
+            Dispatcher.UIThread.Post(() =>
+            {
+                editor.Focus();
+                editor.SelectAll();
+            });
+        }
+    }
+
+    /// <summary>
+    /// Enter commits the new name, Escape cancels; either way the editor hides again.
+    /// </summary>
+    private void OnCanvasNameKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (sender is not TextBox editor || (e.Key != Key.Enter && e.Key != Key.Escape))
+        {
+            return;
+        }
+
+        if (e.Key == Key.Enter && editor.DataContext is IoFlowCanvasViewModel canvas)
+        {
+            canvas.Name = editor.Text ?? string.Empty;
+        }
+        editor.IsVisible = false;
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Leaving a visible editor commits the name, as Enter does.
+    /// </summary>
+    private void OnCanvasNameLostFocus(object? sender, RoutedEventArgs e)
+    {
+        if (sender is TextBox { IsVisible: true } editor)
+        {
+            if (editor.DataContext is IoFlowCanvasViewModel canvas)
+            {
+                canvas.Name = editor.Text ?? string.Empty;
+            }
+            editor.IsVisible = false;
+        }
+    }
+
+    /// <summary>
+    /// A Nodify connection between the endpoints' anchors. Stroke, thickness and label follow the
+    /// connection view model; hovering sets IsHovered and a click selects it.
+    /// </summary>
+    private Control BuildConnectionTemplate(IoFlowConnectionViewModel connection, INameScope scope)
+    {
+        var line = new Connection
+        {
+            Foreground = Solid(0xFFE9E1F8),
+            TextBackground = Solid(0xCC221C34),
+            FontSize = 12,
+        };
+        line.Bind(BaseConnection.SourceProperty, new Binding("Source.Anchor"));
+        line.Bind(BaseConnection.TargetProperty, new Binding("Target.Anchor"));
+        line.Bind(Avalonia.Controls.Shapes.Shape.StrokeProperty, new Binding("Stroke"));
+        line.Bind(Avalonia.Controls.Shapes.Shape.StrokeThicknessProperty, new Binding("StrokeThickness"));
+        line.Bind(BaseConnection.TextProperty, new Binding("Label"));
+        line.PointerEntered += (_, _) => connection.IsHovered = true;
+        line.PointerExited += (_, _) => connection.IsHovered = false;
+        line.PointerPressed += (_, e) =>
+        {
+            if (IoFlowGraph?.SelectConnectionCommand is { } select && e.GetCurrentPoint(line).Properties.IsLeftButtonPressed)
+            {
+                select.Execute(connection);
+                e.Handled = true;
+            }
+        };
+        return line;
+    }
+
+    /// <summary>
+    /// The output-channel panel: channel and name, input channel type, duty and retries,
+    /// thresholds or scaling for analogue inputs, current limits, timing, and the live state.
+    /// Every binding resolves against the OutputNodeViewModel set as DataContext.
+    /// </summary>
+    private static Control BuildOutputNodeProperties(OutputNodeViewModel node, INameScope scope)
+    {
+        var title = new TextBlock();
+        title.Classes.Add("nodePropertiesTitle");
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+
+        var channelSelector = new ComboBox();
+        channelSelector.Classes.Add("nodeSourceSelector");
+        channelSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("OutputChannelNumbers"));
+        channelSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedOutputChannelNumber") { Mode = BindingMode.TwoWay });
+        ToolTip.SetTip(channelSelector, "Select the output channel. Channels already on the canvas are excluded.");
+        var nameBox = CreateAnalogueTextBox("outputChannelName", "ChannelName");
+        nameBox.MaxLength = 3;
+
+        var typeChoice = new ListBox();
+        typeChoice.Classes.Add("segmentedChoice");
+        typeChoice.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableInputChannelTypes"));
+        typeChoice.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedInputChannelTypeOption") { Mode = BindingMode.TwoWay });
+        typeChoice.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildInputChannelTypePanel());
+        typeChoice.ItemTemplate = new FuncDataTemplate<OutputChannelTypeOption>((_, _) => BuildLabelItem());
+        var typeTrack = new Border { Child = typeChoice };
+        typeTrack.Classes.Add("segmentedTrack");
+        var typeHint = new TextBlock { Foreground = Solid(0xFFD7B66B) };
+        typeHint.Bind(TextBlock.TextProperty, new Binding("InputChannelTypeSelectionHint"));
+        typeHint.Bind(Visual.IsVisibleProperty, new Binding("IsInputChannelTypeSelectionRequired"));
+
+        var dutyGroup = CreateAnalogueSettingGroup(
+            CreateOutputSlider("PWM duty", "DutyValue", 0, 100, 1, "{0:0}%"), "ShowDutyConfiguration");
+        var retryGroup = CreateAnalogueSettingGroup(CreateOutputSlider("Retry count", "RetryCountValue", 0, 10, 1, "{0:0}"));
+        retryGroup.Classes.Add("retryCountGroup");
+        retryGroup.BindClass("withDuty", new Binding("ShowDutyConfiguration"), null!);
+        var dutyRetryGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 8 };
+        dutyRetryGrid.Children.Add(dutyGroup);
+        dutyRetryGrid.Children.Add(retryGroup);
+
+        var negativeGoing = new ToggleSwitch { OnContent = "Negative-going", OffContent = "Positive-going" };
+        negativeGoing.Bind(ToggleButton.IsCheckedProperty, new Binding("UsesNegativeGoingThresholds") { Mode = BindingMode.TwoWay });
+        var onThreshold = CreateOutputSlider("ON threshold", "OnThresholdValue", 0, 0, 0.01, "{0:0.##}", "OnThreshold");
+        onThreshold.Bind(ToolTip.TipProperty, new Binding("OnThresholdTooltip"));
+        var offThreshold = CreateOutputSlider("OFF threshold", "OffThresholdValue", 0, 0, 0.01, "{0:0.##}", "OffThreshold");
+        offThreshold.Bind(ToolTip.TipProperty, new Binding("OffThresholdTooltip"));
+
+        var intermittentHint = new TextBlock
+        {
+            Foreground = Solid(0xFFD0C3E8),
+            Text = "Select the Intermittent channel type to use these times.",
+        };
+        intermittentHint.Bind(Visual.IsVisibleProperty, new Binding("ShowIntermittentSelectionHint"));
+
+        var liveStatus = new TextBlock();
+        liveStatus.Bind(TextBlock.TextProperty, new Binding("OutputStatusText"));
+        var liveCurrent = new TextBlock();
+        liveCurrent.Bind(TextBlock.TextProperty, new Binding("LiveCurrentText"));
+
+        var content = CreateAnalogueFieldStack(
+            CreateAnalogueSettingGroup(title),
+            CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+                CreateAnalogueFieldLabel("Output channel"), channelSelector,
+                CreateAnalogueFieldLabel("Name (3 characters)"), nameBox)),
+            CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+                CreateAnalogueFieldLabel("Input channel type"), typeTrack, typeHint), "ShowInputChannelTypeOptions"),
+            dutyRetryGrid,
+            CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+                CreateAnalogueFieldLabel("Threshold direction"), negativeGoing, onThreshold, offThreshold),
+                "ShowAnalogueThresholdConfiguration"),
+            CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+                CreateOutputSlider("Scale input minimum", "ScaleMinValue", 0, 0, 0.01, "{0:0.##}", "Input"),
+                CreateOutputSlider("Scale input maximum", "ScaleMaxValue", 0, 0, 0.01, "{0:0.##}", "Input"),
+                CreateOutputSlider("PWM minimum", "PwmMinValue", 0, 100, 1, "{0:0}%"),
+                CreateOutputSlider("PWM maximum", "PwmMaxValue", 0, 100, 1, "{0:0}%")),
+                "ShowAnalogueScaledConfiguration"),
+            CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+                CreateOutputSlider("Current low threshold", "CurrentThresholdLowValue", 0, 17, 0.1, "{0:0.0} A"),
+                CreateOutputSlider("Current high threshold", "CurrentThresholdHighValue", 0, 17, 0.1, "{0:0.0} A"),
+                CreateOutputSlider("Inrush delay", "InrushDelayValue", 0, 2, 0.01, "{0:0.00} s"),
+                CreateOutputSlider("Inrush current limit", "InrushCurrentLimitValue", 0, 50, 0.1, "{0:0.0} A")),
+                "ShowCurrentInrushConfiguration"),
+            CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+                CreateOutputSlider("Soft start time", "SoftStartTimeValue", 0, 5, 0.1, "{0:0.0} s", enabledPath: "IsSoftStartTimingEnabled"),
+                CreateOutputSlider("Soft stop time", "SoftStopTimeValue", 0, 5, 0.1, "{0:0.0} s", enabledPath: "IsSoftStopTimingEnabled")),
+                "ShowTimingConfiguration"),
+            CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+                intermittentHint,
+                CreateOutputSlider("Intermittent on time", "IntermittentOnTimeValue", 0, 10, 0.1, "{0:0.0} s", enabledPath: "IsIntermittentChannelSelected"),
+                CreateOutputSlider("Intermittent off time", "IntermittentOffTimeValue", 0, 10, 0.1, "{0:0.0} s", enabledPath: "IsIntermittentChannelSelected")),
+                "ShowIntermittentConfiguration"),
+            CreateAnalogueSettingGroup(CreateAnalogueFieldStack(
+                CreateAnalogueFieldLabel("Live state"), liveStatus, liveCurrent)));
+
+        var root = new Border { Child = content };
+        root.Classes.Add("ioFlowProperties");
+        return root;
+    }
+
+    /// <summary>
+    /// A label over a slider with the click-to-type value editor beside it. With a rangePath the
+    /// bounds bind to {rangePath}Minimum and {rangePath}Maximum instead of the fixed ones.
+    /// </summary>
+    private static StackPanel CreateOutputSlider(string label, string valuePath, double minimum, double maximum,
+        double step, string format, string? rangePath = null, string? enabledPath = null)
+    {
+        var slider = new Slider { Minimum = minimum, Maximum = maximum, SmallChange = step, LargeChange = step * 10 };
+        if (rangePath != null)
+        {
+            slider.Bind(RangeBase.MinimumProperty, new Binding(rangePath + "Minimum"));
+            slider.Bind(RangeBase.MaximumProperty, new Binding(rangePath + "Maximum"));
+        }
+        slider.Bind(RangeBase.ValueProperty, new Binding(valuePath) { Mode = BindingMode.TwoWay });
+
+        var valueEditor = new SliderValueEditor { MinWidth = 62 };
+        valueEditor.Bind(SliderValueEditor.TextProperty, new Binding(valuePath) { StringFormat = format });
+
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
+        grid.Classes.Add("sliderWithValue");
+        grid.Children.Add(slider);
+        grid.Children.Add(valueEditor);
+
+        var stack = CreateAnalogueFieldStack(CreateAnalogueFieldLabel(label), grid);
+        if (enabledPath != null)
+        {
+            stack.Bind(InputElement.IsEnabledProperty, new Binding(enabledPath));
+        }
+        return stack;
     }
 }
