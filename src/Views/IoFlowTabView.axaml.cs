@@ -697,6 +697,17 @@ public partial class IoFlowTabView : UserControl
             new Binding("IoFlowGraph.SelectedCanvas.ViewportZoom") { Mode = BindingMode.TwoWay });
         // Connections are drawn above the node cards.
         editor.DisplayConnectionsOnTop = true;
+        // Nodify takes the right button for panning. With a custom context menu it leaves a right
+        // click that did not pan unhandled, and that click opens the surface's canvas menu.
+        editor.HasCustomContextMenu = true;
+        editor.PointerReleased += (_, e) =>
+        {
+            if (e.InitialPressMouseButton == MouseButton.Right && editor.FindLogicalAncestorOfType<Border>() is { ContextMenu: { } menu } surface)
+            {
+                menu.Open(surface);
+                e.Handled = true;
+            }
+        };
         editor.Bind(ItemsControl.ItemsSourceProperty, new Binding("IoFlowGraph.VisibleNodes"));
         editor.Bind(NodifyEditor.ConnectionsProperty, new Binding("IoFlowGraph.VisibleConnections"));
         editor.Bind(NodifyEditor.ConnectionCompletedCommandProperty, new Binding("IoFlowGraph.ConnectionCompletedCommand"));
@@ -706,6 +717,14 @@ public partial class IoFlowTabView : UserControl
         editor.Bind(NodifyEditor.SelectedItemsProperty, new Binding("IoFlowGraph.SelectedNodes"));
         editor.ContainerPrepared += OnIoFlowContainerPrepared;
         editor.ContainerClearing += OnIoFlowContainerClearing;
+        // The visible part of the canvas is reported, so new nodes spawn where the user looks.
+        editor.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == NodifyEditor.ViewportLocationProperty || e.Property == NodifyEditor.ViewportSizeProperty)
+            {
+                IoFlowGraph?.SetSpawnViewport(editor.ViewportLocation, editor.ViewportSize);
+            }
+        };
         // This handler sits below the view-level handler added in InitializeComponent, so it sees
         // bubbling key presses first. Marking one handled stops the view's handler from running
         // for it.
