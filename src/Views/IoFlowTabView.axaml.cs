@@ -2021,6 +2021,8 @@ public partial class IoFlowTabView : UserControl
     /// <summary>
     /// Each container follows its node's Location both ways, so nodes sit where the view model
     /// puts them and drags write back. Its rendered size is handed to the node for auto arrange.
+    /// The binding stays when the container is cleared: clearing the value would write 0,0 back
+    /// to the node; a reused container follows its new node's DataContext.
     /// </summary>
     private void OnIoFlowContainerPrepared(object? sender, ContainerPreparedEventArgs e)
     {
@@ -2031,7 +2033,6 @@ public partial class IoFlowTabView : UserControl
     private void OnIoFlowContainerClearing(object? sender, ContainerClearingEventArgs e)
     {
         e.Container.SizeChanged -= OnIoFlowContainerSizeChanged;
-        e.Container.ClearValue(ItemContainer.LocationProperty);
     }
 
     private static void OnIoFlowContainerSizeChanged(object? sender, SizeChangedEventArgs e)

@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Cortex.Services;
 using Cortex.ViewModels;
 using Cortex.ViewModels.IoFlow;
 using Cortex.Views;
@@ -19,11 +20,15 @@ namespace Configurator.Tests;
 /// <summary>
 /// The Settings tab (IoFlow and CAN Messages) in the main window, as the program opens it.
 /// </summary>
-public class IoFlowViewTests
+public class IoFlowViewTests : IDisposable
 {
-    private static (MainWindow Window, MainWindowViewModel State, IoFlowTabView View) OpenSettingsTab()
+    private readonly string _layoutPath = Path.Combine(Path.GetTempPath(), $"ioflow-view-{Guid.NewGuid():N}.json");
+
+    public void Dispose() => File.Delete(_layoutPath);
+
+    private (MainWindow Window, MainWindowViewModel State, IoFlowTabView View) OpenSettingsTab()
     {
-        var state = new MainWindowViewModel();
+        var state = new MainWindowViewModel(new IoFlowGraphStore(_layoutPath));
         var window = new MainWindow { DataContext = state, Width = 1400, Height = 900 };
         window.Show();
         var tabs = window.FindControl<TabControl>("MainTabs")!;
@@ -153,6 +158,7 @@ public class IoFlowViewTests
     {
         var (_, state, view) = OpenSettingsTab();
         var graph = state.IoFlowGraph;
+        var locations = graph.Nodes.Select(node => node.Location).ToList();
 
         Named<Button>(view, "IoFlowAddCanvasTab").Command!.Execute(null);
         Settle();
@@ -177,6 +183,7 @@ public class IoFlowViewTests
         delete.Command!.Execute(delete.CommandParameter);
         Settle();
         Assert.DoesNotContain(canvas, graph.Canvases);
+        Assert.Equal(locations, graph.Nodes.Select(node => node.Location));
     }
 
     [AvaloniaFact]
