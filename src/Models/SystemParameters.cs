@@ -34,8 +34,6 @@ public sealed partial class SystemParameters : ObservableObject
     [ObservableProperty] public partial float IMUTemp { get; set; }
     [ObservableProperty] public partial float VBatt { get; set; }
     [ObservableProperty] public partial float SystemCurrent { get; set; }
-    [ObservableProperty] public partial ushort ErrorFlags { get; set; }
-    [ObservableProperty] public partial ushort MobileSignalPercent { get; set; }
     /// <summary>IMU readings in MathSystemValue order: acceleration, gyroscope, magnetic field (X, Y, Z each).</summary>
     public float[] ImuReadings { get; } = new float[9];
 
