@@ -35,9 +35,19 @@ public partial class MainWindowViewModel
     [ObservableProperty]
     public partial string StatusMessage { get; private set; } = string.Empty;
 
-    partial void OnConfigurationChanged(DataStructures value) => RebuildConnectorPins();
+    partial void OnConfigurationChanged(DataStructures value) => RebuildFromData();
 
-    partial void OnLiveDataChanged(DataStructures value) => RebuildConnectorPins();
+    partial void OnLiveDataChanged(DataStructures value) => RebuildFromData();
+
+    /// <summary>
+    /// The connector pins and the I/O Flow graph over the configuration and live data; built again
+    /// when either is replaced.
+    /// </summary>
+    private void RebuildFromData()
+    {
+        RebuildConnectorPins();
+        IoFlowGraph = CreateIoFlowGraph();
+    }
 
     /// <summary>
     /// One item per catalog pin, attached to its channel or input in the configuration and the

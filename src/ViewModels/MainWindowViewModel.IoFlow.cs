@@ -23,18 +23,8 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Builds the graph over the configuration and live data, fills it from the configuration and
-    /// puts back the saved layout. A replaced configuration or live data gets a new graph.
+    /// puts back the saved layout.
     /// </summary>
-    private void InitializeIoFlowGraph()
-    {
-        IoFlowGraph = CreateIoFlowGraph();
-        PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName is nameof(Configuration) or nameof(LiveData))
-                IoFlowGraph = CreateIoFlowGraph();
-        };
-    }
-
     private IoFlowGraphViewModel CreateIoFlowGraph()
     {
         var graph = new IoFlowGraphViewModel(Configuration, LiveData);

@@ -12,8 +12,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// unless given.</param>
     public MainWindowViewModel(IoFlowGraphStore? ioFlowGraphStore = null)
     {
-        RebuildConnectorPins();
         _ioFlowGraphStore = ioFlowGraphStore ?? new IoFlowGraphStore();
-        InitializeIoFlowGraph();
+        RebuildFromData();
     }
 }
