@@ -23,6 +23,10 @@ public sealed class ConfigurationFileTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
+    /// <summary>A window whose I/O Flow layout and backups stay in this test's folder.</summary>
+    private MainWindowViewModel NewWindow() =>
+        new(new IoFlowGraphStore(Path.Combine(_folder, "layout.json"))) { BackupStore = new ConfigurationBackupStore(_folder) };
+
     private string WriteFile(string name, string content)
     {
         string path = Path.Combine(_folder, name);
@@ -36,7 +40,7 @@ public sealed class ConfigurationFileTests : IDisposable
         var source = new DataStructures();
         source.ChannelsStaticData[0].ChanType = OutputChannel.ChannelType.PWM;
         source.AnalogueInputsStaticData[0].ChanType = AnalogueInput.AnalogueChannelType.NTC;
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
 
         Assert.True(vm.OpenConfiguration(WriteFile("a.pdm", ConfigFileSerializer.SerializeSettings(source))));
 
@@ -54,7 +58,7 @@ public sealed class ConfigurationFileTests : IDisposable
     [AvaloniaFact]
     public void ASavedFileReadsBackIntoAnotherWindow()
     {
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
         var channel = vm.Configuration.ChannelsStaticData[2];
         channel.Name = ['F', 'a', 'n'];
         // An input pin on a MATH channel is cleared when the I/O Flow graph reloads, so this one is digital.
@@ -73,7 +77,7 @@ public sealed class ConfigurationFileTests : IDisposable
         string path = Path.Combine(_folder, "b.pdm");
 
         Assert.True(vm.SaveConfiguration(path));
-        var other = new MainWindowViewModel();
+        var other = NewWindow();
         Assert.True(other.OpenConfiguration(path));
 
         Assert.DoesNotContain("secret", File.ReadAllText(path));
@@ -95,7 +99,7 @@ public sealed class ConfigurationFileTests : IDisposable
         "Failed to parse configuration file: Invalid system CAN ID.")]
     public void AFileThatFailsToLoadLeavesTheConfigurationAndShowsWhy(string content, string message)
     {
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
         vm.Configuration.ChannelsStaticData[0].ChanType = OutputChannel.ChannelType.PWM;
 
         Assert.False(vm.OpenConfiguration(WriteFile("bad.pdm", content)));
@@ -112,7 +116,7 @@ public sealed class ConfigurationFileTests : IDisposable
         var source = new DataStructures();
         source.ChannelsStaticData[13].ChanType = OutputChannel.ChannelType.Intermittent;
         Assert.True(store.TryCreateBackup(ConfigFileSerializer.SerializeSettings(source), out _));
-        var vm = new MainWindowViewModel { BackupStore = store };
+        var vm = NewWindow();
         var main = new MainWindow { DataContext = vm };
         main.Show();
 
@@ -132,7 +136,7 @@ public sealed class ConfigurationFileTests : IDisposable
     [AvaloniaFact]
     public void TheConnectorTabDrawsThePinsOfTheWindow()
     {
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
         var main = new MainWindow { DataContext = vm };
         main.Show();
 
@@ -149,7 +153,7 @@ public sealed class ConfigurationFileTests : IDisposable
     [AvaloniaFact]
     public void ConnectorPinsShowTheLiveDataAndAreReplacedWithIt()
     {
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
         var output1 = vm.ConnectorPins.Single(pin => pin.PinNumber == 24);
         var live = vm.LiveData.ChannelsLiveData[0];
         live.CurrentValue = 2.34f;
