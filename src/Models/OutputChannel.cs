@@ -103,7 +103,8 @@ public sealed partial class OutputChannel : ObservableObject
     [ObservableProperty] public partial float SoftStopTime { get; set; }
     [ObservableProperty] public partial float IntermittentOnTime { get; set; }
     [ObservableProperty] public partial float IntermittentOffTime { get; set; }
-    [ObservableProperty] public partial byte MathRuleCount { get; set; }
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasConfiguredInputSource))]
+    public partial byte MathRuleCount { get; set; }
     [ObservableProperty] public partial byte MathRootRule { get; set; }
     /// <summary>0xFF = follows no channel, otherwise a 0-based channel index.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsMathFollower), nameof(HasConfiguredInputSource))]
@@ -151,8 +152,6 @@ public sealed partial class OutputChannel : ObservableObject
     public bool IsDelayedOnEnabled => DelayedOn != 0;
 
     public bool IsDelayedOffEnabled => DelayedOff != 0;
-
-    partial void OnMathRuleCountChanged(byte value) => OnPropertyChanged(nameof(HasConfiguredInputSource));
 
     /// <summary>
     /// Applies only the thresholds that are given.
