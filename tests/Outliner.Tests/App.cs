@@ -27,6 +27,9 @@ namespace Outliner.Tests
         {
             if (!restart)
             {
+                // A fresh start deletes the brains in the documents folder: only a scratch HOME.
+                if (!Docs.StartsWith(Path.GetTempPath()))
+                    throw new InvalidOperationException("Run the outliner tests through tests/run-all.sh, which sets a scratch HOME.");
                 File.Delete(Path.Combine(ExeDir, "Options.dat"));
                 foreach (string cor in Directory.GetFiles(Docs, "*.cor")) File.Delete(cor);
             }
