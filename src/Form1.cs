@@ -1943,7 +1943,7 @@ namespace Cortex
 							break;
 						}
 					}
-					// The name is what follows the last backslash, minus the final four
+					// The name is what follows the last backslash or slash, minus the final four
 					// characters, which are taken to be the ".cor" extension. For "\My
 					// Documents\Shop.cor" (22 characters, last backslash at 14), the name is
 					// Mid(path, 15, 4) = "Shop" and SavePath is "\My Documents\". If the name part
@@ -2171,7 +2171,7 @@ namespace Cortex
 					}
 				}
 				// Same split as at autoload. lstName is the file name without its four-character
-				// extension, and SavePath keeps the trailing backslash.
+				// extension, and SavePath keeps the trailing backslash or slash.
 				RegReader.lstName = Strings.Mid(OpenFileDialog1.FileName, i + 1, Strings.Len(OpenFileDialog1.FileName) - i - 4);
 				RegReader.SavePath = Strings.Mid(OpenFileDialog1.FileName, 1, i);
 				MenuItem9.Enabled = true;
