@@ -756,14 +756,14 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 for (int slot = 0; slot < channel.MathRules.Count; slot++)
                 {
                     var value = slot < values.Count ? values[slot] : default;
-                    int operandA = value.OperandAType == 4 ? kept.IndexOf(value.OperandAIndex) : 0;
-                    int operandB = value.OperandBType == 4 ? kept.IndexOf(value.OperandBIndex) : 0;
+                    int operandA = value.OperandAType == 4 ? kept.IndexOf(value.OperandAIndex) : value.OperandAIndex;
+                    int operandB = value.OperandBType == 4 ? kept.IndexOf(value.OperandBIndex) : value.OperandBIndex;
                     value = operandA < 0
                         ? value with { OperandAType = 0, OperandAIndex = 0, OperandAConstant = 0f }
-                        : value with { OperandAIndex = value.OperandAType == 4 ? (byte)operandA : value.OperandAIndex };
+                        : value with { OperandAIndex = (byte)operandA };
                     value = operandB < 0
                         ? value with { OperandBType = 0, OperandBIndex = 0, OperandBConstant = 0f }
-                        : value with { OperandBIndex = value.OperandBType == 4 ? (byte)operandB : value.OperandBIndex };
+                        : value with { OperandBIndex = (byte)operandB };
                     RestoreMathRuleValues(channel.MathRules[slot], value);
                 }
 
