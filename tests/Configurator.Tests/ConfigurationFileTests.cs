@@ -23,6 +23,9 @@ public sealed class ConfigurationFileTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
+    // The I/O Flow layout goes to the test's own folder, not the user's.
+    private MainWindowViewModel NewWindow() => new(new IoFlowGraphStore(Path.Combine(_folder, "ioflow-graph.json")));
+
     private string WriteFile(string name, string content)
     {
         string path = Path.Combine(_folder, name);
@@ -36,7 +39,7 @@ public sealed class ConfigurationFileTests : IDisposable
         var source = new DataStructures();
         source.ChannelsStaticData[0].ChanType = OutputChannel.ChannelType.PWM;
         source.AnalogueInputsStaticData[0].ChanType = AnalogueInput.AnalogueChannelType.NTC;
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
 
         Assert.True(vm.OpenConfiguration(WriteFile("a.pdm", ConfigFileSerializer.SerializeSettings(source))));
 
@@ -54,7 +57,7 @@ public sealed class ConfigurationFileTests : IDisposable
     [AvaloniaFact]
     public void ASavedFileReadsBackIntoAnotherWindow()
     {
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
         var channel = vm.Configuration.ChannelsStaticData[2];
         channel.Name = ['F', 'a', 'n'];
         // An input pin on a MATH channel is cleared when the I/O Flow graph reloads, so this one is digital.
@@ -73,7 +76,7 @@ public sealed class ConfigurationFileTests : IDisposable
         string path = Path.Combine(_folder, "b.pdm");
 
         Assert.True(vm.SaveConfiguration(path));
-        var other = new MainWindowViewModel();
+        var other = NewWindow();
         Assert.True(other.OpenConfiguration(path));
 
         Assert.DoesNotContain("secret", File.ReadAllText(path));
@@ -95,7 +98,7 @@ public sealed class ConfigurationFileTests : IDisposable
         "Failed to parse configuration file: Invalid system CAN ID.")]
     public void AFileThatFailsToLoadLeavesTheConfigurationAndShowsWhy(string content, string message)
     {
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
         vm.Configuration.ChannelsStaticData[0].ChanType = OutputChannel.ChannelType.PWM;
 
         Assert.False(vm.OpenConfiguration(WriteFile("bad.pdm", content)));
@@ -112,7 +115,7 @@ public sealed class ConfigurationFileTests : IDisposable
         var source = new DataStructures();
         source.ChannelsStaticData[13].ChanType = OutputChannel.ChannelType.Intermittent;
         Assert.True(store.TryCreateBackup(ConfigFileSerializer.SerializeSettings(source), out _));
-        var vm = new MainWindowViewModel { BackupStore = store };
+        var vm = new MainWindowViewModel(new IoFlowGraphStore(Path.Combine(_folder, "ioflow-graph.json"))) { BackupStore = store };
         var main = new MainWindow { DataContext = vm };
         main.Show();
 
@@ -132,7 +135,7 @@ public sealed class ConfigurationFileTests : IDisposable
     [AvaloniaFact]
     public void TheConnectorTabDrawsThePinsOfTheWindow()
     {
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
         var main = new MainWindow { DataContext = vm };
         main.Show();
 
@@ -149,7 +152,7 @@ public sealed class ConfigurationFileTests : IDisposable
     [AvaloniaFact]
     public void ConnectorPinsShowTheLiveDataAndAreReplacedWithIt()
     {
-        var vm = new MainWindowViewModel();
+        var vm = NewWindow();
         var output1 = vm.ConnectorPins.Single(pin => pin.PinNumber == 24);
         var live = vm.LiveData.ChannelsLiveData[0];
         live.CurrentValue = 2.34f;
