@@ -23,9 +23,8 @@ public sealed class ConfigurationFileTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    /// <summary>A window whose I/O Flow layout and backups stay in this test's folder.</summary>
-    private MainWindowViewModel NewWindow() =>
-        new(new IoFlowGraphStore(Path.Combine(_folder, "layout.json"))) { BackupStore = new ConfigurationBackupStore(_folder) };
+    // The I/O Flow layout goes to the test's own folder, not the user's.
+    private MainWindowViewModel NewWindow() => new(new IoFlowGraphStore(Path.Combine(_folder, "ioflow-graph.json")));
 
     private string WriteFile(string name, string content)
     {
@@ -116,7 +115,7 @@ public sealed class ConfigurationFileTests : IDisposable
         var source = new DataStructures();
         source.ChannelsStaticData[13].ChanType = OutputChannel.ChannelType.Intermittent;
         Assert.True(store.TryCreateBackup(ConfigFileSerializer.SerializeSettings(source), out _));
-        var vm = NewWindow();
+        var vm = new MainWindowViewModel(new IoFlowGraphStore(Path.Combine(_folder, "ioflow-graph.json"))) { BackupStore = store };
         var main = new MainWindow { DataContext = vm };
         main.Show();
 
