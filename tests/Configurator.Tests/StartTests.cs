@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Cortex;
+using Cortex.Services;
 using Cortex.ViewModels;
 using Cortex.Views;
 using Xunit;
@@ -36,7 +37,9 @@ public class StartTests
     [AvaloniaFact]
     public void Help_About_shows_the_version_and_closes()
     {
-        var main = new MainWindow { DataContext = new MainWindowViewModel() };
+        // The I/O Flow layout store points into the temporary folder, not the user's ~/.config.
+        var layout = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "ioflow-graph.json");
+        var main = new MainWindow { DataContext = new MainWindowViewModel(new IoFlowGraphStore(layout)) };
         main.Show();
 
         main.FindControl<MenuItem>("AboutMenuItem")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
