@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(Configurator.Tests.TestApp))]
+// One Avalonia session serves every test: plain tests must not run beside it on other threads.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Configurator.Tests;
 
