@@ -1693,9 +1693,11 @@ namespace Cortex
 		private void MenuItem5_Click(object sender, System.EventArgs e)
 		{
 			frmNew frmNew = new frmNew();
+			string strOldName = RegReader.lstName;
 			frmNew.ShowDialog();
 			frmNew.Dispose();
-			// Nothing happens unless lstName is non-empty when the dialog closes.
+			// Nothing happens unless lstName is non-empty when the dialog closes. A cancel or an
+			// empty name leaves "", and the open brain gets its name back.
 			if (RegReader.lstName != "")
 			{
 				// The old tree is discarded. The new brain is a single root named lstName.
@@ -1720,6 +1722,10 @@ namespace Cortex
 				MenuItem21.Enabled = false;
 				MenuItem24.Enabled = false;
 				RegReader.WritePrefs();
+			}
+			else
+			{
+				RegReader.lstName = strOldName;
 			}
 			// The input panel is closed whether or not a brain was created.
 			InputPanel1.Enabled = false;
@@ -2157,9 +2163,8 @@ namespace Cortex
 		{
 
 			OpenFileDialog1.Filter = "Cortex Files|*.cor";
-			OpenFileDialog1.ShowDialog();
-			// Only the file name is checked. The dialog result is not used.
-			if (OpenFileDialog1.FileName != "")
+			// On Cancel the dialog keeps its last file name, so only its result is checked.
+			if (OpenFileDialog1.ShowDialog() == DialogResult.OK)
 			{
 				RegReader.ReadFileToArray(OpenFileDialog1.FileName);
 				int i = 0;
@@ -2191,6 +2196,9 @@ namespace Cortex
 				{
 					RegReader.DoPercents(Startup.frmMain.TreeView1.Nodes[0]);
 				}
+				// The selection went with the old tree. Selecting the new root makes the node
+				// commands act on the loaded tree.
+				TreeView1.SelectedNode = TreeView1.Nodes[0];
 				mnuSave.Enabled = true;
 				RegReader.WritePrefs();
 			}
@@ -2214,8 +2222,9 @@ namespace Cortex
 		private void MenuItem9_Click(object sender, System.EventArgs e)
 		{
 			SaveFileDialog1.Filter = "Cortex Files|*.cor";
-			SaveFileDialog1.ShowDialog();
-			if (SaveFileDialog1.FileName != "")
+			// On Cancel the dialog keeps its last file name ("doc1" at first), so only its result
+			// is checked.
+			if (SaveFileDialog1.ShowDialog() == DialogResult.OK)
 			{
 				int i = 0;
 				for (i = Strings.Len(SaveFileDialog1.FileName); i >= 1; i += -1)

@@ -42,6 +42,8 @@ namespace Outliner.Tests
             app.Form.MenuItem5.PerformClick();
             Assert.Contains("File Exists!", app.Seen);
             Assert.Equal("Shop(Milk)", App.Dump(app.Root));
+            app.Form.mnuSave.PerformClick();
+            Assert.Equal(new[] { "header", "0|0|Shop|1", "1|0|Milk|0" }, File.ReadAllLines(App.Cor("Shop")));
             app.Answer(App.Type("Shop"), App.Reply(DialogResult.Yes));
             app.Form.MenuItem5.PerformClick();
             Assert.Equal("Shop", App.Dump(app.Root));
@@ -119,15 +121,24 @@ namespace Outliner.Tests
             app.Form.mnuSave.PerformClick();
             Assert.Equal(new[] { "header", "0|0|Shop|1", "1|1|Milk|0" }, File.ReadAllLines(App.Cor("Shop")));
 
+            var trip = new[] { "header", "0|0|Trip|1", "1|1|Milk|0" };
             app.Answer(App.Pick(app.Form.SaveFileDialog1, App.Cor("Trip")));
             app.Form.MenuItem9.PerformClick();
-            Assert.Equal(new[] { "header", "0|0|Trip|1", "1|1|Milk|0" }, File.ReadAllLines(App.Cor("Trip")));
+            Assert.Equal(trip, File.ReadAllLines(App.Cor("Trip")));
 
-            app.Answer(App.Type("Other"));
+            app.Answer(App.Type("Other"), App.Reply(DialogResult.Cancel));
             app.Form.MenuItem5.PerformClick();
+            app.Form.MenuItem9.PerformClick();
+            Assert.Equal("Other", App.Dump(app.Root));
+            Assert.Equal(trip, File.ReadAllLines(App.Cor("Trip")));
             app.Answer(App.Pick(app.Form.OpenFileDialog1, App.Cor("Trip")));
             app.Form.MenuItem10.PerformClick();
-            Assert.Equal("Trip(Milk+)", App.Dump(app.Root));
+            // Milk of the replaced tree was selected: Add now goes into the loaded tree.
+            app.Form.MenuItem13.PerformClick();
+            app.Enter("Eggs");
+            app.Answer(App.Reply(DialogResult.Cancel));
+            app.Form.MenuItem10.PerformClick();
+            Assert.Equal("Trip(Milk+,Eggs)", App.Dump(app.Root));
             Assert.Equal("Trip", RegReader.lstName);
             Assert.True(File.Exists(RegReader.AutoLoadPath));
         }
