@@ -31,15 +31,15 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Reports progress on the splash while the main view model and window are created, then shows
-    /// the main window and closes the splash.
+    /// Reports progress on the splash while the main view model (unless given) and window are
+    /// created, then shows the main window and closes the splash.
     /// </summary>
-    public static async Task<MainWindow> ShowMainWindowAsync(SplashWindow splash)
+    public static async Task<MainWindow> ShowMainWindowAsync(SplashWindow splash, MainWindowViewModel? viewModel = null)
     {
         splash.SetProgress(10, "Loading configuration...");
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
         // No other controller is reachable, so the start connects to the stand-in.
-        var viewModel = new MainWindowViewModel { ControllerLink = new ControllerStandIn() };
+        viewModel ??= new MainWindowViewModel { ControllerLink = new ControllerStandIn() };
 
         splash.SetProgress(60, "Opening main window...");
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);

@@ -3,12 +3,15 @@
 // checks a Custom CAN transaction as the device must (nibble encoding, CRC-32, non-zero
 // transaction ID, expected revision) before applying it, keeps the USB-access PIN with a growing
 // retry-after time and a recovery key, and reports live values from its configuration and the
-// input levels and load currents it holds. The configurator's start connects to it.
+// input levels and load currents it holds. It keeps its PIN, recovery key, stored configuration
+// and revision in a file across starts. The configurator's start connects to it.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Cortex.Models;
 using Cortex.Services;
@@ -18,19 +21,30 @@ namespace Cortex.Stubs;
 
 public sealed class ControllerStandIn : IControllerLink
 {
-    private const int RequestLength = 2683;
+    private const int RequestLength = CustomCanTransactionCodec.RequestLength;
     private const uint MaximumRetryAfterMs = 300_000;
     private readonly TimeProvider _time;
+    private readonly string _path;
     private string? _pin;
     private string? _recoveryKey;
     private bool _isLocked;
     private int _failedAttempts;
     private DateTimeOffset _retryAt;
 
-    public ControllerStandIn(TimeProvider? time = null)
+    public ControllerStandIn(TimeProvider? time = null, string? path = null)
     {
         _time = time ?? TimeProvider.System;
+        _path = path ?? Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+            "Cortex",
+            "controller-stand-in.json");
         Stored.CustomCanMuxRangesStatic = [];
+        if (!File.Exists(_path))
+            return;
+        JsonNode state = JsonNode.Parse(File.ReadAllText(_path))!;
+        (_pin, _recoveryKey, Revision) = ((string?)state["Pin"], (string?)state["RecoveryKey"], (uint)state["Revision"]!);
+        ConfigFileSerializer.TryDeserialize(state["Configuration"]!.ToJsonString(), out ConfigSnapshot? snapshot, out _);
+        ConfigFileSerializer.ApplySnapshot(Stored, snapshot!);
     }
 
     public DataStructures Stored { get; } = new();
@@ -62,6 +76,7 @@ public sealed class ControllerStandIn : IControllerLink
             return Task.FromResult(status);
         _pin = newPin;
         _recoveryKey = NewRecoveryKey();
+        Write();
         return Task.FromResult(Status("The PIN was reset with the recovery key.") with { RecoveryCode = _recoveryKey });
     }
 
@@ -71,6 +86,7 @@ public sealed class ControllerStandIn : IControllerLink
             return Task.FromResult<string?>(null);
         _pin = pin;
         _recoveryKey = NewRecoveryKey();
+        Write();
         return Task.FromResult<string?>(_recoveryKey);
     }
 
@@ -129,7 +145,7 @@ public sealed class ControllerStandIn : IControllerLink
             });
         }
         int rangeCount = request[offset++];
-        if (rangeCount > 26)
+        if (rangeCount > CustomCanTransactionCodec.MaximumRanges)
             return Refuse("Too many Custom CAN multiplex ranges.");
         for (int i = 0; i < rangeCount; i++, offset += 18)
         {
@@ -151,6 +167,7 @@ public sealed class ControllerStandIn : IControllerLink
         Stored.CellularParamsStaticData.APNPassword = settings.CellularParamsStaticData.APNPassword;
         Stored.CellularParamsStaticData.MQTTPassword = settings.CellularParamsStaticData.MQTTPassword;
         Revision++;
+        Write();
         return Task.FromResult(new ControllerSaveResult(true, Revision, "Configuration saved."));
     }
 
@@ -262,6 +279,16 @@ public sealed class ControllerStandIn : IControllerLink
     {
         if (_isLocked)
             throw new InvalidOperationException("The controller is locked.");
+    }
+
+    private void Write()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        File.WriteAllText(_path, new JsonObject
+        {
+            ["Pin"] = _pin, ["RecoveryKey"] = _recoveryKey, ["Revision"] = Revision,
+            ["Configuration"] = JsonNode.Parse(ConfigFileSerializer.SerializeSettings(Stored, includeCustomCanMetadata: false))
+        }.ToJsonString(new() { WriteIndented = true }));
     }
 
     private static Task<ControllerSaveResult> Refuse(string message) =>

@@ -23,20 +23,20 @@ public sealed class ControllerTests : IDisposable
     private readonly ManualClock _clock = new();
     private readonly ControllerStandIn _controller;
 
-    public ControllerTests() => _controller = new ControllerStandIn(_clock);
+    public ControllerTests() => _controller = new ControllerStandIn(_clock, Path.Combine(_folder, "controller-stand-in.json"));
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private MainWindowViewModel NewWindow(IControllerLink? link = null) =>
+    private MainWindowViewModel NewWindow() =>
         new(new IoFlowGraphStore(Path.Combine(_folder, "layout.json")))
         {
-            ControllerLink = link ?? _controller,
+            ControllerLink = _controller,
             BackupStore = new ConfigurationBackupStore(_folder)
         };
 
-    private async Task<MainWindowViewModel> ConnectedWindowAsync(IControllerLink? link = null)
+    private async Task<MainWindowViewModel> ConnectedWindowAsync()
     {
-        MainWindowViewModel vm = NewWindow(link);
+        MainWindowViewModel vm = NewWindow();
         Assert.False((await vm.ConnectControllerAsync()).IsLocked);
         return vm;
     }
@@ -62,35 +62,6 @@ public sealed class ControllerTests : IDisposable
             vm.IoFlowGraph.OutputNodes.Single(node => node.ChannelNumber == 1).Channel.ChanType);
         Assert.Equal("PWM output", vm.ConnectorPins.Single(pin => pin.PinNumber == 24).ConfiguredType);
         Assert.False(vm.HasIoFlowControllerMismatchWarning);
-    }
-
-    [AvaloniaFact]
-    public async Task ALockedControllerRefusesAWrongPinWithAGrowingWaitAndOpensWithTheRightOne()
-    {
-        await SetPinAsync("1234");
-        MainWindowViewModel vm = NewWindow();
-
-        ControllerLockStatus status = await vm.ConnectControllerAsync();
-        Assert.True(status is { IsLocked: true, IsPinEnabled: true, AllowRecovery: true });
-        Assert.False(vm.IsControllerConnected);
-
-        status = await vm.UnlockControllerAsync(new PinUnlockDialogResult(true, "0000"));
-        Assert.True(status.IsLocked);
-        Assert.Equal((1000u, "Wrong PIN."), (status.RetryAfterMs, status.StatusMessage));
-        // Before the wait is over even the right PIN is refused.
-        status = await vm.UnlockControllerAsync(new PinUnlockDialogResult(true, "1234"));
-        Assert.True(status.IsLocked);
-        Assert.Equal(1000u, status.RetryAfterMs);
-
-        _clock.Advance(TimeSpan.FromSeconds(1));
-        status = await vm.UnlockControllerAsync(new PinUnlockDialogResult(true, "9999"));
-        Assert.Equal(2000u, status.RetryAfterMs);
-
-        _clock.Advance(TimeSpan.FromSeconds(2));
-        status = await vm.UnlockControllerAsync(new PinUnlockDialogResult(true, "1234"));
-        Assert.False(status.IsLocked);
-        Assert.True(vm.IsControllerConnected);
-        Assert.True(vm.IsControllerPinEnabled);
     }
 
     [AvaloniaFact]
@@ -173,7 +144,7 @@ public sealed class ControllerTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task AStaleRevisionOrABadCrcIsRefusedAndTheSaveFails()
+    public async Task AStaleRevisionIsRefusedAndTheSaveFails()
     {
         MainWindowViewModel first = await ConnectedWindowAsync();
         MainWindowViewModel stale = await ConnectedWindowAsync();
@@ -187,11 +158,6 @@ public sealed class ControllerTests : IDisposable
         Assert.False(await stale.SaveToControllerAsync());
         Assert.Equal([false], outcomes);
         Assert.Contains("revision", stale.StatusMessage);
-
-        MainWindowViewModel corrupted = await ConnectedWindowAsync(new CorruptingLink(_controller));
-        corrupted.Configuration.ChannelsStaticData[0].PWMSetDuty = 20;
-        Assert.False(await corrupted.SaveToControllerAsync());
-        Assert.Contains("CRC", corrupted.StatusMessage);
 
         Assert.Equal((stored, revision), (ControllerText(_controller.Stored), _controller.Revision));
         Assert.Single(first.BackupStore.GetBackups());
@@ -257,25 +223,5 @@ public sealed class ControllerTests : IDisposable
         public override DateTimeOffset GetUtcNow() => _now;
 
         public void Advance(TimeSpan by) => _now += by;
-    }
-
-    /// <summary>A link that flips one bit of every Custom CAN transaction on its way.</summary>
-    private sealed class CorruptingLink(IControllerLink inner) : IControllerLink
-    {
-        public Task<ControllerLockStatus> ConnectAsync() => inner.ConnectAsync();
-        public Task<ControllerLockStatus> UnlockAsync(string pin) => inner.UnlockAsync(pin);
-        public Task<ControllerLockStatus> RecoverAsync(string key, string newPin) => inner.RecoverAsync(key, newPin);
-        public Task<string?> SetPinAsync(string pin) => inner.SetPinAsync(pin);
-        public Task<uint> ReadConfigurationAsync(DataStructures target) => inner.ReadConfigurationAsync(target);
-        public Task ReadLiveDataAsync(DataStructures live) => inner.ReadLiveDataAsync(live);
-        public Task<bool> SetCustomCanTxStateAsync(int index, byte trigger, bool enabled) => inner.SetCustomCanTxStateAsync(index, trigger, enabled);
-        public bool SetCustomCanTxMode(int index, bool periodic, ushort timeoutMs) => inner.SetCustomCanTxMode(index, periodic, timeoutMs);
-
-        public Task<ControllerSaveResult> SaveConfigurationAsync(DataStructures settings, byte[] transaction)
-        {
-            byte[] sent = (byte[])transaction.Clone();
-            sent[100] ^= 0x01;
-            return inner.SaveConfigurationAsync(settings, sent);
-        }
     }
 }

@@ -24,14 +24,20 @@ public class StartTests
                 seen.Add((splashState.ProgressValue, splash.IsVisible));
         };
         splash.Show();
+        // The window's stores point into the temporary folder, not the user's ~/.config or ~/.local/share.
+        var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        var state = new MainWindowViewModel(new IoFlowGraphStore(Path.Combine(folder, "ioflow-graph.json")))
+        {
+            BackupStore = new ConfigurationBackupStore(folder)
+        };
 
-        MainWindow main = await App.ShowMainWindowAsync(splash);
+        MainWindow main = await App.ShowMainWindowAsync(splash, state);
 
         Assert.Equal([(10d, true), (60d, true), (100d, true)], seen);
         Assert.StartsWith("Version ", splashState.VersionText);
         Assert.False(splash.IsVisible);
         Assert.True(main.IsVisible);
-        Assert.IsType<MainWindowViewModel>(main.DataContext);
+        Assert.Same(state, main.DataContext);
     }
 
     [AvaloniaFact]

@@ -14,7 +14,6 @@ public sealed class ControllerSession
 
     public ControllerSession(IControllerLink link)
     {
-        ArgumentNullException.ThrowIfNull(link);
         Link = link;
     }
 
