@@ -1999,15 +1999,30 @@ public partial class IoFlowTabView : UserControl
     }
 
     /// <summary>
-    /// Delete removes the selected connection when there is one, else the selected nodes.
+    /// Delete removes the selected connection when there is one, else the selected nodes, once
+    /// the key is released: a confirmation opened while it is down takes its key-up, and the
+    /// editor, still counting Delete as held, no longer selects nodes on click.
     /// </summary>
     private void OnIoFlowEditorKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Delete || IoFlowGraph is null)
+        {
+            return;
+        }
+
+        ((InputElement)sender!).KeyUp -= OnIoFlowEditorDeleteKeyUp;
+        ((InputElement)sender!).KeyUp += OnIoFlowEditorDeleteKeyUp;
+        e.Handled = true;
+    }
+
+    private void OnIoFlowEditorDeleteKeyUp(object? sender, KeyEventArgs e)
     {
         if (e.Key != Key.Delete || IoFlowGraph is not { } graph)
         {
             return;
         }
 
+        ((InputElement)sender!).KeyUp -= OnIoFlowEditorDeleteKeyUp;
         System.Windows.Input.ICommand command = graph.SelectedConnection is not null
             ? graph.RemoveSelectedConnectionCommand
             : graph.RemoveSelectedNodesCommand;
