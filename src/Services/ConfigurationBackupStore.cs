@@ -21,7 +21,7 @@ public sealed class ConfigurationBackupStore
     public ConfigurationBackupStore(string? directoryPath = null)
     {
         _directoryPath = directoryPath ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "Cortex",
             "configuration-backups");
     }

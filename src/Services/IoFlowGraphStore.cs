@@ -13,7 +13,7 @@ public sealed class IoFlowGraphStore
     public IoFlowGraphStore(string? snapshotPath = null)
     {
         _snapshotPath = snapshotPath ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "Cortex",
             "ioflow-graph.json");
     }

@@ -16,7 +16,7 @@ public sealed class PanelLayoutStore
         if (!IsValidFraction(defaultTopFraction)) throw new ArgumentOutOfRangeException(nameof(defaultTopFraction));
         _defaultTopFraction = defaultTopFraction;
         _path = path ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "Cortex",
             fileName);
     }
