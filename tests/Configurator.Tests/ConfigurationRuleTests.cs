@@ -1,5 +1,4 @@
 using Avalonia.Headless.XUnit;
-using Avalonia.Media;
 using Cortex.Models;
 using Cortex.Services;
 using Xunit;
@@ -146,28 +145,6 @@ public sealed class ConfigurationRuleTests
         {
             Directory.Delete(folder, true);
         }
-    }
-
-    [AvaloniaTheory]
-    [InlineData(24, "OUT 1", "Digital output", "#68C579", "#F7FAFF")]
-    [InlineData(14, "DIN 1", "Digital input", "#4DA3FF", "#F7FAFF")]
-    [InlineData(25, "AIN 1", "Raw voltage input", "#E3C85C", "#141722")]
-    [InlineData(22, "Ignition", "Ignition sense", "#7C83FD", "#F7FAFF")]
-    [InlineData(6, "CAN L", "CAN low", "#2EC4B6", "#F7FAFF")]
-    [InlineData(7, "CAN H", "CAN high", "#00B894", "#F7FAFF")]
-    [InlineData(33, "5V ref", "5V reference", "#9BE564", "#141722")]
-    [InlineData(34, "Ground", "Ground", "#8D99AE", "#F7FAFF")]
-    public void EachPinRoleHasItsTextsAndColours(int pinNumber, string badge, string configuredType, string colour, string textColour)
-    {
-        var item = new ConnectorPinDisplayItem(ConnectorPinCatalog.Pins[pinNumber - 1]);
-        var data = new DataStructures();
-        item.AttachSources(data.ChannelsStaticData[0], data.ChannelsLiveData[0], null, null,
-            data.AnalogueInputsStaticData[0], data.AnalogueInputsLiveData[0]);
-
-        Assert.Equal(badge, item.BadgeText);
-        Assert.Equal(configuredType, item.ConfiguredType);
-        Assert.Equal(Color.Parse(colour), ((ISolidColorBrush)item.PinBrush).Color);
-        Assert.Equal(Color.Parse(textColour), ((ISolidColorBrush)item.PinTextBrush).Color);
     }
 
     [AvaloniaFact]

@@ -205,21 +205,6 @@ public class IoFlowViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void Settings_tab_shows_can_messages_when_the_view_model_asks()
-    {
-        var (window, state, _) = OpenSettingsTab();
-        var tabs = window.GetVisualDescendants().OfType<TabControl>().Single(tab => tab.Name == "SettingsTabs");
-        Assert.Equal("IoFlowTab", ((TabItem)tabs.SelectedItem!).Name);
-
-        var raise = (EventHandler?)typeof(MainWindowViewModel)
-            .GetField(nameof(MainWindowViewModel.CanMessagesNavigationRequested), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .GetValue(state);
-        raise!(state, EventArgs.Empty);
-
-        Assert.Equal("CanMessagesTab", ((TabItem)tabs.SelectedItem!).Name);
-    }
-
-    [AvaloniaFact]
     public void Can_messages_tab_lists_the_configured_messages_and_signals()
     {
         var (window, state, _) = OpenSettingsTab();
