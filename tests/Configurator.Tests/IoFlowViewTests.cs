@@ -24,12 +24,23 @@ public class IoFlowViewTests : IDisposable
 {
     private readonly string _layoutPath = Path.Combine(Path.GetTempPath(), $"ioflow-view-{Guid.NewGuid():N}.json");
 
-    public void Dispose() => File.Delete(_layoutPath);
+    private MainWindow? _window;
+
+    public void Dispose()
+    {
+        // The node cards' charts hand each redraw to a pool thread about 50 ms after a change, and
+        // that thread posts it to the UI thread. Close the window and let those posts land now:
+        // one that lands while the next test sets up its UI thread takes that thread's place.
+        _window?.Close();
+        for (var end = DateTime.UtcNow.AddMilliseconds(300); DateTime.UtcNow < end; Thread.Sleep(10))
+            Dispatcher.UIThread.RunJobs();
+        File.Delete(_layoutPath);
+    }
 
     private (MainWindow Window, MainWindowViewModel State, IoFlowTabView View) OpenSettingsTab()
     {
         var state = new MainWindowViewModel(new IoFlowGraphStore(_layoutPath));
-        var window = new MainWindow { DataContext = state, Width = 1400, Height = 900 };
+        var window = _window = new MainWindow { DataContext = state, Width = 1400, Height = 900 };
         window.Show();
         var tabs = window.FindControl<TabControl>("MainTabs")!;
         tabs.SelectedItem = tabs.Items.OfType<TabItem>().Single(tab => tab.Content is SettingsTabView);
