@@ -2086,7 +2086,8 @@ namespace Cortex
 				rctScreen = InputPanel1.VisibleDesktop;
 				TextBox1.Top = rctScreen.Height;
 			}
-			if (RegReader.ShowPercent | RegReader.ShowFraction)
+			// About calls this with no brain open too, and then there is no tree to count.
+			if ((RegReader.ShowPercent | RegReader.ShowFraction) && RegReader.lstName != "")
 			{
 				RegReader.DoPercents(Startup.frmMain.TreeView1.Nodes[0]);
 			}
@@ -2127,8 +2128,9 @@ namespace Cortex
 			int i = Strings.InStr(TreeView1.SelectedNode.Text, " [", CompareMethod.Text);
 			if (i == 0)
 			{
-				TextBox1.Text = TreeView1.SelectedNode.Text;
+				// strTemp2 is cleared first: setting Text raises TextChanged, which appends it.
 				strTemp2 = "";
+				TextBox1.Text = TreeView1.SelectedNode.Text;
 			}
 			else
 			{
@@ -2254,6 +2256,7 @@ namespace Cortex
 				// reflects the tree as it is now.
 				RegReader.BuildArrayFromTree();
 				RegReader.WriteArrayToFile(RegReader.TreeArray, SaveFileDialog1.FileName);
+				RegReader.AutoLoadPath = RegReader.SavePath + RegReader.lstName + ".cor";
 				RegReader.WritePrefs();
 			}
 		}

@@ -353,6 +353,9 @@ namespace Cortex
             for (int index = 0; index <= NodeCounter - 1; index++)
             {
                 string[] parts = TreeArray[index].Split(new char[] { '|' });
+                // The text is whatever lies between the first two fields and the last one, so a
+                // '|' typed in a neuron's text stays in it.
+                parts[2] = string.Join("|", parts, 2, parts.Length - 3);
                 int lineLevel = Conversions.ToInteger(parts[0]);
                 if (lineLevel == level)
                 {
@@ -390,7 +393,7 @@ namespace Cortex
                 {
                     current.Checked = true;
                 }
-                if (Conversions.ToInteger(parts[3]) == 1)
+                if (Conversions.ToInteger(parts[parts.Length - 1]) == 1)
                 {
                     // The expanded flag is kept in the Tag; ExpandTagged expands every node tagged
                     // "Show".
@@ -465,7 +468,8 @@ namespace Cortex
             string icons = ShowIcons ? "1" : "0";
             string fileName = GetCurrentPath() + "\\Options.dat";
             StreamWriter writer = new StreamWriter(fileName);
-            // AutoLoadPath must not contain a comma, since ReadPrefs splits this line on commas.
+            // ReadPrefs splits this line on commas and rejoins the path's fields, so the path may
+            // contain a comma.
             writer.WriteLine(percent + "," + fraction + "," + check100 + "," + promptDel + "," + font + "," + autoLoad + "," + AutoLoadPath + "," + icons);
             writer.Close();
             return null;
@@ -539,7 +543,7 @@ namespace Cortex
                 AutoLoad = false;
                 Startup.frmMain.mnuAutoLoad.Checked = false;
             }
-            AutoLoadPath = values[6].ToString();
+            AutoLoadPath = string.Join(",", values, 6, values.Length - 7);
             FontSize = values[4].ToString();
             if (FontSize == "7")
             {
@@ -565,7 +569,7 @@ namespace Cortex
             {
                 Startup.frmMain.mnuFont12.Checked = true;
             }
-            if (values[7].ToString() == "1")
+            if (values[values.Length - 1].ToString() == "1")
             {
                 Startup.frmMain.mnuIcons.Checked = true;
                 ShowIcons = true;

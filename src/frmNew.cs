@@ -40,6 +40,9 @@ namespace Cortex {
         }
         
         protected override void Dispose(bool disposing) {
+            if (disposing) {
+                this.blackPen.Dispose();
+            }
             base.Dispose(disposing);
         }
         

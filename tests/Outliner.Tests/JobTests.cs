@@ -147,9 +147,9 @@ namespace Outliner.Tests
         public void CorRoundTripKeepsDepthTicksAndExpansion()
         {
             using var app = new App();
-            var nodes = new[] { "0|0|R|1", "1|1|A|1", "2|0|A1|0", "3|1|A1x|0", "1|0|B|1", "2|1|B1|0" };
+            var nodes = new[] { "0|0|R|1", "1|1|A|1", "2|0|A1|0", "3|1|A1x|0", "1|0|B|1", "2|1|B1 | B2|0" };
             app.Load("R", nodes);
-            Assert.Equal("R(A+(A1(A1x+)),B(B1+))", App.Dump(app.Root));
+            Assert.Equal("R(A+(A1(A1x+)),B(B1 | B2+))", App.Dump(app.Root));
             app.Form.mnuSave.PerformClick();
             Assert.Equal(new[] { "header" }.Concat(nodes), File.ReadAllLines(App.Cor("R")));
         }
@@ -255,12 +255,18 @@ namespace Outliner.Tests
             using (var app = App.WithBrain("Shop"))
             {
                 app.Form.mnuAutoLoad.PerformClick();
-                app.Load("Trip", "0|0|Trip|1", "1|1|Milk|0");
+                app.Load("Trip, May", "0|0|Trip, May|1", "1|1|Milk|0");
             }
-            using var restarted = new App(restart: true);
-            Assert.Equal("Trip(Milk+)", App.Dump(restarted.Root));
-            Assert.Equal("Trip", RegReader.lstName);
-            Assert.True(restarted.Form.mnuSave.Enabled);
+            using (var restarted = new App(restart: true))
+            {
+                Assert.Equal("Trip, May(Milk+)", App.Dump(restarted.Root));
+                Assert.Equal("Trip, May", RegReader.lstName);
+                Assert.True(restarted.Form.mnuSave.Enabled && restarted.Form.mnuIcons.Checked);
+                restarted.Answer(App.Pick(restarted.Form.SaveFileDialog1, App.Cor("Away")));
+                restarted.Form.MenuItem9.PerformClick();
+            }
+            using var again = new App(restart: true);
+            Assert.Equal("Away(Milk+)", App.Dump(again.Root));
         }
 
         [Fact]
@@ -284,6 +290,7 @@ namespace Outliner.Tests
         public void AboutShowsTheDemoRegistration()
         {
             using var app = new App();
+            app.Form.mnuPercent.PerformClick();
             string shown = null;
             app.Answer(f => { shown = string.Join("|", f.Controls.Cast<Control>().Select(c => c.Text)); App.Press("OK")(f); });
             app.Form.MenuItem16.PerformClick();
