@@ -24,8 +24,9 @@ namespace Cortex.Behaviours
             var tb = AssociatedObject;
 			var text = tb.Text ?? string.Empty;
 			// Uppercases the text, drops non-hex characters and keeps the first three: "1g2f5"
-			// becomes "12F".
-			var filtered = new string(text.ToUpperInvariant().Where(Uri.IsHexDigit).Take(3).ToArray());
+			// becomes "12F". A first digit above 7 keeps two, so the value stays within 7FF.
+			var hex = text.ToUpperInvariant().Where(Uri.IsHexDigit).ToArray();
+			var filtered = new string(hex.Take(hex.FirstOrDefault() > '7' ? 2 : 3).ToArray());
 			if (filtered != text)
 			{
 				// Setting Text raises TextChanging again, but the filtered text then equals

@@ -69,7 +69,11 @@ public class ConnectorPinDisplayItem : ObservableObject, IDisposable
     public string SettingsSummary
     {
         get => _settingsSummary;
-        private set => SetProperty(ref _settingsSummary, value);
+        private set
+        {
+            if (SetProperty(ref _settingsSummary, value))
+                OnPropertyChanged(nameof(HasSettingsSummary));
+        }
     }
 
     public string ActiveState
@@ -81,13 +85,21 @@ public class ConnectorPinDisplayItem : ObservableObject, IDisposable
     public string LiveValue
     {
         get => _liveValue;
-        private set => SetProperty(ref _liveValue, value);
+        private set
+        {
+            if (SetProperty(ref _liveValue, value))
+                OnPropertyChanged(nameof(HasLiveValue));
+        }
     }
 
     public string LimitsSummary
     {
         get => _limitsSummary;
-        private set => SetProperty(ref _limitsSummary, value);
+        private set
+        {
+            if (SetProperty(ref _limitsSummary, value))
+                OnPropertyChanged(nameof(HasLimitsSummary));
+        }
     }
 
     public IBrush PinBrush

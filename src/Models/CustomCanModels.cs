@@ -440,7 +440,11 @@ public sealed class CustomCanSignal : ObservableObject
     public string Name
     {
         get => _name;
-        set => SetProperty(ref _name, value);
+        set
+        {
+            if (SetProperty(ref _name, value))
+                OnPropertyChanged(nameof(DisplayLabel));
+        }
     }
 
     public string MessageName

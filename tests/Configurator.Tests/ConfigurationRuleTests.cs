@@ -1,4 +1,7 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Xaml.Interactivity;
+using Cortex.Behaviours;
 using Cortex.Models;
 using Cortex.Services;
 using Xunit;
@@ -173,10 +176,35 @@ public sealed class ConfigurationRuleTests
         Assert.Equal("On 0.00 V / Off 0.00 V", output.LimitsSummary);
 
         Assert.Equal(("Unavailable", "-", false), (digital.ActiveState, digital.LiveValue, digital.HasLiveValue));
+        var changes = new List<string?>();
+        digital.PropertyChanged += (_, e) => changes.Add(e.PropertyName);
         data.DigitalInputsLiveData[0].LiveElectricalState = false;
         Assert.Equal(("Low", "Electrical LOW"), (digital.ActiveState, digital.LiveValue));
+        Assert.Contains(nameof(digital.HasLiveValue), changes);
         digital.Dispose();
         data.DigitalInputsLiveData[0].LiveElectricalState = true;
         Assert.Equal("Low", digital.ActiveState);
+    }
+
+    [Fact]
+    public void ASignalsLabelFollowsItsName()
+    {
+        var signal = new CustomCanSignal { MessageIndex = 4 };
+        var changes = new List<string?>();
+        signal.PropertyChanged += (_, e) => changes.Add(e.PropertyName);
+        signal.Name = "Speed";
+        Assert.Equal("Speed (Msg 5)", signal.DisplayLabel);
+        Assert.Contains(nameof(signal.DisplayLabel), changes);
+    }
+
+    [AvaloniaFact]
+    public void TheHexIdBoxKeepsToElevenBits()
+    {
+        var box = new TextBox();
+        Interaction.GetBehaviors(box).Add(new Hex11BitInputBehavior());
+        box.Text = "8a0";
+        Assert.Equal("8A", box.Text);
+        box.Text = "7fF";
+        Assert.Equal("7FF", box.Text);
     }
 }
