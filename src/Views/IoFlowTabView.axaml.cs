@@ -1043,7 +1043,7 @@ public partial class IoFlowTabView : UserControl
     /// <summary>
     /// Builds a new, independent panel on every call and keeps no reference to it. The bindings
     /// have no source, so they resolve against the DataContext inherited where the panel is placed.
-    /// That context must expose Title, AvailableSources, SelectedSource and LiveStatusText.
+    /// That context must expose Title, AvailableSources, SelectedSource, Input and LiveStatusText.
     /// </summary>
     private static Control BuildDigitalInputProperties()
     {
@@ -1095,8 +1095,10 @@ public partial class IoFlowTabView : UserControl
         modeLabel.Classes.Add("ioFlowFieldLabel");
         modePanel.Children.Add(modeLabel);
 
-        // Plain text with no binding, so the mode cannot be changed here.
-        modePanel.Children.Add(new TextBlock { Text = "Active high (fixed)" });
+        // A one-way text, so the mode shows but cannot be changed here.
+        var modeText = new TextBlock();
+        modeText.Bind(TextBlock.TextProperty, new Binding("Input.IsActiveHigh") { Converter = new FuncValueConverter<bool, string>(high => high ? "Active high (fixed)" : "Active low (fixed)") });
+        modePanel.Children.Add(modeText);
 
         var stateGroup = new Border();
         stateGroup.Classes.Add("settingGroup");

@@ -142,6 +142,48 @@ public sealed class IoFlowGraphTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void ShowingADigitalInputKeepsItsActiveLowPolarity()
+    {
+        var vm = CreateWindowModel(configuration => configuration.ChannelsStaticData[0].InputControlPin = InputPinCatalog.DIChannelInputPins[0]);
+        var graph = vm.IoFlowGraph;
+        Add<DigitalInputNodeViewModel>(graph, graph.AddNextDigitalNodeCommand);
+        graph.RestoreAllNodesCommand.Execute(null);
+        graph.ApplySnapshot(graph.CreateSnapshot());
+        Assert.All(vm.Configuration.DigitalInputsStaticData, input => Assert.False(input.IsActiveHigh));
+    }
+
+    [AvaloniaFact]
+    public void AThresholdEditClampsAfterTheInputRangeShrinks()
+    {
+        var vm = CreateWindowModel(configuration =>
+        {
+            var channel = configuration.ChannelsStaticData[0];
+            (channel.ChanType, channel.InputControlPin, channel.OnThreshold, channel.OffThreshold) =
+                (OutputChannel.ChannelType.Analogue, InputPinCatalog.ANAChannelInputPins[0], 100, 80);
+            configuration.AnalogueInputsStaticData[0].ChanType = AnalogueInput.AnalogueChannelType.NTC;
+        });
+        var output = Output(vm.IoFlowGraph, 1);
+        vm.Configuration.AnalogueInputsStaticData[0].ChanType = AnalogueInput.AnalogueChannelType.RawVoltage;
+        output.OnThresholdValue = 3;
+        output.OffThresholdValue = 2;
+        output.OnThresholdValue = 3;
+        Assert.Equal((3f, 2f), (output.Channel.OnThreshold, output.Channel.OffThreshold));
+    }
+
+    [AvaloniaFact]
+    public void ARuleOnADisabledCanSignalKeepsOneUnavailableSource()
+    {
+        var graph = CreateWindowModel(configuration =>
+        {
+            var channel = configuration.ChannelsStaticData[2];
+            (channel.ChanType, channel.MathRuleCount) = (OutputChannel.ChannelType.MATH, 1);
+            channel.MathRules[0].OperandAType = (byte)OutputChannel.MathOperandType.CanSignal;
+        }).IoFlowGraph;
+        graph.AutoArrangeNodesCommand.Execute(null);
+        Assert.False(Assert.Single(graph.MathSourceNodes).IsAvailable);
+    }
+
+    [AvaloniaFact]
     public async Task ALogicTreeFeedingAnOutputWritesItsMathRules()
     {
         var vm = CreateWindowModel();

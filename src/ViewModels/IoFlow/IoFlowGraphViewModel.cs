@@ -815,9 +815,6 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         foreach (var item in _settings.DigitalInputsStaticData.Where(item => usedDigitalInputs.Contains(item.InputNumber)))
         {
-            // This writes to the settings item itself, so every digital input shown in the graph
-            // becomes active-high in the configuration.
-            item.IsActiveHigh = true;
             Nodes.Add(new DigitalInputNodeViewModel(item, new Point(50, 50)));
         }
 
@@ -1204,7 +1201,6 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                     var digital = _settings.DigitalInputsStaticData.ElementAtOrDefault(node.Id - 1);
                     if (digital is not null)
                     {
-                        digital.IsActiveHigh = true;
                         Nodes.Add(new DigitalInputNodeViewModel(digital, new Point(node.X, node.Y)));
                     }
                     break;
@@ -1417,7 +1413,6 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 return;
             }
 
-            nextInput.IsActiveHigh = true;
             Point location = ConsumeNextNodeSpawnLocation(new Point(50, 50), estimatedWidth: 310, estimatedHeight: 340);
             Nodes.Add(new DigitalInputNodeViewModel(nextInput, location));
             RebuildConnections(_settings);
@@ -2842,8 +2837,6 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
             foreach (var digital in _settings.DigitalInputsStaticData.Where(item => usedDigitalInputs.Contains(item.InputNumber)))
             {
-                // Every re-added digital input is set to active-high in settings.
-                digital.IsActiveHigh = true;
                 Nodes.Add(new DigitalInputNodeViewModel(digital, new Point(50, 50)));
             }
 
@@ -3646,7 +3639,10 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                         }
                         break;
                     case OutputChannel.MathOperandType.CanSignal:
-                        if (_settings!.CustomCanSignalsStaticData.Any(signal => signal.Index == index))
+                        // A source node already shown as unavailable does not resolve, but is not
+                        // added again.
+                        if (_settings!.CustomCanSignalsStaticData.Any(signal => signal.Index == index) &&
+                            !MathSourceNodes.Any(node => node.OperandType == OutputChannel.MathOperandType.CanSignal && node.SourceIndex == index))
                         {
                             AddMathSourceNode((OutputChannel.MathOperandType)type, index, preferred, target.CanvasId);
                         }

@@ -374,12 +374,13 @@ public sealed partial class OutputNodeViewModel : IoFlowNodeViewModel
     /// <summary>
     /// Each threshold is bounded by the other, so edits cannot cross them and flip the direction.
     /// When positive-going on a 0 to 5 input with On 3.0 and Off 2.0, On may range over 2.0 to 5.0
-    /// and Off over 0 to 3.0.
+    /// and Off over 0 to 3.0. An input bound that the other threshold lies beyond gives way to it,
+    /// so the minimum never exceeds the maximum.
     /// </summary>
-    public double OnThresholdMinimum => UsesNegativeGoingThresholds ? InputMinimum : Channel.OffThreshold;
-    public double OnThresholdMaximum => UsesNegativeGoingThresholds ? Channel.OffThreshold : InputMaximum;
-    public double OffThresholdMinimum => UsesNegativeGoingThresholds ? Channel.OnThreshold : InputMinimum;
-    public double OffThresholdMaximum => UsesNegativeGoingThresholds ? InputMaximum : Channel.OnThreshold;
+    public double OnThresholdMinimum => UsesNegativeGoingThresholds ? Math.Min(InputMinimum, Channel.OffThreshold) : Channel.OffThreshold;
+    public double OnThresholdMaximum => UsesNegativeGoingThresholds ? Channel.OffThreshold : Math.Max(InputMaximum, Channel.OffThreshold);
+    public double OffThresholdMinimum => UsesNegativeGoingThresholds ? Channel.OnThreshold : Math.Min(InputMinimum, Channel.OnThreshold);
+    public double OffThresholdMaximum => UsesNegativeGoingThresholds ? Math.Max(InputMaximum, Channel.OnThreshold) : Channel.OnThreshold;
 
     public double DutyValue
     {
