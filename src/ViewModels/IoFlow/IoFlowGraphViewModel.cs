@@ -2906,11 +2906,12 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         {
             var source = connection.Source.Node;
             var target = connection.Target.Node;
-            // Connections to nodes outside the list are ignored on that side.
-            if (outgoing.TryGetValue(source, out var sourceTargets))
+            // Connections to nodes outside the list are ignored.
+            if (outgoing.TryGetValue(source, out var sourceTargets) && incoming.TryGetValue(target, out var targetSources))
+            {
                 sourceTargets.Add(target);
-            if (incoming.TryGetValue(target, out var targetSources))
                 targetSources.Add(source);
+            }
         }
 
         var depthByNode = new Dictionary<IoFlowNodeViewModel, int>();
@@ -3227,7 +3228,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                         // wrap around and match a different dependency.
                         var usedRules = runtimeRules
                             .Where(candidate => candidate.LogicNodeId != ruleNode.LogicNodeId &&
-                                candidate.LogicNodeId <= byte.MaxValue &&
+                                ruleNode.LogicNodeId <= byte.MaxValue &&
                                 GetRuleDependencies(candidate).Contains((byte)ruleNode.LogicNodeId))
                             .Select(candidate => candidate.Title)
                             .ToArray();

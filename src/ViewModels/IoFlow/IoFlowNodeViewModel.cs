@@ -58,7 +58,9 @@ public abstract partial class IoFlowNodeViewModel : ObservableObject
         this is DigitalInputNodeViewModel
         or AnalogueInputNodeViewModel
         or OutputNodeViewModel
-        or MathSourceNodeViewModel;
+        or MathRuleNodeViewModel
+        or MathSourceNodeViewModel
+        or CanTxNodeViewModel;
 
     public string ChartLabel => this switch
     {
