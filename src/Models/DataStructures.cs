@@ -43,8 +43,10 @@ public sealed class DataStructures
             return channel;
         }));
 
+    // Active high, the polarity the I/O Flow editor shows as fixed; a loaded configuration may set
+    // active low.
     private static ObservableCollection<DigitalInput> CreateDigitalInputs() =>
-        new(Enumerable.Range(1, DigitalInputCount).Select(number => new DigitalInput { InputNumber = number }));
+        new(Enumerable.Range(1, DigitalInputCount).Select(number => new DigitalInput { InputNumber = number, IsActiveHigh = true }));
 
     private static ObservableCollection<AnalogueInput> CreateAnalogueInputs() =>
         new(Enumerable.Range(1, AnalogueInputCount).Select(number => new AnalogueInput { InputNumber = number }));

@@ -144,7 +144,11 @@ public sealed class IoFlowGraphTests : IDisposable
     [AvaloniaFact]
     public void ShowingADigitalInputKeepsItsActiveLowPolarity()
     {
-        var vm = CreateWindowModel(configuration => configuration.ChannelsStaticData[0].InputControlPin = InputPinCatalog.DIChannelInputPins[0]);
+        var vm = CreateWindowModel(configuration =>
+        {
+            configuration.ChannelsStaticData[0].InputControlPin = InputPinCatalog.DIChannelInputPins[0];
+            foreach (var input in configuration.DigitalInputsStaticData) input.IsActiveHigh = false;
+        });
         var graph = vm.IoFlowGraph;
         Add<DigitalInputNodeViewModel>(graph, graph.AddNextDigitalNodeCommand);
         graph.RestoreAllNodesCommand.Execute(null);
