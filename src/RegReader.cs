@@ -281,20 +281,20 @@ namespace Cortex
             return null;
         }
 
-        public static void CreateList(TreeNode node1)
+        public static void CreateList(TreeNode node)
         {
             Application.DoEvents();
             NodeCounter = checked(NodeCounter + 1);
-            int isChecked = node1.Checked ? 1 : 0;
-            int isExpanded = node1.IsExpanded ? 1 : 0;
+            int isChecked = node.Checked ? 1 : 0;
+            int isExpanded = node.IsExpanded ? 1 : 0;
             // listDepth is the depth below the root given to BuildArrayFromTree. ShowNodes depends
             // on it rising and falling around each set of children, and splits these fields on
             // '|'.
-            TreeArray[NodeCounter] = listDepth.ToString() + "|" + isChecked.ToString() + "|" + node1.Text + "|" + isExpanded.ToString();
-            if (node1.Nodes.Count > 0)
+            TreeArray[NodeCounter] = listDepth.ToString() + "|" + isChecked.ToString() + "|" + node.Text + "|" + isExpanded.ToString();
+            if (node.Nodes.Count > 0)
             {
                 listDepth = checked(listDepth + 1);
-                foreach (TreeNode child in node1.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     CreateList(child);
                 }
@@ -409,17 +409,17 @@ namespace Cortex
         /// <summary>
         /// Expands every node in the subtree whose Tag is "Show".
         /// </summary>
-        public static void ExpandTagged(TreeNode node2)
+        public static void ExpandTagged(TreeNode node)
         {
             Application.DoEvents();
-            if (Operators.ConditionalCompareObjectEqual(node2.Tag, "Show", false))
+            if (Operators.ConditionalCompareObjectEqual(node.Tag, "Show", false))
             {
-                node2.Expand();
+                node.Expand();
             }
-            if (node2.Nodes.Count > 0)
+            if (node.Nodes.Count > 0)
             {
                 expandDepth = checked(expandDepth + 1);
-                foreach (TreeNode child in node2.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     ExpandTagged(child);
                 }
@@ -595,18 +595,18 @@ namespace Cortex
         /// Cuts each node's text at its first " [" across the subtree. Example: "Tasks [50%]" finds
         /// " [" at position 6 and keeps "Tasks".
         /// </summary>
-        public static object RemovePercents(TreeNode node3)
+        public static object RemovePercents(TreeNode node)
         {
             Application.DoEvents();
-            int bracket = Strings.InStr(node3.Text, " [", CompareMethod.Text);
+            int bracket = Strings.InStr(node.Text, " [", CompareMethod.Text);
             if (bracket != 0)
             {
-                node3.Text = Strings.Mid(node3.Text, 1, checked(bracket - 1));
+                node.Text = Strings.Mid(node.Text, 1, checked(bracket - 1));
             }
-            if (node3.Nodes.Count > 0)
+            if (node.Nodes.Count > 0)
             {
                 removeDepth = checked(removeDepth + 1);
-                foreach (TreeNode child in node3.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     RemovePercents(child);
                 }
@@ -615,65 +615,65 @@ namespace Cortex
             return null;
         }
 
-        public static void DoPercents(TreeNode node4)
+        public static void DoPercents(TreeNode node)
         {
             Application.DoEvents();
             int bracket;
             // Leaves never carry a progress suffix; any left from an earlier display setting is
             // stripped.
-            if (node4.Nodes.Count == 0)
+            if (node.Nodes.Count == 0)
             {
-                bracket = Strings.InStr(node4.Text, " [", CompareMethod.Text);
+                bracket = Strings.InStr(node.Text, " [", CompareMethod.Text);
                 if (bracket != 0)
                 {
-                    node4.Text = Strings.Mid(node4.Text, 1, checked(bracket - 1));
+                    node.Text = Strings.Mid(node.Text, 1, checked(bracket - 1));
                 }
             }
-            else if (node4.Nodes.Count > 0)
+            else if (node.Nodes.Count > 0)
             {
                 nodesChecked = 0;
                 // Starting at -1 cancels out the branch itself, so nodesTot counts descendants
                 // only. Example: three descendants with two ticked gives 2 of 3, shown as "67%" or
                 // "[2/3]".
                 nodesTot = -1;
-                CountChecked(node4);
+                CountChecked(node);
                 // Everything from the first " [" is treated as the suffix, so a name that itself
                 // contains " [" is cut there.
-                bracket = Strings.InStr(node4.Text, " [", CompareMethod.Text);
+                bracket = Strings.InStr(node.Text, " [", CompareMethod.Text);
                 string baseText;
                 if (bracket == 0)
                 {
-                    baseText = node4.Text;
+                    baseText = node.Text;
                 }
                 else
                 {
-                    baseText = Strings.Mid(node4.Text, 1, checked(bracket - 1));
+                    baseText = Strings.Mid(node.Text, 1, checked(bracket - 1));
                 }
                 if (ShowPercent)
                 {
                     // Math.Round rounds halves to even, so 1 of 8 shows "12%" and 3 of 8 shows
                     // "38%". The fraction text below overwrites this one when both displays are
                     // on.
-                    node4.Text = baseText + " [" + checked((int)Math.Round((double)nodesChecked / (double)nodesTot * 100d)).ToString() + "%]";
+                    node.Text = baseText + " [" + checked((int)Math.Round((double)nodesChecked / (double)nodesTot * 100d)).ToString() + "%]";
                 }
                 if (ShowFraction)
                 {
-                    node4.Text = baseText + " [" + nodesChecked.ToString() + "/" + nodesTot.ToString() + "]";
+                    node.Text = baseText + " [" + nodesChecked.ToString() + "/" + nodesTot.ToString() + "]";
                 }
                 // Ticking this branch can complete its parent, so the whole tree is recomputed
                 // from the root and this pass stops here. The recursion ends because each restart
                 // ticks one more unticked branch.
-                if (nodesChecked == nodesTot & !node4.Checked & Check100)
+                if (nodesChecked == nodesTot & !node.Checked & Check100)
                 {
-                    node4.Checked = true;
+                    node.Checked = true;
                     DoPercents(Startup.frmMain.TreeView1.Nodes[0]);
                     return;
                 }
             }
-            if (node4.Nodes.Count > 0)
+            if (node.Nodes.Count > 0)
             {
                 percentDepth = checked(percentDepth + 1);
-                foreach (TreeNode child in node4.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     DoPercents(child);
                 }
@@ -681,21 +681,21 @@ namespace Cortex
             }
         }
 
-        public static object CountChecked(TreeNode node5)
+        public static object CountChecked(TreeNode node)
         {
             Application.DoEvents();
             nodesTot = checked(nodesTot + 1);
             // The guard only skips the node CountChecked was started on. After nodesTot is bumped,
             // nodesChecked can equal it only for that first node, so a branch's own tick never
             // counts toward its own total.
-            if (node5.Checked & !(nodesChecked == nodesTot))
+            if (node.Checked & !(nodesChecked == nodesTot))
             {
                 nodesChecked = checked(nodesChecked + 1);
             }
-            if (node5.Nodes.Count > 0)
+            if (node.Nodes.Count > 0)
             {
                 countDepth = checked(countDepth + 1);
-                foreach (TreeNode child in node5.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     CountChecked(child);
                 }
@@ -707,14 +707,14 @@ namespace Cortex
         /// <summary>
         /// Sorts this node's children, then recurses into each child, so every level is sorted.
         /// </summary>
-        public static object SortAZEntire(TreeNode node6)
+        public static object SortAZEntire(TreeNode node)
         {
             Application.DoEvents();
-            SortAZ(node6);
-            if (node6.Nodes.Count > 0)
+            SortAZ(node);
+            if (node.Nodes.Count > 0)
             {
                 sortAZDepth = checked(sortAZDepth + 1);
-                foreach (TreeNode child in node6.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     SortAZEntire(child);
                 }
@@ -723,14 +723,14 @@ namespace Cortex
             return null;
         }
 
-        public static object SortZAEntire(TreeNode node7)
+        public static object SortZAEntire(TreeNode node)
         {
             Application.DoEvents();
-            SortZA(node7);
-            if (node7.Nodes.Count > 0)
+            SortZA(node);
+            if (node.Nodes.Count > 0)
             {
                 sortZADepth = checked(sortZADepth + 1);
-                foreach (TreeNode child in node7.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     SortZAEntire(child);
                 }
@@ -739,14 +739,14 @@ namespace Cortex
             return null;
         }
 
-        public static object SortCheckUpEntire(TreeNode node8)
+        public static object SortCheckUpEntire(TreeNode node)
         {
             Application.DoEvents();
-            SortCheckAscending(node8);
-            if (node8.Nodes.Count > 0)
+            SortCheckAscending(node);
+            if (node.Nodes.Count > 0)
             {
                 sortCheckUpDepth = checked(sortCheckUpDepth + 1);
-                foreach (TreeNode child in node8.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     SortCheckUpEntire(child);
                 }
@@ -755,14 +755,14 @@ namespace Cortex
             return null;
         }
 
-        public static object SortCheckDownEntire(TreeNode node9)
+        public static object SortCheckDownEntire(TreeNode node)
         {
             Application.DoEvents();
-            SortCheckDescending(node9);
-            if (node9.Nodes.Count > 0)
+            SortCheckDescending(node);
+            if (node.Nodes.Count > 0)
             {
                 sortCheckDownDepth = checked(sortCheckDownDepth + 1);
-                foreach (TreeNode child in node9.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     SortCheckDownEntire(child);
                 }
@@ -776,10 +776,10 @@ namespace Cortex
         /// two-character text suffix before the children are removed and re-added, and FlagCopy
         /// reads it back afterwards.
         /// </summary>
-        public static object SortAZ(TreeNode nodeA)
+        public static object SortAZ(TreeNode node)
         {
             string usedIndexes = null;
-            int count = nodeA.Nodes.Count;
+            int count = node.Nodes.Count;
             TreeNode[] original = new TreeNode[count];
             TreeNode[] sorted = new TreeNode[count];
             string[] keys = new string[count];
@@ -789,12 +789,12 @@ namespace Cortex
                 {
                     // Must run before the keys are read, so the keys and the texts matched against
                     // them both carry the suffix.
-                    SetFlagCopy(nodeA.Nodes[index]);
+                    SetFlagCopy(node.Nodes[index]);
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    original[index] = nodeA.Nodes[index];
-                    keys[index] = nodeA.Nodes[index].Text;
+                    original[index] = node.Nodes[index];
+                    keys[index] = node.Nodes[index].Text;
                 }
                 Array.Sort(keys);
                 for (int target = 0; target < count; target++)
@@ -816,11 +816,11 @@ namespace Cortex
                 for (int index = 0; index < count; index++)
                 {
                     // Removing the first child count times empties the collection.
-                    nodeA.Nodes[0].Remove();
+                    node.Nodes[0].Remove();
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    nodeA.Nodes.Add(sorted[index]);
+                    node.Nodes.Add(sorted[index]);
                     // Strips the suffix from the re-added child and from every node under it.
                     FlagCopy(sorted[index]);
                 }
@@ -828,10 +828,10 @@ namespace Cortex
             return null;
         }
 
-        public static object SortZA(TreeNode nodeB)
+        public static object SortZA(TreeNode node)
         {
             string usedIndexes = null;
-            int count = nodeB.Nodes.Count;
+            int count = node.Nodes.Count;
             TreeNode[] original = new TreeNode[count];
             TreeNode[] sorted = new TreeNode[count];
             string[] keys = new string[count];
@@ -839,12 +839,12 @@ namespace Cortex
             {
                 for (int index = 0; index < count; index++)
                 {
-                    SetFlagCopy(nodeB.Nodes[index]);
+                    SetFlagCopy(node.Nodes[index]);
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    original[index] = nodeB.Nodes[index];
-                    keys[index] = nodeB.Nodes[index].Text;
+                    original[index] = node.Nodes[index];
+                    keys[index] = node.Nodes[index].Text;
                 }
                 Array.Sort(keys);
                 for (int target = 0; target < count; target++)
@@ -862,22 +862,22 @@ namespace Cortex
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    nodeB.Nodes[0].Remove();
+                    node.Nodes[0].Remove();
                 }
                 // Adding the ascending order back to front gives Z to A.
                 for (int index = count - 1; index >= 0; index--)
                 {
-                    nodeB.Nodes.Add(sorted[index]);
+                    node.Nodes.Add(sorted[index]);
                     FlagCopy(sorted[index]);
                 }
             }
             return null;
         }
 
-        public static object SortCheckAscending(TreeNode nodeC)
+        public static object SortCheckAscending(TreeNode node)
         {
             string usedIndexes = null;
-            int count = nodeC.Nodes.Count;
+            int count = node.Nodes.Count;
             TreeNode[] original = new TreeNode[count];
             TreeNode[] sorted = new TreeNode[count];
             string[] keys = new string[count];
@@ -885,20 +885,20 @@ namespace Cortex
             {
                 for (int index = 0; index < count; index++)
                 {
-                    SetFlagCopy(nodeC.Nodes[index]);
+                    SetFlagCopy(node.Nodes[index]);
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    original[index] = nodeC.Nodes[index];
-                    if (nodeC.Nodes[index].Checked)
+                    original[index] = node.Nodes[index];
+                    if (node.Nodes[index].Checked)
                     {
                         // The "0" prefix puts ticked children before unticked ones, with text
                         // ordering each group.
-                        keys[index] = "0" + nodeC.Nodes[index].Text;
+                        keys[index] = "0" + node.Nodes[index].Text;
                     }
                     else
                     {
-                        keys[index] = "1" + nodeC.Nodes[index].Text;
+                        keys[index] = "1" + node.Nodes[index].Text;
                     }
                 }
                 Array.Sort(keys);
@@ -919,21 +919,21 @@ namespace Cortex
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    nodeC.Nodes[0].Remove();
+                    node.Nodes[0].Remove();
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    nodeC.Nodes.Add(sorted[index]);
+                    node.Nodes.Add(sorted[index]);
                     FlagCopy(sorted[index]);
                 }
             }
             return null;
         }
 
-        public static object SortCheckDescending(TreeNode nodeD)
+        public static object SortCheckDescending(TreeNode node)
         {
             string usedIndexes = null;
-            int count = nodeD.Nodes.Count;
+            int count = node.Nodes.Count;
             TreeNode[] original = new TreeNode[count];
             TreeNode[] sorted = new TreeNode[count];
             string[] keys = new string[count];
@@ -941,19 +941,19 @@ namespace Cortex
             {
                 for (int index = 0; index < count; index++)
                 {
-                    SetFlagCopy(nodeD.Nodes[index]);
+                    SetFlagCopy(node.Nodes[index]);
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    original[index] = nodeD.Nodes[index];
-                    if (nodeD.Nodes[index].Checked)
+                    original[index] = node.Nodes[index];
+                    if (node.Nodes[index].Checked)
                     {
                         // Here ticked children get "1", so unticked ones come first.
-                        keys[index] = "1" + nodeD.Nodes[index].Text;
+                        keys[index] = "1" + node.Nodes[index].Text;
                     }
                     else
                     {
-                        keys[index] = "0" + nodeD.Nodes[index].Text;
+                        keys[index] = "0" + node.Nodes[index].Text;
                     }
                 }
                 Array.Sort(keys);
@@ -972,11 +972,11 @@ namespace Cortex
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    nodeD.Nodes[0].Remove();
+                    node.Nodes[0].Remove();
                 }
                 for (int index = 0; index < count; index++)
                 {
-                    nodeD.Nodes.Add(sorted[index]);
+                    node.Nodes.Add(sorted[index]);
                     FlagCopy(sorted[index]);
                 }
             }
@@ -988,27 +988,27 @@ namespace Cortex
         /// are always removed, "--" included, and a text shorter than two characters makes Left
         /// throw.
         /// </summary>
-        public static object FlagCopy(TreeNode nodeE)
+        public static object FlagCopy(TreeNode node)
         {
             Application.DoEvents();
-            if (Strings.Right(nodeE.Text, 2) == "+-")
+            if (Strings.Right(node.Text, 2) == "+-")
             {
-                nodeE.Checked = true;
+                node.Checked = true;
             }
-            if (Strings.Right(nodeE.Text, 2) == "-+")
+            if (Strings.Right(node.Text, 2) == "-+")
             {
-                nodeE.Expand();
+                node.Expand();
             }
-            if (Strings.Right(nodeE.Text, 2) == "++")
+            if (Strings.Right(node.Text, 2) == "++")
             {
-                nodeE.Checked = true;
-                nodeE.Expand();
+                node.Checked = true;
+                node.Expand();
             }
-            nodeE.Text = Strings.Left(nodeE.Text, checked(Strings.Len(nodeE.Text) - 2));
-            if (nodeE.Nodes.Count > 0)
+            node.Text = Strings.Left(node.Text, checked(Strings.Len(node.Text) - 2));
+            if (node.Nodes.Count > 0)
             {
                 flagCopyDepth = checked(flagCopyDepth + 1);
-                foreach (TreeNode child in nodeE.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     FlagCopy(child);
                 }
@@ -1021,29 +1021,29 @@ namespace Cortex
         /// Appends "--", "+-", "-+" or "++" (ticked, then expanded) to this node and every node
         /// below it. Exactly one of the four cases matches.
         /// </summary>
-        public static object SetFlagCopy(TreeNode nodeF)
+        public static object SetFlagCopy(TreeNode node)
         {
             Application.DoEvents();
-            if (!nodeF.Checked & !nodeF.IsExpanded)
+            if (!node.Checked & !node.IsExpanded)
             {
-                nodeF.Text = nodeF.Text + "--";
+                node.Text = node.Text + "--";
             }
-            if (nodeF.Checked & !nodeF.IsExpanded)
+            if (node.Checked & !node.IsExpanded)
             {
-                nodeF.Text = nodeF.Text + "+-";
+                node.Text = node.Text + "+-";
             }
-            if (!nodeF.Checked & nodeF.IsExpanded)
+            if (!node.Checked & node.IsExpanded)
             {
-                nodeF.Text = nodeF.Text + "-+";
+                node.Text = node.Text + "-+";
             }
-            if (nodeF.Checked & nodeF.IsExpanded)
+            if (node.Checked & node.IsExpanded)
             {
-                nodeF.Text = nodeF.Text + "++";
+                node.Text = node.Text + "++";
             }
-            if (nodeF.Nodes.Count > 0)
+            if (node.Nodes.Count > 0)
             {
                 setFlagDepth = checked(setFlagDepth + 1);
-                foreach (TreeNode child in nodeF.Nodes)
+                foreach (TreeNode child in node.Nodes)
                 {
                     SetFlagCopy(child);
                 }
