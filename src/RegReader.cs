@@ -363,18 +363,18 @@ namespace Cortex
                     // to current's parent, so the file holds a single root.
                     if (current == null)
                     {
-                        current = TV.Nodes.Add(parts[2].ToString());
+                        current = TV.Nodes.Add(parts[2]);
                     }
                     else
                     {
-                        current = current.Parent.Nodes.Add(parts[2].ToString());
+                        current = current.Parent.Nodes.Add(parts[2]);
                     }
                 }
                 else if (lineLevel > level)
                 {
                     // A deeper line is always added as a child of current, so the depth may rise
                     // only one step per line.
-                    current = current.Nodes.Add(parts[2].ToString());
+                    current = current.Nodes.Add(parts[2]);
                     level = lineLevel;
                 }
                 else
@@ -387,7 +387,7 @@ namespace Cortex
                         current = current.Parent;
                     }
                     level = checked(level + 1);
-                    current = current.Nodes.Add(parts[2].ToString());
+                    current = current.Nodes.Add(parts[2]);
                 }
                 if (Conversions.ToInteger(parts[1]) == 1)
                 {
@@ -489,7 +489,7 @@ namespace Cortex
             reader.Close();
             // The line must hold at least eight fields; an empty path still counts as one.
             string[] values = line.Split(new char[] { ',' });
-            if (values[0].ToString() == "1")
+            if (values[0] == "1")
             {
                 ShowPercent = true;
                 Startup.frmMain.mnuPercent.Checked = true;
@@ -499,7 +499,7 @@ namespace Cortex
                 ShowPercent = false;
                 Startup.frmMain.mnuPercent.Checked = false;
             }
-            if (values[1].ToString() == "1")
+            if (values[1] == "1")
             {
                 ShowFraction = true;
                 Startup.frmMain.mnuFraction.Checked = true;
@@ -513,7 +513,7 @@ namespace Cortex
             {
                 Startup.frmMain.mnuNone.Checked = true;
             }
-            if (values[2].ToString() == "1")
+            if (values[2] == "1")
             {
                 Check100 = true;
                 Startup.frmMain.mnuCheck100.Checked = true;
@@ -523,7 +523,7 @@ namespace Cortex
                 Check100 = false;
                 Startup.frmMain.mnuCheck100.Checked = false;
             }
-            if (values[3].ToString() == "1")
+            if (values[3] == "1")
             {
                 PromptDel = true;
                 Startup.frmMain.mnuDeletePrompt.Checked = true;
@@ -533,7 +533,7 @@ namespace Cortex
                 PromptDel = false;
                 Startup.frmMain.mnuDeletePrompt.Checked = false;
             }
-            if (values[5].ToString() == "1")
+            if (values[5] == "1")
             {
                 AutoLoad = true;
                 Startup.frmMain.mnuAutoLoad.Checked = true;
@@ -544,7 +544,7 @@ namespace Cortex
                 Startup.frmMain.mnuAutoLoad.Checked = false;
             }
             AutoLoadPath = string.Join(",", values, 6, values.Length - 7);
-            FontSize = values[4].ToString();
+            FontSize = values[4];
             if (FontSize == "7")
             {
                 Startup.frmMain.mnuFont7.Checked = true;
@@ -569,7 +569,7 @@ namespace Cortex
             {
                 Startup.frmMain.mnuFont12.Checked = true;
             }
-            if (values[values.Length - 1].ToString() == "1")
+            if (values[values.Length - 1] == "1")
             {
                 Startup.frmMain.mnuIcons.Checked = true;
                 ShowIcons = true;
