@@ -2119,7 +2119,6 @@ namespace Cortex
 		/// </summary>
 		private object DoEdit()
 		{
-			object functionReturnValue = default;
 			string strTemp1;
 			// InStr is 1-based and returns 0 when " [" is absent. For "Groceries [2/5]" it returns
 			// 10, the position of the space. Mid(text, 1, 9) then gives "Groceries", and Mid(text,
@@ -2158,7 +2157,7 @@ namespace Cortex
 			// Text>" placeholder on a new item.
 			TextBox1.SelectAll();
 			// This is always null. No caller uses it.
-			return functionReturnValue;
+			return null;
 		}
 		
 		private void MenuItem10_Click(object sender, System.EventArgs e)
@@ -2242,14 +2241,14 @@ namespace Cortex
 				// The root is renamed to the new file name, but any completion tail is kept. For a
 				// root reading "Shop [40%]" saved as Trip.cor, j = 5, the tail is " [40%]", and
 				// the root becomes "Trip [40%]".
-				int j = Strings.InStr(TreeView1.Nodes[0].Text.ToString(), " [", CompareMethod.Text);
+				int j = Strings.InStr(TreeView1.Nodes[0].Text, " [", CompareMethod.Text);
 				if (j == 0)
 				{
 					TreeView1.Nodes[0].Text = RegReader.lstName;
 				}
 				else
 				{
-					string strTemp1 = Strings.Mid(TreeView1.Nodes[0].Text.ToString(), j, Strings.Len(TreeView1.Nodes[0].Text.ToString()));
+					string strTemp1 = Strings.Mid(TreeView1.Nodes[0].Text, j, Strings.Len(TreeView1.Nodes[0].Text));
 					TreeView1.Nodes[0].Text = RegReader.lstName + strTemp1;
 				}
 				// The tree is flattened into TreeArray again just before writing, so the file
