@@ -924,14 +924,12 @@ namespace Cortex
 			{
 				if (_mnuFont12 != null)
 				{
-					_mnuFont12.Click -= MenuItem18_Click;
+					_mnuFont12.Click -= mnuFont12_Click;
 				}
 				_mnuFont12 = value;
 				if (_mnuFont12 != null)
 				{
-					// This item's Click goes to MenuItem18_Click, which sets 12-point text. The
-					// Delete Neuron item MenuItem18 uses MenuItem18_Click_1.
-					_mnuFont12.Click += MenuItem18_Click;
+					_mnuFont12.Click += mnuFont12_Click;
 				}
 			}
 		}
@@ -1052,8 +1050,7 @@ namespace Cortex
 			{
 				if (_MenuItem18 != null)
 				{
-					// This is the Delete Neuron item. Its handler is MenuItem18_Click_1, because
-					// MenuItem18_Click is the 12-point font handler.
+					// This is the Delete Neuron item. Its handler is MenuItem18_Click_1.
 					_MenuItem18.Click -= MenuItem18_Click_1;
 				}
 				_MenuItem18 = value;
@@ -2309,10 +2306,7 @@ namespace Cortex
 			RegReader.WritePrefs();
 		}
 		
-		/// <summary>
-		/// Wired to mnuFont12, not to MenuItem18.
-		/// </summary>
-		private void MenuItem18_Click(object sender, System.EventArgs e)
+		private void mnuFont12_Click(object sender, System.EventArgs e)
 		{
 			mnuFont12.Checked = true;
 			TreeView1.Font = Font12;
