@@ -804,11 +804,11 @@ public partial class IoFlowTabView : UserControl
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<DigitalInputNodeViewModel>((_, _) => BuildDigitalInputProperties()));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<AnalogueInputNodeViewModel>((_, _) => CreateAnalogueInputPropertiesPanel()));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanInputNodeViewModel>((_, _) => BuildSystemCanInputProperties()));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanTxNodeViewModel>((_, _) => (Control)XamlClosure_6.Build_9(null!)));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<IgnitionOnNodeViewModel>((_, _) => (Control)XamlClosure_6.Build_11(null!)));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanTxNodeViewModel>((_, _) => (Control)NodePropertyPanels.BuildCanTxProperties(null!)));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<IgnitionOnNodeViewModel>((_, _) => (Control)NodePropertyPanels.BuildIgnitionProperties(null!)));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<OutputNodeViewModel>(BuildOutputNodeProperties));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathSourceNodeViewModel>((_, _) => BuildNodeProperties()));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathRuleNodeViewModel>((_, _) => (Control)XamlClosure_6.Build_16(null!)));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathSourceNodeViewModel>((_, _) => BuildMathSourceProperties()));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathRuleNodeViewModel>((_, _) => (Control)NodePropertyPanels.BuildMathRuleProperties(null!)));
 
         var noSelectionHint = new TextBlock();
         Grid.SetRow(noSelectionHint, 1);
@@ -1417,13 +1417,13 @@ public partial class IoFlowTabView : UserControl
         return root;
     }
 
-    private partial class XamlClosure_6
+    private partial class NodePropertyPanels
     {
         /// <summary>
         /// Builds the selection summary line. The text binds to SelectionSummary on the current
         /// DataContext.
         /// </summary>
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildMessageSummaryItem(IServiceProvider serviceProvider)
         {
             return new global::Avalonia.Controls.TextBlock
             {
@@ -1433,7 +1433,7 @@ public partial class IoFlowTabView : UserControl
             };
         }
 
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static object BuildIgnitionProperties(IServiceProvider serviceProvider)
         {
             return new global::Avalonia.Controls.Border
             {
@@ -1500,7 +1500,7 @@ public partial class IoFlowTabView : UserControl
     /// Builds the title, source and live-value groups in that order. Every binding resolves against
     /// the node set as DataContext, so a context without these properties leaves the fields blank.
     /// </summary>
-    private static Control BuildNodeProperties()
+    private static Control BuildMathSourceProperties()
     {
         var root = new Border();
         // Class names are style selectors, so renaming one here drops its styling.
@@ -1565,14 +1565,14 @@ public partial class IoFlowTabView : UserControl
         return root;
     }
 
-    private partial class XamlClosure_6
+    private partial class NodePropertyPanels
     {
         /// <summary>
         /// Builds the properties panel for one rule and returns its root Border. Bindings without
         /// an explicit source resolve against the DataContext that this root inherits, which must
         /// expose Title, Rule, the live texts and the Show and Supports flags.
         /// </summary>
-        public static object Build_16(IServiceProvider serviceProvider)
+        public static object BuildMathRuleProperties(IServiceProvider serviceProvider)
         {
             Border CreateGroup()
             {
@@ -1809,9 +1809,9 @@ public partial class IoFlowTabView : UserControl
         }
     }
 
-    private partial class XamlClosure_6
+    private partial class NodePropertyPanels
     {
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildCanTxProperties(IServiceProvider serviceProvider)
         {
             var root = new Border();
             root.Classes.Add("ioFlowProperties");
@@ -1888,7 +1888,7 @@ public partial class IoFlowTabView : UserControl
             messageComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableMessages"));
             messageComboBox.SelectedValueBinding = new Binding("Index");
             messageComboBox.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("SelectedMessageIndex") { Mode = BindingMode.TwoWay });
-            messageComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_10(serviceProvider));
+            messageComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildMessageSummaryItem(serviceProvider));
 
             var txModeGroup = new Border();
             content.Children.Add(txModeGroup);
