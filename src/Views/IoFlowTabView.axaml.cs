@@ -804,11 +804,11 @@ public partial class IoFlowTabView : UserControl
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<DigitalInputNodeViewModel>((_, _) => BuildDigitalInputProperties()));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<AnalogueInputNodeViewModel>((_, _) => CreateAnalogueInputPropertiesPanel()));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanInputNodeViewModel>((_, _) => BuildSystemCanInputProperties()));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanTxNodeViewModel>((_, _) => (Control)NodePropertyPanels.BuildCanTxProperties(null!)));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<IgnitionOnNodeViewModel>((_, _) => (Control)NodePropertyPanels.BuildIgnitionProperties(null!)));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanTxNodeViewModel>((_, _) => NodePropertyPanels.BuildCanTxProperties()));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<IgnitionOnNodeViewModel>((_, _) => NodePropertyPanels.BuildIgnitionProperties()));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<OutputNodeViewModel>(BuildOutputNodeProperties));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathSourceNodeViewModel>((_, _) => BuildMathSourceProperties()));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathRuleNodeViewModel>((_, _) => (Control)NodePropertyPanels.BuildMathRuleProperties(null!)));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathRuleNodeViewModel>((_, _) => NodePropertyPanels.BuildMathRuleProperties()));
 
         var noSelectionHint = new TextBlock();
         Grid.SetRow(noSelectionHint, 1);
@@ -1423,7 +1423,7 @@ public partial class IoFlowTabView : UserControl
         /// Builds the selection summary line. The text binds to SelectionSummary on the current
         /// DataContext.
         /// </summary>
-        public static object BuildMessageSummaryItem(IServiceProvider serviceProvider)
+        public static Control BuildMessageSummaryItem()
         {
             return new global::Avalonia.Controls.TextBlock
             {
@@ -1433,7 +1433,7 @@ public partial class IoFlowTabView : UserControl
             };
         }
 
-        public static object BuildIgnitionProperties(IServiceProvider serviceProvider)
+        public static Control BuildIgnitionProperties()
         {
             return new global::Avalonia.Controls.Border
             {
@@ -1476,7 +1476,7 @@ public partial class IoFlowTabView : UserControl
     /// One column per available input channel type, so every type sits in a single row and the row
     /// re-splits when the count changes.
     /// </summary>
-    private static Control BuildInputChannelTypePanel()
+    private static Panel BuildInputChannelTypePanel()
     {
         var grid = new UniformGrid();
         grid.Bind(UniformGrid.ColumnsProperty, new Binding("AvailableInputChannelTypes.Count"));
@@ -1572,7 +1572,7 @@ public partial class IoFlowTabView : UserControl
         /// an explicit source resolve against the DataContext that this root inherits, which must
         /// expose Title, Rule, the live texts and the Show and Supports flags.
         /// </summary>
-        public static object BuildMathRuleProperties(IServiceProvider serviceProvider)
+        public static Control BuildMathRuleProperties()
         {
             Border CreateGroup()
             {
@@ -1811,7 +1811,7 @@ public partial class IoFlowTabView : UserControl
 
     private partial class NodePropertyPanels
     {
-        public static object BuildCanTxProperties(IServiceProvider serviceProvider)
+        public static Control BuildCanTxProperties()
         {
             var root = new Border();
             root.Classes.Add("ioFlowProperties");
@@ -1888,7 +1888,7 @@ public partial class IoFlowTabView : UserControl
             messageComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableMessages"));
             messageComboBox.SelectedValueBinding = new Binding("Index");
             messageComboBox.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("SelectedMessageIndex") { Mode = BindingMode.TwoWay });
-            messageComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildMessageSummaryItem(serviceProvider));
+            messageComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildMessageSummaryItem());
 
             var txModeGroup = new Border();
             content.Children.Add(txModeGroup);
@@ -2164,7 +2164,7 @@ public partial class IoFlowTabView : UserControl
         typeChoice.Classes.Add("segmentedChoice");
         typeChoice.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableInputChannelTypes"));
         typeChoice.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedInputChannelTypeOption") { Mode = BindingMode.TwoWay });
-        typeChoice.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildInputChannelTypePanel());
+        typeChoice.ItemsPanel = new FuncTemplate<Panel?>(() => BuildInputChannelTypePanel());
         typeChoice.ItemTemplate = new FuncDataTemplate<OutputChannelTypeOption>((_, _) => BuildLabelItem());
         var typeTrack = new Border { Child = typeChoice };
         typeTrack.Classes.Add("segmentedTrack");
