@@ -1425,44 +1425,44 @@ public partial class IoFlowTabView : UserControl
         /// </summary>
         public static Control BuildMessageSummaryItem()
         {
-            return new global::Avalonia.Controls.TextBlock
+            return new TextBlock
             {
                 // A path that does not resolve leaves the text empty rather than throwing, so
                 // renaming the property breaks this silently.
-                [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("SelectionSummary")
+                [!TextBlock.TextProperty] = new Binding("SelectionSummary")
             };
         }
 
         public static Control BuildIgnitionProperties()
         {
-            return new global::Avalonia.Controls.Border
+            return new Border
             {
                 // Appearance comes from styles that select these class names. Renaming a class
                 // drops its styling.
                 Classes = { "ioFlowProperties" },
-                Child = new global::Avalonia.Controls.StackPanel
+                Child = new StackPanel
                 {
                     Spacing = 6,
                     Children =
                     {
-                        new global::Avalonia.Controls.Border
+                        new Border
                         {
                             Classes = { "settingGroup" },
-                            Child = new global::Avalonia.Controls.TextBlock
+                            Child = new TextBlock
                             {
                                 Classes = { "nodePropertiesTitle" },
-                                [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Title")
+                                [!TextBlock.TextProperty] = new Binding("Title")
                             }
                         },
-                        new global::Avalonia.Controls.Border
+                        new Border
                         {
                             Classes = { "settingGroup" },
-                            Child = new global::Avalonia.Controls.TextBlock
+                            Child = new TextBlock
                             {
                                 // Because this brush is set locally, it takes precedence over
                                 // style setters.
-                                Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(4291871720),
-                                TextWrapping = global::Avalonia.Media.TextWrapping.Wrap,
+                                Foreground = new ImmutableSolidColorBrush(0xFFD0C3E8),
+                                TextWrapping = TextWrapping.Wrap,
                                 Text = "Ignition input source. Connect this node to output channels."
                             }
                         }
@@ -1913,7 +1913,7 @@ public partial class IoFlowTabView : UserControl
             var periodGroup = new Border();
             content.Children.Add(periodGroup);
             periodGroup.Classes.Add("settingGroup");
-            periodGroup.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("EditIsPeriodic"));
+            periodGroup.Bind(Visual.IsVisibleProperty, new Binding("EditIsPeriodic"));
             var periodPanel = new StackPanel();
             periodGroup.Child = periodPanel;
             periodPanel.Spacing = 6;
@@ -1957,7 +1957,7 @@ public partial class IoFlowTabView : UserControl
             validationText.Foreground = new ImmutableSolidColorBrush(0xFFD7B66B);
             validationText.TextWrapping = TextWrapping.Wrap;
             validationText.Bind(TextBlock.TextProperty, new Binding("ValidationMessage"));
-            validationText.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("HasValidationMessage"));
+            validationText.Bind(Visual.IsVisibleProperty, new Binding("HasValidationMessage"));
 
             var hintText = new TextBlock();
             hintPanel.Children.Add(hintText);
