@@ -804,11 +804,11 @@ public partial class IoFlowTabView : UserControl
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<DigitalInputNodeViewModel>((_, _) => BuildDigitalInputProperties()));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<AnalogueInputNodeViewModel>((_, _) => CreateAnalogueInputPropertiesPanel()));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanInputNodeViewModel>((_, _) => BuildSystemCanInputProperties()));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanTxNodeViewModel>((_, _) => (Control)XamlClosure_6.Build_9(null!)));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<IgnitionOnNodeViewModel>((_, _) => (Control)XamlClosure_6.Build_11(null!)));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<CanTxNodeViewModel>((_, _) => NodePropertyPanels.BuildCanTxProperties()));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<IgnitionOnNodeViewModel>((_, _) => NodePropertyPanels.BuildIgnitionProperties()));
         nodeProperties.DataTemplates.Add(new FuncDataTemplate<OutputNodeViewModel>(BuildOutputNodeProperties));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathSourceNodeViewModel>((_, _) => BuildNodeProperties()));
-        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathRuleNodeViewModel>((_, _) => (Control)XamlClosure_6.Build_16(null!)));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathSourceNodeViewModel>((_, _) => BuildMathSourceProperties()));
+        nodeProperties.DataTemplates.Add(new FuncDataTemplate<MathRuleNodeViewModel>((_, _) => NodePropertyPanels.BuildMathRuleProperties()));
 
         var noSelectionHint = new TextBlock();
         Grid.SetRow(noSelectionHint, 1);
@@ -1417,52 +1417,52 @@ public partial class IoFlowTabView : UserControl
         return root;
     }
 
-    private partial class XamlClosure_6
+    private partial class NodePropertyPanels
     {
         /// <summary>
         /// Builds the selection summary line. The text binds to SelectionSummary on the current
         /// DataContext.
         /// </summary>
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static Control BuildMessageSummaryItem()
         {
-            return new global::Avalonia.Controls.TextBlock
+            return new TextBlock
             {
                 // A path that does not resolve leaves the text empty rather than throwing, so
                 // renaming the property breaks this silently.
-                [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("SelectionSummary")
+                [!TextBlock.TextProperty] = new Binding("SelectionSummary")
             };
         }
 
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static Control BuildIgnitionProperties()
         {
-            return new global::Avalonia.Controls.Border
+            return new Border
             {
                 // Appearance comes from styles that select these class names. Renaming a class
                 // drops its styling.
                 Classes = { "ioFlowProperties" },
-                Child = new global::Avalonia.Controls.StackPanel
+                Child = new StackPanel
                 {
                     Spacing = 6,
                     Children =
                     {
-                        new global::Avalonia.Controls.Border
+                        new Border
                         {
                             Classes = { "settingGroup" },
-                            Child = new global::Avalonia.Controls.TextBlock
+                            Child = new TextBlock
                             {
                                 Classes = { "nodePropertiesTitle" },
-                                [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Title")
+                                [!TextBlock.TextProperty] = new Binding("Title")
                             }
                         },
-                        new global::Avalonia.Controls.Border
+                        new Border
                         {
                             Classes = { "settingGroup" },
-                            Child = new global::Avalonia.Controls.TextBlock
+                            Child = new TextBlock
                             {
                                 // Because this brush is set locally, it takes precedence over
                                 // style setters.
-                                Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(4291871720),
-                                TextWrapping = global::Avalonia.Media.TextWrapping.Wrap,
+                                Foreground = new ImmutableSolidColorBrush(0xFFD0C3E8),
+                                TextWrapping = TextWrapping.Wrap,
                                 Text = "Ignition input source. Connect this node to output channels."
                             }
                         }
@@ -1476,7 +1476,7 @@ public partial class IoFlowTabView : UserControl
     /// One column per available input channel type, so every type sits in a single row and the row
     /// re-splits when the count changes.
     /// </summary>
-    private static Control BuildInputChannelTypePanel()
+    private static Panel BuildInputChannelTypePanel()
     {
         var grid = new UniformGrid();
         grid.Bind(UniformGrid.ColumnsProperty, new Binding("AvailableInputChannelTypes.Count"));
@@ -1500,7 +1500,7 @@ public partial class IoFlowTabView : UserControl
     /// Builds the title, source and live-value groups in that order. Every binding resolves against
     /// the node set as DataContext, so a context without these properties leaves the fields blank.
     /// </summary>
-    private static Control BuildNodeProperties()
+    private static Control BuildMathSourceProperties()
     {
         var root = new Border();
         // Class names are style selectors, so renaming one here drops its styling.
@@ -1565,14 +1565,14 @@ public partial class IoFlowTabView : UserControl
         return root;
     }
 
-    private partial class XamlClosure_6
+    private partial class NodePropertyPanels
     {
         /// <summary>
         /// Builds the properties panel for one rule and returns its root Border. Bindings without
         /// an explicit source resolve against the DataContext that this root inherits, which must
         /// expose Title, Rule, the live texts and the Show and Supports flags.
         /// </summary>
-        public static object Build_16(IServiceProvider serviceProvider)
+        public static Control BuildMathRuleProperties()
         {
             Border CreateGroup()
             {
@@ -1809,9 +1809,9 @@ public partial class IoFlowTabView : UserControl
         }
     }
 
-    private partial class XamlClosure_6
+    private partial class NodePropertyPanels
     {
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static Control BuildCanTxProperties()
         {
             var root = new Border();
             root.Classes.Add("ioFlowProperties");
@@ -1888,7 +1888,7 @@ public partial class IoFlowTabView : UserControl
             messageComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableMessages"));
             messageComboBox.SelectedValueBinding = new Binding("Index");
             messageComboBox.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("SelectedMessageIndex") { Mode = BindingMode.TwoWay });
-            messageComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_10(serviceProvider));
+            messageComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildMessageSummaryItem());
 
             var txModeGroup = new Border();
             content.Children.Add(txModeGroup);
@@ -1913,7 +1913,7 @@ public partial class IoFlowTabView : UserControl
             var periodGroup = new Border();
             content.Children.Add(periodGroup);
             periodGroup.Classes.Add("settingGroup");
-            periodGroup.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("EditIsPeriodic"));
+            periodGroup.Bind(Visual.IsVisibleProperty, new Binding("EditIsPeriodic"));
             var periodPanel = new StackPanel();
             periodGroup.Child = periodPanel;
             periodPanel.Spacing = 6;
@@ -1957,7 +1957,7 @@ public partial class IoFlowTabView : UserControl
             validationText.Foreground = new ImmutableSolidColorBrush(0xFFD7B66B);
             validationText.TextWrapping = TextWrapping.Wrap;
             validationText.Bind(TextBlock.TextProperty, new Binding("ValidationMessage"));
-            validationText.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("HasValidationMessage"));
+            validationText.Bind(Visual.IsVisibleProperty, new Binding("HasValidationMessage"));
 
             var hintText = new TextBlock();
             hintPanel.Children.Add(hintText);
@@ -2164,7 +2164,7 @@ public partial class IoFlowTabView : UserControl
         typeChoice.Classes.Add("segmentedChoice");
         typeChoice.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableInputChannelTypes"));
         typeChoice.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedInputChannelTypeOption") { Mode = BindingMode.TwoWay });
-        typeChoice.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildInputChannelTypePanel());
+        typeChoice.ItemsPanel = new FuncTemplate<Panel?>(() => BuildInputChannelTypePanel());
         typeChoice.ItemTemplate = new FuncDataTemplate<OutputChannelTypeOption>((_, _) => BuildLabelItem());
         var typeTrack = new Border { Child = typeChoice };
         typeTrack.Classes.Add("segmentedTrack");
