@@ -27,7 +27,7 @@ public sealed class CanTxNodeViewModel : IoFlowNodeViewModel
         Point location,
         IReadOnlyList<CustomCanMessage> availableMessages,
         Action<CanTxNodeViewModel, int, int>? messageSelectionChangedAction)
-        : base(BuildTitle(message), location, "#456BA8")
+        : base(BuildTitle(message), location, IoFlowNodePalette.CanTx)
     {
         _message = message;
         _availableMessages = availableMessages;

@@ -29,7 +29,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       int logicNodeId,
       Point location,
       Func<MathRuleNodeViewModel, byte, System.Collections.Generic.IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null) :
-      base($"Logic {logicNodeId}", location, "#D95FC3")
+      base($"Logic {logicNodeId}", location, IoFlowNodePalette.Logic)
    {
       LogicNodeId = logicNodeId;
       // -1 marks a standalone node that has no owner channel rule slot.
@@ -60,7 +60,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       OutputChannel.MathRule rule,
       Point location,
       Func<MathRuleNodeViewModel, byte, System.Collections.Generic.IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null)
-      : base($"CH{ownerChannel.ChannelNumber} Rule {ruleIndex + 1}", location, "#D95FC3")
+      : base($"CH{ownerChannel.ChannelNumber} Rule {ruleIndex + 1}", location, IoFlowNodePalette.Logic)
    {
       // Example: channel 3, rule index 0 gives 301. IDs stay distinct across channels only while
       // ruleIndex is at most 99.

@@ -388,7 +388,7 @@ public sealed class MathSourceNodeViewModel : IoFlowNodeViewModel
         : base(
             title,
             location,
-            operandType == MathOperandType.CanSignal ? "#74E5C0" : "#CBD3E2")
+            operandType == MathOperandType.CanSignal ? IoFlowNodePalette.CanRx : IoFlowNodePalette.SystemValue)
     {
         OperandType = operandType;
         SourceIndex = index;
