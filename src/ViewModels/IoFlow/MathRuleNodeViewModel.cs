@@ -259,7 +259,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
          ? channelError != 0
             ? liveRule.RuntimeError != 0 && ruleResult.StartsWith("Waiting for", StringComparison.Ordinal)
                ? ruleResult + "; output is held off until a frame arrives"
-               : liveRule.RuntimeError != 0 && ruleResult == "CAN signal is inactive for the current multiplex value"
+               : liveRule.RuntimeError != 0 && ruleResult == MathRuntimeDisplayFormatter.InactiveCanSignalMessage
                   ? ruleResult + "; output is held off until the signal is active"
                   : $"Output error {channelError}"
             : liveRule.RuntimeError == 0 && liveRule.Evaluated != 0
