@@ -93,7 +93,9 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
    /// <summary>
    /// Operations 4 to 7 inclusive accept hysteresis thresholds.
    /// </summary>
-   public bool SupportsHysteresis => Rule.Operation >= 4 && Rule.Operation <= 7;
+   public bool SupportsHysteresis =>
+      Rule.Operation >= (byte)OutputChannel.MathOperation.GREATER_THAN
+      && Rule.Operation <= (byte)OutputChannel.MathOperation.LESS_EQUAL;
    public bool IsHysteresisConfigurationEnabled => SupportsHysteresis && Rule.IsHysteresisEnabled;
    public IoFlowConnectorEndpoint OperandAConnector { get; }
    public IoFlowConnectorEndpoint OperandBConnector { get; }
@@ -178,7 +180,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
          // Entry 0 is always the Constant option with type 0 and index 0. A type-0 operand matches
          // it whatever index the rule holds. Any operand with no matching entry ends up with a
          // null selection.
-         var options = new[] { new MathConnectedSourceOption((byte)0, (byte)0, "Constant") }
+         var options = new[] { new MathConnectedSourceOption((byte)OutputChannel.MathOperandType.Constant, 0, "Constant") }
             .Concat(sources)
             .ToArray();
          // The list is replaced only when its contents differ, so identical refreshes do not reset
@@ -188,9 +190,9 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
             ConnectedSourceOptions = options;
          }
          SelectedOperandASource = ConnectedSourceOptions.FirstOrDefault(
-            source => source.Type == Rule.OperandAType && (source.Type == 0 || source.Index == Rule.OperandAIndex));
+            source => source.Type == Rule.OperandAType && (source.Type == (byte)OutputChannel.MathOperandType.Constant || source.Index == Rule.OperandAIndex));
          SelectedOperandBSource = ConnectedSourceOptions.FirstOrDefault(
-            source => source.Type == Rule.OperandBType && (source.Type == 0 || source.Index == Rule.OperandBIndex));
+            source => source.Type == Rule.OperandBType && (source.Type == (byte)OutputChannel.MathOperandType.Constant || source.Index == Rule.OperandBIndex));
       }
       finally
       {
@@ -373,13 +375,14 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
    /// <summary>
    /// For these operations operand B is hidden.
    /// </summary>
-   public static bool IsUnary(byte operation) => operation is 13 or 16 or 17;
+   public static bool IsUnary(byte operation) => (OutputChannel.MathOperation)operation
+      is OutputChannel.MathOperation.NOT or OutputChannel.MathOperation.ABS or OutputChannel.MathOperation.TOGGLE;
 
    public bool ShowOperandB => !IsUnaryOperation;
-   public bool ShowOperandAConstant => Rule.OperandAType == 0;
-   public bool ShowOperandAIndex => Rule.OperandAType != 0;
-   public bool ShowOperandBConstant => ShowOperandB && Rule.OperandBType == 0;
-   public bool ShowOperandBIndex => ShowOperandB && Rule.OperandBType != 0;
+   public bool ShowOperandAConstant => Rule.OperandAType == (byte)OutputChannel.MathOperandType.Constant;
+   public bool ShowOperandAIndex => Rule.OperandAType != (byte)OutputChannel.MathOperandType.Constant;
+   public bool ShowOperandBConstant => ShowOperandB && Rule.OperandBType == (byte)OutputChannel.MathOperandType.Constant;
+   public bool ShowOperandBIndex => ShowOperandB && Rule.OperandBType != (byte)OutputChannel.MathOperandType.Constant;
 
    public bool HasLiveResult => _liveResultsByChannel.Count > 0;
 
@@ -612,9 +615,9 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
 
    private static OutputChannel.MathRule CreateDefaultRule() => new()
    {
-      Operation = 0,
-      OperandAType = 0,
-      OperandBType = 0
+      Operation = (byte)OutputChannel.MathOperation.ADD,
+      OperandAType = (byte)OutputChannel.MathOperandType.Constant,
+      OperandBType = (byte)OutputChannel.MathOperandType.Constant
    };
 
    private readonly record struct MathRuleState(
