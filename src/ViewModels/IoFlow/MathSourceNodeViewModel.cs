@@ -19,7 +19,7 @@ internal static class MathRuntimeDisplayFormatter
         // the PWM duty below.
         if (!float.IsFinite(rootValue))
             return $"Output effect unavailable (invalid result {resultText})";
-        if (outputMode == 1)
+        if (outputMode == (byte)MathOutputModeType.PWM)
         {
             // Midpoints round away from zero before clamping. For example, 42.5 becomes 43%, 150
             // becomes 100% and -3 becomes 0%.
@@ -222,20 +222,20 @@ internal static class MathRuntimeDisplayFormatter
                 label = string.IsNullOrWhiteSpace(canSignal?.Name)
                     ? $"CAN signal {operandIndex + 1}"
                     : canSignal.Name.Trim();
-                // Status 0 is the only status that shows the decoded value. Unknown codes get a
+                // Valid is the only status that shows the decoded value. Unknown codes get a
                 // generic message.
                 value = canSignal == null
                     ? "--"
-                    : canSignal.Status switch
+                    : (CustomCanStatus)canSignal.Status switch
                     {
-                        1 => "CAN signal disabled",
-                        2 => "Waiting for first CAN frame",
-                        3 => "Timed out; waiting for CAN frame",
-                        4 => "Invalid CAN frame",
-                        5 => "CAN signal decode error",
-                        6 => "CAN signal configuration invalid",
-                        7 => "Inactive for the current multiplex value",
-                        0 => FormatWithUnit(canSignal.RuntimeValue, canSignal.Units),
+                        CustomCanStatus.Disabled => "CAN signal disabled",
+                        CustomCanStatus.NotReceived => "Waiting for first CAN frame",
+                        CustomCanStatus.Timeout => "Timed out; waiting for CAN frame",
+                        CustomCanStatus.InvalidFrame => "Invalid CAN frame",
+                        CustomCanStatus.DecodeError => "CAN signal decode error",
+                        CustomCanStatus.InvalidConfig => "CAN signal configuration invalid",
+                        CustomCanStatus.Inactive => "Inactive for the current multiplex value",
+                        CustomCanStatus.Valid => FormatWithUnit(canSignal.RuntimeValue, canSignal.Units),
                         _ => "CAN signal status unavailable"
                     };
                 break;
