@@ -175,13 +175,13 @@ internal static class MathRuntimeDisplayFormatter
             case MathOperandType.Channel:
                 // Channel operands index ChannelsLiveData by position. Only MATH channels (root
                 // value) and PWM channels (set duty) produce a value.
-                OutputChannel? configuredTarget = liveData?.ChannelsLiveData
+                OutputChannel? targetChannel = liveData?.ChannelsLiveData
                     .ElementAtOrDefault(operandIndex);
                 label = $"CH{operandIndex + 1}";
-                value = configuredTarget?.ChanType == OutputChannel.ChannelType.MATH
-                    ? FormatLiveValue(configuredTarget.MathCalculatedRootValue)
-                    : configuredTarget?.IsPWMChannel == true
-                        ? $"{configuredTarget.PWMSetDuty}%"
+                value = targetChannel?.ChanType == OutputChannel.ChannelType.MATH
+                    ? FormatLiveValue(targetChannel.MathCalculatedRootValue)
+                    : targetChannel?.IsPWMChannel == true
+                        ? $"{targetChannel.PWMSetDuty}%"
                         : "--";
                 break;
             case MathOperandType.Rule:
