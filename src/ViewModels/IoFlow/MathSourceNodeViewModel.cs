@@ -471,7 +471,6 @@ public sealed class MathSourceNodeViewModel : IoFlowNodeViewModel
         }
 
         // Every non-CAN operand type is treated as a system value indexed by SourceIndex.
-        float? value = live.SystemParams.GetMathSystemValue((MathSystemValue)SourceIndex);
-        return value.HasValue ? value.Value : null;
+        return live.SystemParams.GetMathSystemValue((MathSystemValue)SourceIndex);
     }
 }
