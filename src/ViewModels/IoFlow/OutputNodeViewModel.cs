@@ -639,7 +639,7 @@ public sealed partial class OutputNodeViewModel : IoFlowNodeViewModel
             return CanTypeOptions;
         }
 
-        if (InputPinCatalog.DIChannelInputPins.Contains(inputPin) || inputPin == 66)
+        if (InputPinCatalog.DIChannelInputPins.Contains(inputPin) || inputPin == InputPinCatalog.IgnitionPin)
         {
             return DigitalTypeOptions;
         }
