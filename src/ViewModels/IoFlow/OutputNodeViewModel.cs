@@ -182,7 +182,7 @@ public sealed partial class OutputNodeViewModel : IoFlowNodeViewModel
         {
             // Names are a fixed three chars. Longer input is cut and shorter input is padded with
             // '\0', so "ABCD" becomes "ABC" and "AB" becomes 'A','B','\0'.
-            var normalized = (value ?? string.Empty);
+            var normalized = value ?? string.Empty;
             if (normalized.Length > 3)
             {
                 normalized = normalized[..3];
@@ -296,7 +296,7 @@ public sealed partial class OutputNodeViewModel : IoFlowNodeViewModel
     public void UpdateLiveState(OutputChannel? liveChannel, OutputChannel? controllerChannel = null)
     {
         var newIsOutputActive = liveChannel is null ? (bool?)null : liveChannel.Enabled != 0;
-        var newErrorFlags = liveChannel?.ErrorFlags ?? (byte)0;
+        var newErrorFlags = liveChannel?.ErrorFlags ?? 0;
         var newControllerHasInputSource = controllerChannel?.HasConfiguredInputSource;
         // The early return needs a known controller config. While controllerChannel is null, every
         // call raises the four status notifications even if nothing differs.
