@@ -10,7 +10,7 @@ namespace Cortex.ViewModels.IoFlow;
 
 public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
 {
-   private readonly Func<MathRuleNodeViewModel, byte, System.Collections.Generic.IReadOnlyList<MathOperandIndexOption>> _operandIndexOptionsProvider;
+   private readonly Func<MathRuleNodeViewModel, byte, IReadOnlyList<MathOperandIndexOption>> _operandIndexOptionsProvider;
    private MathConnectedSourceOption _selectedOperandASource;
    private MathConnectedSourceOption _selectedOperandBSource;
    private MathRuleState _lastValidRuleState;
@@ -23,12 +23,12 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
    private int _sourceOptionsRefreshVersion;
    private readonly Dictionary<int, string> _liveResultsByChannel = new();
    private readonly Dictionary<int, LiveEvaluationDisplay> _liveEvaluationsByChannel = new();
-   private System.Collections.Generic.IReadOnlyList<MathConnectedSourceOption> _connectedSourceOptions = [];
+   private IReadOnlyList<MathConnectedSourceOption> _connectedSourceOptions = [];
 
    public MathRuleNodeViewModel(
       int logicNodeId,
       Point location,
-      Func<MathRuleNodeViewModel, byte, System.Collections.Generic.IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null) :
+      Func<MathRuleNodeViewModel, byte, IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null) :
       base($"Logic {logicNodeId}", location, IoFlowNodePalette.Logic)
    {
       LogicNodeId = logicNodeId;
@@ -59,7 +59,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       int ruleIndex,
       OutputChannel.MathRule rule,
       Point location,
-      Func<MathRuleNodeViewModel, byte, System.Collections.Generic.IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null)
+      Func<MathRuleNodeViewModel, byte, IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null)
       : base($"CH{ownerChannel.ChannelNumber} Rule {ruleIndex + 1}", location, IoFlowNodePalette.Logic)
    {
       // Example: channel 3, rule index 0 gives 301. IDs stay distinct across channels only while
@@ -100,7 +100,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
    public IoFlowConnectorEndpoint OperandAConnector { get; }
    public IoFlowConnectorEndpoint OperandBConnector { get; }
 
-   public System.Collections.Generic.IReadOnlyList<MathConnectedSourceOption> ConnectedSourceOptions
+   public IReadOnlyList<MathConnectedSourceOption> ConnectedSourceOptions
    {
       get => _connectedSourceOptions;
       private set => SetProperty(ref _connectedSourceOptions, value);
@@ -132,7 +132,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       }
    }
 
-   public void RefreshConnectedSources(System.Collections.Generic.IReadOnlyList<MathConnectedSourceOption> sources)
+   public void RefreshConnectedSources(IReadOnlyList<MathConnectedSourceOption> sources)
    {
       // Each call takes a new version number. When this runs from inside an operand source change,
       // applying the list at once would overwrite the selection whose setter is still running, so
@@ -170,7 +170,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       }
    }
 
-   private void ApplyConnectedSources(System.Collections.Generic.IReadOnlyList<MathConnectedSourceOption> sources)
+   private void ApplyConnectedSources(IReadOnlyList<MathConnectedSourceOption> sources)
    {
       // While this flag is set, the SelectedOperand*Source setters only store the value and do not
       // call OperandSourceChangedAction, so re-selecting from the rule never reports a change.
@@ -237,7 +237,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       byte outputMode,
       byte channelError,
       float outputRootValue,
-      System.Collections.Generic.IReadOnlyList<string> consumerLabels,
+      IReadOnlyList<string> consumerLabels,
       string evaluationText,
       string operandAText,
       string operandBText,
@@ -454,8 +454,8 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
                : $"CH{pair.Key}: {select(pair.Value)}"));
    }
 
-   public System.Collections.ObjectModel.ObservableCollection<MathOperandIndexOption> OperandAIndexOptions { get; }
-   public System.Collections.ObjectModel.ObservableCollection<MathOperandIndexOption> OperandBIndexOptions { get; }
+   public ObservableCollection<MathOperandIndexOption> OperandAIndexOptions { get; }
+   public ObservableCollection<MathOperandIndexOption> OperandBIndexOptions { get; }
 
    public MathOperandIndexOption SelectedOperandAIndexOption
    {
@@ -510,7 +510,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       SelectedOperandBIndexOption = OperandBIndexOptions.FirstOrDefault(option => option.Value == Rule.OperandBIndex);
    }
 
-   private static System.Collections.Generic.IReadOnlyList<MathOperandIndexOption> DefaultOperandIndexOptionsProvider(MathRuleNodeViewModel ruleNode, byte operandType)
+   private static IReadOnlyList<MathOperandIndexOption> DefaultOperandIndexOptionsProvider(MathRuleNodeViewModel ruleNode, byte operandType)
    {
       // Returns no options, so both index selections stay null.
       _ = ruleNode;
@@ -519,8 +519,8 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
    }
 
    private static void ReplaceOptions(
-      System.Collections.ObjectModel.ObservableCollection<MathOperandIndexOption> target,
-      System.Collections.Generic.IReadOnlyList<MathOperandIndexOption> source)
+      ObservableCollection<MathOperandIndexOption> target,
+      IReadOnlyList<MathOperandIndexOption> source)
    {
       // The same collection instance is refilled so bindings stay attached. Clearing drops the
       // selected item, so callers select again afterwards.
