@@ -75,7 +75,7 @@ public abstract partial class IoFlowNodeViewModel : ObservableObject
         _ => "Live data not reported for this node",
     };
 
-    public System.Action<IoFlowNodeViewModel, int>? SourceSelectionChangedAction { get; set; }
+    public Action<IoFlowNodeViewModel, int>? SourceSelectionChangedAction { get; set; }
 
     public IReadOnlyList<NodeSourceOption> AvailableSources
     {
@@ -135,16 +135,14 @@ public abstract partial class IoFlowNodeViewModel : ObservableObject
         {
             // Records compare by value, so an identical list keeps the existing instance and
             // raises no change notification.
-            if (!System.Linq.Enumerable.SequenceEqual(AvailableSources, options))
+            if (!AvailableSources.SequenceEqual(options))
             {
                 AvailableSources = options;
             }
 
             // If no option has the requested index, the selection becomes null without invoking
             // the callback.
-            SelectedSource = System.Linq.Enumerable.FirstOrDefault(
-                AvailableSources,
-                option => option.Index == selectedIndex);
+            SelectedSource = AvailableSources.FirstOrDefault(option => option.Index == selectedIndex);
         }
         finally
         {
