@@ -10,7 +10,7 @@ namespace Cortex.ViewModels.IoFlow;
 
 public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
 {
-   private readonly Func<MathRuleNodeViewModel, byte, System.Collections.Generic.IReadOnlyList<MathOperandIndexOption>> _operandIndexOptionsProvider;
+   private readonly Func<MathRuleNodeViewModel, byte, IReadOnlyList<MathOperandIndexOption>> _operandIndexOptionsProvider;
    private MathConnectedSourceOption _selectedOperandASource;
    private MathConnectedSourceOption _selectedOperandBSource;
    private MathRuleState _lastValidRuleState;
@@ -23,13 +23,13 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
    private int _sourceOptionsRefreshVersion;
    private readonly Dictionary<int, string> _liveResultsByChannel = new();
    private readonly Dictionary<int, LiveEvaluationDisplay> _liveEvaluationsByChannel = new();
-   private System.Collections.Generic.IReadOnlyList<MathConnectedSourceOption> _connectedSourceOptions = [];
+   private IReadOnlyList<MathConnectedSourceOption> _connectedSourceOptions = [];
 
    public MathRuleNodeViewModel(
       int logicNodeId,
       Point location,
-      Func<MathRuleNodeViewModel, byte, System.Collections.Generic.IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null) :
-      base($"Logic {logicNodeId}", location, "#D95FC3")
+      Func<MathRuleNodeViewModel, byte, IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null) :
+      base($"Logic {logicNodeId}", location, IoFlowNodePalette.Logic)
    {
       LogicNodeId = logicNodeId;
       // -1 marks a standalone node that has no owner channel rule slot.
@@ -59,8 +59,8 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       int ruleIndex,
       OutputChannel.MathRule rule,
       Point location,
-      Func<MathRuleNodeViewModel, byte, System.Collections.Generic.IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null)
-      : base($"CH{ownerChannel.ChannelNumber} Rule {ruleIndex + 1}", location, "#D95FC3")
+      Func<MathRuleNodeViewModel, byte, IReadOnlyList<MathOperandIndexOption>> operandIndexOptionsProvider = null)
+      : base($"CH{ownerChannel.ChannelNumber} Rule {ruleIndex + 1}", location, IoFlowNodePalette.Logic)
    {
       // Example: channel 3, rule index 0 gives 301. IDs stay distinct across channels only while
       // ruleIndex is at most 99.
@@ -93,12 +93,14 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
    /// <summary>
    /// Operations 4 to 7 inclusive accept hysteresis thresholds.
    /// </summary>
-   public bool SupportsHysteresis => Rule.Operation >= 4 && Rule.Operation <= 7;
+   public bool SupportsHysteresis =>
+      Rule.Operation >= (byte)OutputChannel.MathOperation.GREATER_THAN
+      && Rule.Operation <= (byte)OutputChannel.MathOperation.LESS_EQUAL;
    public bool IsHysteresisConfigurationEnabled => SupportsHysteresis && Rule.IsHysteresisEnabled;
    public IoFlowConnectorEndpoint OperandAConnector { get; }
    public IoFlowConnectorEndpoint OperandBConnector { get; }
 
-   public System.Collections.Generic.IReadOnlyList<MathConnectedSourceOption> ConnectedSourceOptions
+   public IReadOnlyList<MathConnectedSourceOption> ConnectedSourceOptions
    {
       get => _connectedSourceOptions;
       private set => SetProperty(ref _connectedSourceOptions, value);
@@ -130,7 +132,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       }
    }
 
-   public void RefreshConnectedSources(System.Collections.Generic.IReadOnlyList<MathConnectedSourceOption> sources)
+   public void RefreshConnectedSources(IReadOnlyList<MathConnectedSourceOption> sources)
    {
       // Each call takes a new version number. When this runs from inside an operand source change,
       // applying the list at once would overwrite the selection whose setter is still running, so
@@ -168,7 +170,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       }
    }
 
-   private void ApplyConnectedSources(System.Collections.Generic.IReadOnlyList<MathConnectedSourceOption> sources)
+   private void ApplyConnectedSources(IReadOnlyList<MathConnectedSourceOption> sources)
    {
       // While this flag is set, the SelectedOperand*Source setters only store the value and do not
       // call OperandSourceChangedAction, so re-selecting from the rule never reports a change.
@@ -178,7 +180,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
          // Entry 0 is always the Constant option with type 0 and index 0. A type-0 operand matches
          // it whatever index the rule holds. Any operand with no matching entry ends up with a
          // null selection.
-         var options = new[] { new MathConnectedSourceOption((byte)0, (byte)0, "Constant") }
+         var options = new[] { new MathConnectedSourceOption((byte)OutputChannel.MathOperandType.Constant, 0, "Constant") }
             .Concat(sources)
             .ToArray();
          // The list is replaced only when its contents differ, so identical refreshes do not reset
@@ -188,9 +190,9 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
             ConnectedSourceOptions = options;
          }
          SelectedOperandASource = ConnectedSourceOptions.FirstOrDefault(
-            source => source.Type == Rule.OperandAType && (source.Type == 0 || source.Index == Rule.OperandAIndex));
+            source => source.Type == Rule.OperandAType && (source.Type == (byte)OutputChannel.MathOperandType.Constant || source.Index == Rule.OperandAIndex));
          SelectedOperandBSource = ConnectedSourceOptions.FirstOrDefault(
-            source => source.Type == Rule.OperandBType && (source.Type == 0 || source.Index == Rule.OperandBIndex));
+            source => source.Type == Rule.OperandBType && (source.Type == (byte)OutputChannel.MathOperandType.Constant || source.Index == Rule.OperandBIndex));
       }
       finally
       {
@@ -235,7 +237,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       byte outputMode,
       byte channelError,
       float outputRootValue,
-      System.Collections.Generic.IReadOnlyList<string> consumerLabels,
+      IReadOnlyList<string> consumerLabels,
       string evaluationText,
       string operandAText,
       string operandBText,
@@ -259,7 +261,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
          ? channelError != 0
             ? liveRule.RuntimeError != 0 && ruleResult.StartsWith("Waiting for", StringComparison.Ordinal)
                ? ruleResult + "; output is held off until a frame arrives"
-               : liveRule.RuntimeError != 0 && ruleResult == "CAN signal is inactive for the current multiplex value"
+               : liveRule.RuntimeError != 0 && ruleResult == MathRuntimeDisplayFormatter.InactiveCanSignalMessage
                   ? ruleResult + "; output is held off until the signal is active"
                   : $"Output error {channelError}"
             : liveRule.RuntimeError == 0 && liveRule.Evaluated != 0
@@ -373,13 +375,14 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
    /// <summary>
    /// For these operations operand B is hidden.
    /// </summary>
-   public static bool IsUnary(byte operation) => operation is 13 or 16 or 17;
+   public static bool IsUnary(byte operation) => (OutputChannel.MathOperation)operation
+      is OutputChannel.MathOperation.NOT or OutputChannel.MathOperation.ABS or OutputChannel.MathOperation.TOGGLE;
 
    public bool ShowOperandB => !IsUnaryOperation;
-   public bool ShowOperandAConstant => Rule.OperandAType == 0;
-   public bool ShowOperandAIndex => Rule.OperandAType != 0;
-   public bool ShowOperandBConstant => ShowOperandB && Rule.OperandBType == 0;
-   public bool ShowOperandBIndex => ShowOperandB && Rule.OperandBType != 0;
+   public bool ShowOperandAConstant => Rule.OperandAType == (byte)OutputChannel.MathOperandType.Constant;
+   public bool ShowOperandAIndex => Rule.OperandAType != (byte)OutputChannel.MathOperandType.Constant;
+   public bool ShowOperandBConstant => ShowOperandB && Rule.OperandBType == (byte)OutputChannel.MathOperandType.Constant;
+   public bool ShowOperandBIndex => ShowOperandB && Rule.OperandBType != (byte)OutputChannel.MathOperandType.Constant;
 
    public bool HasLiveResult => _liveResultsByChannel.Count > 0;
 
@@ -451,8 +454,8 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
                : $"CH{pair.Key}: {select(pair.Value)}"));
    }
 
-   public System.Collections.ObjectModel.ObservableCollection<MathOperandIndexOption> OperandAIndexOptions { get; }
-   public System.Collections.ObjectModel.ObservableCollection<MathOperandIndexOption> OperandBIndexOptions { get; }
+   public ObservableCollection<MathOperandIndexOption> OperandAIndexOptions { get; }
+   public ObservableCollection<MathOperandIndexOption> OperandBIndexOptions { get; }
 
    public MathOperandIndexOption SelectedOperandAIndexOption
    {
@@ -507,7 +510,7 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
       SelectedOperandBIndexOption = OperandBIndexOptions.FirstOrDefault(option => option.Value == Rule.OperandBIndex);
    }
 
-   private static System.Collections.Generic.IReadOnlyList<MathOperandIndexOption> DefaultOperandIndexOptionsProvider(MathRuleNodeViewModel ruleNode, byte operandType)
+   private static IReadOnlyList<MathOperandIndexOption> DefaultOperandIndexOptionsProvider(MathRuleNodeViewModel ruleNode, byte operandType)
    {
       // Returns no options, so both index selections stay null.
       _ = ruleNode;
@@ -516,8 +519,8 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
    }
 
    private static void ReplaceOptions(
-      System.Collections.ObjectModel.ObservableCollection<MathOperandIndexOption> target,
-      System.Collections.Generic.IReadOnlyList<MathOperandIndexOption> source)
+      ObservableCollection<MathOperandIndexOption> target,
+      IReadOnlyList<MathOperandIndexOption> source)
    {
       // The same collection instance is refilled so bindings stay attached. Clearing drops the
       // selected item, so callers select again afterwards.
@@ -612,9 +615,9 @@ public sealed class MathRuleNodeViewModel : IoFlowNodeViewModel
 
    private static OutputChannel.MathRule CreateDefaultRule() => new()
    {
-      Operation = 0,
-      OperandAType = 0,
-      OperandBType = 0
+      Operation = (byte)OutputChannel.MathOperation.ADD,
+      OperandAType = (byte)OutputChannel.MathOperandType.Constant,
+      OperandBType = (byte)OutputChannel.MathOperandType.Constant
    };
 
    private readonly record struct MathRuleState(

@@ -19,7 +19,7 @@ internal static class MathRuntimeDisplayFormatter
         // the PWM duty below.
         if (!float.IsFinite(rootValue))
             return $"Output effect unavailable (invalid result {resultText})";
-        if (outputMode == 1)
+        if (outputMode == (byte)MathOutputModeType.PWM)
         {
             // Midpoints round away from zero before clamping. For example, 42.5 becomes 43%, 150
             // becomes 100% and -3 becomes 0%.
@@ -175,13 +175,13 @@ internal static class MathRuntimeDisplayFormatter
             case MathOperandType.Channel:
                 // Channel operands index ChannelsLiveData by position. Only MATH channels (root
                 // value) and PWM channels (set duty) produce a value.
-                OutputChannel? configuredTarget = liveData?.ChannelsLiveData
+                OutputChannel? targetChannel = liveData?.ChannelsLiveData
                     .ElementAtOrDefault(operandIndex);
                 label = $"CH{operandIndex + 1}";
-                value = configuredTarget?.ChanType == OutputChannel.ChannelType.MATH
-                    ? FormatLiveValue(configuredTarget.MathCalculatedRootValue)
-                    : configuredTarget?.IsPWMChannel == true
-                        ? $"{configuredTarget.PWMSetDuty}%"
+                value = targetChannel?.ChanType == OutputChannel.ChannelType.MATH
+                    ? FormatLiveValue(targetChannel.MathCalculatedRootValue)
+                    : targetChannel?.IsPWMChannel == true
+                        ? $"{targetChannel.PWMSetDuty}%"
                         : "--";
                 break;
             case MathOperandType.Rule:
@@ -222,20 +222,20 @@ internal static class MathRuntimeDisplayFormatter
                 label = string.IsNullOrWhiteSpace(canSignal?.Name)
                     ? $"CAN signal {operandIndex + 1}"
                     : canSignal.Name.Trim();
-                // Status 0 is the only status that shows the decoded value. Unknown codes get a
+                // Valid is the only status that shows the decoded value. Unknown codes get a
                 // generic message.
                 value = canSignal == null
                     ? "--"
-                    : canSignal.Status switch
+                    : (CustomCanStatus)canSignal.Status switch
                     {
-                        1 => "CAN signal disabled",
-                        2 => "Waiting for first CAN frame",
-                        3 => "Timed out; waiting for CAN frame",
-                        4 => "Invalid CAN frame",
-                        5 => "CAN signal decode error",
-                        6 => "CAN signal configuration invalid",
-                        7 => "Inactive for the current multiplex value",
-                        0 => FormatWithUnit(canSignal.RuntimeValue, canSignal.Units),
+                        CustomCanStatus.Disabled => "CAN signal disabled",
+                        CustomCanStatus.NotReceived => "Waiting for first CAN frame",
+                        CustomCanStatus.Timeout => "Timed out; waiting for CAN frame",
+                        CustomCanStatus.InvalidFrame => "Invalid CAN frame",
+                        CustomCanStatus.DecodeError => "CAN signal decode error",
+                        CustomCanStatus.InvalidConfig => "CAN signal configuration invalid",
+                        CustomCanStatus.Inactive => "Inactive for the current multiplex value",
+                        CustomCanStatus.Valid => FormatWithUnit(canSignal.RuntimeValue, canSignal.Units),
                         _ => "CAN signal status unavailable"
                     };
                 break;
@@ -388,7 +388,7 @@ public sealed class MathSourceNodeViewModel : IoFlowNodeViewModel
         : base(
             title,
             location,
-            operandType == MathOperandType.CanSignal ? "#74E5C0" : "#CBD3E2")
+            operandType == MathOperandType.CanSignal ? IoFlowNodePalette.CanRx : IoFlowNodePalette.SystemValue)
     {
         OperandType = operandType;
         SourceIndex = index;
@@ -471,7 +471,6 @@ public sealed class MathSourceNodeViewModel : IoFlowNodeViewModel
         }
 
         // Every non-CAN operand type is treated as a system value indexed by SourceIndex.
-        float? value = live.SystemParams.GetMathSystemValue((MathSystemValue)SourceIndex);
-        return value.HasValue ? value.Value : null;
+        return live.SystemParams.GetMathSystemValue((MathSystemValue)SourceIndex);
     }
 }
