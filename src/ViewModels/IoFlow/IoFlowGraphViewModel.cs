@@ -1364,7 +1364,6 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         KeepConnectedNodesOnSameCanvas();
     }
 
-        #region Graph style buttons
         public void ApplyNodePositions(IoFlowGraphLayoutSnapshot snapshot)
         {
             // Validation runs before any node is added, so an invalid snapshot leaves the graph
@@ -1393,9 +1392,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
             ApplyNodeLocations(snapshot.ToGraphSnapshot());
         }
-        #endregion
 
-        #region Add buttons
         [RelayCommand]
         private void AddNextDigitalNode()
         {
@@ -1670,9 +1667,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
             NotifyGraphChanged();
         }
-        #endregion
 
-        #region Connect nodes
         [RelayCommand]
         private async Task ConnectSelectedNodes()
         {
@@ -1739,9 +1734,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             UpdateUndoAvailability();
             NotifyGraphChanged();
         }
-        #endregion
 
-        #region Delete connections
         private void SelectConnection(object? parameter)
         {
             IoFlowConnectionViewModel? connection = ExtractConnection(parameter);
@@ -2186,7 +2179,6 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 () => ConnectNodesCoreAsync(source, target, operandA),
                 target as CanTxNodeViewModel);
         }
-        #endregion
 
         /// <summary>
         /// Applies a drawn connection to settings. Every rejected or vetoed path returns before the
