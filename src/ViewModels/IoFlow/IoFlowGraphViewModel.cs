@@ -737,7 +737,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 Nodes.Remove(node);
             }
 
-            int ruleCount = Math.Min((int)channel.MathRuleCount, channel.MathRules.Count);
+            int ruleCount = Math.Min(channel.MathRuleCount, channel.MathRules.Count);
             var kept = Enumerable.Range(0, ruleCount).Where(index => !ruleIndexes.Contains(index)).ToList();
             bool wasApplying = _isApplyingMathRulesFromGraph;
             _isApplyingMathRulesFromGraph = true;
@@ -915,7 +915,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             outputChannel.EnsureMathRuleSlots();
             // The count is clamped to the list length. A MathRuleCount of 5 over 4 rules reads 4,
             // and the loop never indexes past the end.
-            var ruleCount = Math.Min((int)outputChannel.MathRuleCount, outputChannel.MathRules.Count);
+            var ruleCount = Math.Min(outputChannel.MathRuleCount, outputChannel.MathRules.Count);
             for (var i = 0; i < ruleCount; i++)
             {
                 var rule = outputChannel.MathRules[i];
@@ -958,7 +958,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             }
 
             outputChannel.EnsureMathRuleSlots();
-            var ruleCount = Math.Min((int)outputChannel.MathRuleCount, outputChannel.MathRules.Count);
+            var ruleCount = Math.Min(outputChannel.MathRuleCount, outputChannel.MathRules.Count);
             for (var i = 0; i < ruleCount; i++)
             {
                 var rule = outputChannel.MathRules[i];
@@ -1337,18 +1337,18 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         foreach (var node in snapshot.Nodes)
         {
-            var location = node.Kind switch
+            IoFlowNodeViewModel? location = node.Kind switch
             {
-                "Digital" => DigitalNodes.FirstOrDefault(item => item.InputNumber == node.Id) as IoFlowNodeViewModel,
-                "Analogue" => AnalogueNodes.FirstOrDefault(item => item.InputNumber == node.Id) as IoFlowNodeViewModel,
-                "Output" => OutputNodes.FirstOrDefault(item => item.ChannelNumber == node.Id) as IoFlowNodeViewModel,
-                "Can" => CanNodes.FirstOrDefault() as IoFlowNodeViewModel,
-                "CanTx" => CanTxNodes.FirstOrDefault(item => item.MessageIndex == node.Id - 1) as IoFlowNodeViewModel,
-                "Ignition" => IgnitionNodes.FirstOrDefault() as IoFlowNodeViewModel,
-                "Logic" => MathRuleNodes.FirstOrDefault(item => item.IsStandalone && item.LogicNodeId == node.Id) as IoFlowNodeViewModel,
-                "OutputMath" => MathRuleNodes.FirstOrDefault(item => !item.IsStandalone && item.OwnerChannelNumber == node.Id && item.RuleIndex == node.Option) as IoFlowNodeViewModel,
-                "CanRx" => MathSourceNodes.FirstOrDefault(item => item.OperandType == OutputChannel.MathOperandType.CanSignal && item.SourceIndex == node.Id) as IoFlowNodeViewModel,
-                "SystemValue" => MathSourceNodes.FirstOrDefault(item => item.OperandType == OutputChannel.MathOperandType.SystemValue && item.SourceIndex == node.Id) as IoFlowNodeViewModel,
+                "Digital" => DigitalNodes.FirstOrDefault(item => item.InputNumber == node.Id),
+                "Analogue" => AnalogueNodes.FirstOrDefault(item => item.InputNumber == node.Id),
+                "Output" => OutputNodes.FirstOrDefault(item => item.ChannelNumber == node.Id),
+                "Can" => CanNodes.FirstOrDefault(),
+                "CanTx" => CanTxNodes.FirstOrDefault(item => item.MessageIndex == node.Id - 1),
+                "Ignition" => IgnitionNodes.FirstOrDefault(),
+                "Logic" => MathRuleNodes.FirstOrDefault(item => item.IsStandalone && item.LogicNodeId == node.Id),
+                "OutputMath" => MathRuleNodes.FirstOrDefault(item => !item.IsStandalone && item.OwnerChannelNumber == node.Id && item.RuleIndex == node.Option),
+                "CanRx" => MathSourceNodes.FirstOrDefault(item => item.OperandType == OutputChannel.MathOperandType.CanSignal && item.SourceIndex == node.Id),
+                "SystemValue" => MathSourceNodes.FirstOrDefault(item => item.OperandType == OutputChannel.MathOperandType.SystemValue && item.SourceIndex == node.Id),
                 _ => null
             };
 
@@ -1908,7 +1908,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             // The rule count is clamped to the declared count, the rules actually stored and at
             // most 8, so a corrupt MathRuleCount cannot index past MathRules.
             int ruleCount = Math.Clamp(
-                (int)channel.MathRuleCount,
+                channel.MathRuleCount,
                 0,
                 Math.Min(channel.MathRules.Count, 8));
             // visiting holds the rules on the current depth-first path, and visited holds every
@@ -2070,7 +2070,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             }
 
             int ruleCount = Math.Clamp(
-                (int)channel.MathRuleCount,
+                channel.MathRuleCount,
                 0,
                 Math.Min(channel.MathRules.Count, 8));
             // A root rule outside the clamped range means the channel has no usable rule tree.
@@ -3140,7 +3140,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             var liveChannel = liveChannels[index];
             node.UpdateLiveState(liveChannel, ControllerChannels?.ElementAtOrDefault(index));
             node.UpdateLiveCurrent(liveChannel.CurrentValue);
-            node.LiveHistory.Record(now, (double)liveChannel.CurrentValue);
+            node.LiveHistory.Record(now, liveChannel.CurrentValue);
             // When the saved math setup differs from the controller's, the affected rules are only
             // flagged as pending. They keep the results cleared above rather than showing live
             // values for a different configuration.
@@ -3479,7 +3479,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
             // A message index outside the message list gives null, so the signal is treated as not
             // RX.
-            CustomCanMessage? message = _settings?.CustomCanMessagesStaticData.ElementAtOrDefault((int)signal.MessageIndex);
+            CustomCanMessage? message = _settings?.CustomCanMessagesStaticData.ElementAtOrDefault(signal.MessageIndex);
             return message != null && !message.IsTx;
         }
 
@@ -3555,7 +3555,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             }
 
             CustomCanSignal? signal = _settings?.CustomCanSignalsStaticData.FirstOrDefault(signal => signal.Index == index);
-            CustomCanMessage? message = signal != null ? _settings?.CustomCanMessagesStaticData.ElementAtOrDefault((int)signal.MessageIndex) : null;
+            CustomCanMessage? message = signal != null ? _settings?.CustomCanMessagesStaticData.ElementAtOrDefault(signal.MessageIndex) : null;
             // Shown 1-based, so index 0 reads "CAN RX 1". A missing signal or message leaves the
             // name or hex id empty.
             return $"CAN RX {index + 1}: {signal?.Name} (0x{message?.Id:X})";
@@ -4808,7 +4808,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         // The option value is the 0-based list position and the label is 1-based. Trim drops the
         // trailing space when there is no name, giving "CH3" for index 2.
         return _settings.ChannelsStaticData
-            .Select((OutputChannel channel, int index) => new MathOperandIndexOption((byte)index, $"CH{index + 1} {GetChannelNameSuffix(channel)}".Trim()))
+            .Select((channel, index) => new MathOperandIndexOption((byte)index, $"CH{index + 1} {GetChannelNameSuffix(channel)}".Trim()))
             .ToList();
     }
 
@@ -4818,7 +4818,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             return Array.Empty<MathOperandIndexOption>();
 
         return _settings.DigitalInputsStaticData
-            .Select((DigitalInput input) => new MathOperandIndexOption((byte)(input.InputNumber - 1), $"Digital input {input.InputNumber}"))
+            .Select(input => new MathOperandIndexOption((byte)(input.InputNumber - 1), $"Digital input {input.InputNumber}"))
             .ToList();
     }
 
@@ -4828,7 +4828,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             return Array.Empty<MathOperandIndexOption>();
 
         return _settings.AnalogueInputsStaticData
-            .Where((AnalogueInput input) => input.InputNumber > 0 && input.InputNumber <= byte.MaxValue)
+            .Where(input => input.InputNumber > 0 && input.InputNumber <= byte.MaxValue)
             .Select(input => new MathOperandIndexOption((byte)(input.InputNumber - 1), $"Analogue input {input.InputNumber}"))
             .ToList();
     }
