@@ -387,7 +387,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             if (snapshot.NodePositions is null
                 || snapshot.NodePositions.Any(position => position is null)
                 || snapshot.AnalogueInputNodes is { } analogueInputNodes
-                    && (analogueInputNodes.Any(id => id is < 1 or > 8)
+                    && (analogueInputNodes.Any(id => id is < 1 or > DataStructures.AnalogueInputCount)
                         || analogueInputNodes.Distinct().Count() != analogueInputNodes.Count)
                 || !IsCanvasLayoutValid(snapshot.ToGraphSnapshot()))
                 return false;
@@ -756,8 +756,8 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 for (int slot = 0; slot < channel.MathRules.Count; slot++)
                 {
                     var value = slot < values.Count ? values[slot] : default;
-                    int operandA = value.OperandAType == 4 ? kept.IndexOf(value.OperandAIndex) : value.OperandAIndex;
-                    int operandB = value.OperandBType == 4 ? kept.IndexOf(value.OperandBIndex) : value.OperandBIndex;
+                    int operandA = value.OperandAType == (byte)MathOperandType.Rule ? kept.IndexOf(value.OperandAIndex) : value.OperandAIndex;
+                    int operandB = value.OperandBType == (byte)MathOperandType.Rule ? kept.IndexOf(value.OperandBIndex) : value.OperandBIndex;
                     value = operandA < 0
                         ? value with { OperandAType = 0, OperandAIndex = 0, OperandAConstant = 0f }
                         : value with { OperandAIndex = (byte)operandA };
@@ -835,7 +835,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         // Here only messages with TxTrigger below 14 get a node. ApplySnapshot filters with
         // IsConfiguredCanTxMessage instead.
-        foreach (var message in GetCanTxEligibleMessages().Where(message => message.TxTrigger < 14))
+        foreach (var message in GetCanTxEligibleMessages().Where(message => message.TxTrigger < DataStructures.OutputChannelCount))
         {
             Nodes.Add(CreateCanTxNode(message, new Point(1240, 300)));
         }
@@ -878,7 +878,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             return false;
         }
 
-        return _settings.ChannelsStaticData.Any(channel => channel.InputControlPin == 66);
+        return _settings.ChannelsStaticData.Any(channel => channel.InputControlPin == InputPinCatalog.IgnitionPin);
     }
 
     private HashSet<int> GetUsedDigitalInputNumbers()
@@ -1910,7 +1910,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             int ruleCount = Math.Clamp(
                 channel.MathRuleCount,
                 0,
-                Math.Min(channel.MathRules.Count, 8));
+                Math.Min(channel.MathRules.Count, MathRuleSlotCount));
             // visiting holds the rules on the current depth-first path, and visited holds every
             // rule already explored. Meeting a rule that is still in visiting means a loop.
             var visiting = new HashSet<int>();
@@ -1932,12 +1932,12 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 OutputChannel.MathRule rule = channel.MathRules[ruleIndex];
                 // Only type 4 operands are followed as rule references. Indexes at or beyond
                 // ruleCount are ignored rather than treated as a loop.
-                if (rule.OperandAType == 4 && rule.OperandAIndex < ruleCount && Visit(rule.OperandAIndex))
+                if (rule.OperandAType == (byte)MathOperandType.Rule && rule.OperandAIndex < ruleCount && Visit(rule.OperandAIndex))
                 {
                     return true;
                 }
 
-                if (rule.OperandBType == 4 && rule.OperandBIndex < ruleCount && Visit(rule.OperandBIndex))
+                if (rule.OperandBType == (byte)MathOperandType.Rule && rule.OperandBIndex < ruleCount && Visit(rule.OperandBIndex))
                 {
                     return true;
                 }
@@ -2008,11 +2008,11 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                     (ruleNode.Rule.OperandBType, ruleNode.Rule.OperandBIndex)
                 })
                 {
-                    if (operandType == 1 && HasOutputDependencyPath(operandIndex + 1, outputChannelNumber, new HashSet<int>()))
+                    if (operandType == (byte)MathOperandType.Channel && HasOutputDependencyPath(operandIndex + 1, outputChannelNumber, new HashSet<int>()))
                     {
                         return true;
                     }
-                    if (operandType == 4)
+                    if (operandType == (byte)MathOperandType.Rule)
                     {
                         // Standalone rules refer to each other by LogicNodeId, while owned rules
                         // refer to rules of the same owner channel by RuleIndex.
@@ -2072,7 +2072,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             int ruleCount = Math.Clamp(
                 channel.MathRuleCount,
                 0,
-                Math.Min(channel.MathRules.Count, 8));
+                Math.Min(channel.MathRules.Count, MathRuleSlotCount));
             // A root rule outside the clamped range means the channel has no usable rule tree.
             if (channel.MathRootRule >= ruleCount)
             {
@@ -2097,13 +2097,13 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 {
                     // Type 1 operands are passed on as channel numbers after adding one, so a
                     // zero-based index of 0 becomes channel 1.
-                    if (operandType == 1
+                    if (operandType == (byte)MathOperandType.Channel
                         && HasOutputDependencyPath(operandIndex + 1, targetChannelNumber, visitedChannels))
                     {
                         return true;
                     }
 
-                    if (operandType == 4
+                    if (operandType == (byte)MathOperandType.Rule
                         && operandIndex < ruleCount
                         && VisitRule(operandIndex))
                     {
@@ -2304,7 +2304,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 MathConnectedSourceOption? sourceOption = GetSourceOption(targetRule, source);
                 // With no explicit slot, operand A is filled while it is still a constant (type
                 // 0); otherwise operand B is.
-                if (sourceOption == null || !ApplyMathOperand(targetRule, operandA ?? targetRule.Rule.OperandAType == 0, sourceOption))
+                if (sourceOption == null || !ApplyMathOperand(targetRule, operandA ?? targetRule.Rule.OperandAType == (byte)MathOperandType.Constant, sourceOption))
                     return;
             }
             else if (target is CanTxNodeViewModel canTxTarget && source is OutputNodeViewModel canTxSourceOutput)
@@ -2451,11 +2451,11 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             {
                 return source switch
                 {
-                    DigitalInputNodeViewModel digital => operandType == 5 && operandIndex == (byte)(digital.InputNumber - 1),
+                    DigitalInputNodeViewModel digital => operandType == (byte)MathOperandType.DigitalInput && operandIndex == (byte)(digital.InputNumber - 1),
                     AnalogueInputNodeViewModel analogue =>
-                        operandType == 2 && operandIndex == (byte)(analogue.InputNumber - 1),
-                    OutputNodeViewModel output => operandType == 1 && operandIndex == (byte)(output.ChannelNumber - 1),
-                    MathRuleNodeViewModel ruleNode => operandType == 4 &&
+                        operandType == (byte)MathOperandType.AnalogueInput && operandIndex == (byte)(analogue.InputNumber - 1),
+                    OutputNodeViewModel output => operandType == (byte)MathOperandType.Channel && operandIndex == (byte)(output.ChannelNumber - 1),
+                    MathRuleNodeViewModel ruleNode => operandType == (byte)MathOperandType.Rule &&
                         operandIndex == (byte)(standalone || ruleNode.IsStandalone ? ruleNode.LogicNodeId : ruleNode.RuleIndex),
                     CanInputNodeViewModel => false,
                     MathSourceNodeViewModel mathSource => operandType == (byte)mathSource.OperandType && operandIndex == mathSource.SourceIndex,
@@ -2490,7 +2490,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             if (node is IgnitionOnNodeViewModel)
             {
                 // Ignition always reports pin 66, regardless of node data.
-                pin = 66;
+                pin = InputPinCatalog.IgnitionPin;
                 return true;
             }
 
@@ -2684,7 +2684,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             bool result = Visit(rootNode);
             ordered = ruleOrder;
             validationError = visitError;
-            if (!result || ordered.Count == 0 || ordered.Count > 8)
+            if (!result || ordered.Count == 0 || ordered.Count > MathRuleSlotCount)
             {
                 // With no visit error, the failure is the size limit.
                 if (string.IsNullOrEmpty(validationError))
@@ -2736,13 +2736,13 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                     // Operand references of type 4 hold LogicNodeIds on the graph node but slot
                     // indexes on the channel. For example, a reference to node 17 placed at slot 1
                     // becomes 1. A reference not in the chain is left as copied.
-                    if (targetRule.OperandAType == 4 &&
+                    if (targetRule.OperandAType == (byte)MathOperandType.Rule &&
                         ruleIndexByNodeId.TryGetValue(nodeRule.Rule.OperandAIndex, out int operandA))
                     {
                         targetRule.OperandAIndex = (byte)operandA;
                     }
 
-                    if (targetRule.OperandBType == 4 &&
+                    if (targetRule.OperandBType == (byte)MathOperandType.Rule &&
                         ruleIndexByNodeId.TryGetValue(nodeRule.Rule.OperandBIndex, out int operandB))
                     {
                         targetRule.OperandBIndex = (byte)operandB;
@@ -2794,16 +2794,16 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         /// </summary>
         private static IEnumerable<byte> GetRuleDependencies(MathRuleNodeViewModel node)
         {
-            if (node.Rule.OperandAType == 4)
+            if (node.Rule.OperandAType == (byte)MathOperandType.Rule)
                 yield return node.Rule.OperandAIndex;
-            if (node.Rule.OperandBType == 4)
+            if (node.Rule.OperandBType == (byte)MathOperandType.Rule)
                 yield return node.Rule.OperandBIndex;
         }
 
         private static bool UsesRuleIndex(OutputChannel.MathRule rule, int ruleIndex)
         {
-            return (rule.OperandAType == 4 && rule.OperandAIndex == ruleIndex) ||
-                   (rule.OperandBType == 4 && rule.OperandBIndex == ruleIndex);
+            return (rule.OperandAType == (byte)MathOperandType.Rule && rule.OperandAIndex == ruleIndex) ||
+                   (rule.OperandBType == (byte)MathOperandType.Rule && rule.OperandBIndex == ruleIndex);
         }
 
         /// <summary>
@@ -3071,7 +3071,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             return $"LOGIC:{rootLogicNodeId:D4}";
 
         // Pin 66 gets a named key instead of a numbered one.
-        if (outputNode.Channel.InputControlPin == 66)
+        if (outputNode.Channel.InputControlPin == InputPinCatalog.IgnitionPin)
             return "INPUT:IGNITION";
 
         if (outputNode.Channel.InputControlPin != 0)
@@ -3301,7 +3301,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         foreach (var message in settings.CustomCanMessagesStaticData)
         {
-            if (message.TxTrigger >= 14 ||
+            if (message.TxTrigger >= DataStructures.OutputChannelCount ||
                 !IsConfiguredCanTxMessage(message) ||
                 CanTxNodes.Any(node => node.MessageIndex == message.Index))
             {
@@ -4609,7 +4609,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                     InputPinCatalog.DIChannelInputPins[digitalInput.InputNumber - 1],
                 AnalogueInputNodeViewModel analogueInput =>
                     InputPinCatalog.ANAChannelInputPins[analogueInput.InputNumber - 1],
-                IgnitionOnNodeViewModel => (byte)66,
+                IgnitionOnNodeViewModel => InputPinCatalog.IgnitionPin,
                 _ => (byte)0,
             };
             if (removedInputPin != 0 && _settings is not null)
@@ -4682,7 +4682,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             }
             else if (inputNode is IgnitionOnNodeViewModel)
             {
-                diInputNodeByPin[66] = inputNode;
+                diInputNodeByPin[InputPinCatalog.IgnitionPin] = inputNode;
             }
         }
 
