@@ -554,7 +554,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         /// <summary>
         /// Tries the points of a 20-unit grid around preferred, nearest first, and takes the first
         /// one whose box keeps clear of every node and drawn wire. The lists default to the
-        /// selected canvas. With preferRightColumnWhenBelowCC, a spot below the lowest output node
+        /// selected canvas. With preferRightColumnWhenBelowOutputs, a spot below the lowest output node
         /// costs one node width more, so spots beside the outputs win over stacking below them.
         /// </summary>
         Point FindNearestAvailableSpawnLocation(
@@ -563,7 +563,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             double height,
             IReadOnlyList<IoFlowNodeViewModel>? nodes = null,
             IReadOnlyList<IoFlowConnectionViewModel>? connections = null,
-            bool preferRightColumnWhenBelowCC = false)
+            bool preferRightColumnWhenBelowOutputs = false)
         {
             nodes ??= Nodes.Where(node => node.CanvasId == SelectedCanvas.Id).ToList();
             connections ??= Connections.Where(connection => connection.Source.Node.CanvasId == SelectedCanvas.Id
@@ -576,7 +576,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             // Wires the view has not laid out yet have both anchors at the origin and are skipped.
             var wires = connections.Select(connection => (connection.Source.Anchor, connection.Target.Anchor))
                 .Where(wire => wire.Item1 != default || wire.Item2 != default).ToList();
-            double belowOutputs = preferRightColumnWhenBelowCC
+            double belowOutputs = preferRightColumnWhenBelowOutputs
                 ? nodes.OfType<OutputNodeViewModel>().Select(node => node.Location.Y + EstimateNodeSize(node).Height)
                     .DefaultIfEmpty(double.PositiveInfinity).Max()
                 : double.PositiveInfinity;
@@ -1273,7 +1273,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         // The prior value is restored in finally, so a throw or a nested call leaves the flag as
         // it was.
-        var previousFlag = _isApplyingMathRulesFromGraph;
+        var wasApplying = _isApplyingMathRulesFromGraph;
         _isApplyingMathRulesFromGraph = true;
         try
         {
@@ -1303,7 +1303,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         }
         finally
         {
-            _isApplyingMathRulesFromGraph = previousFlag;
+            _isApplyingMathRulesFromGraph = wasApplying;
         }
 
         // A root mapping is kept only if both the output node and the standalone logic node exist
@@ -1337,7 +1337,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         foreach (var node in snapshot.Nodes)
         {
-            IoFlowNodeViewModel? location = node.Kind switch
+            IoFlowNodeViewModel? matchingNode = node.Kind switch
             {
                 "Digital" => DigitalNodes.FirstOrDefault(item => item.InputNumber == node.Id),
                 "Analogue" => AnalogueNodes.FirstOrDefault(item => item.InputNumber == node.Id),
@@ -1352,10 +1352,10 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 _ => null
             };
 
-            if (location is not null)
+            if (matchingNode is not null)
             {
-                location.CanvasId = node.CanvasId;
-                location.Location = new Point(node.X, node.Y);
+                matchingNode.CanvasId = node.CanvasId;
+                matchingNode.Location = new Point(node.X, node.Y);
             }
         }
 
@@ -1879,9 +1879,9 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                         && !IsOutputSourceUsedByTargetLogicTree(ownerOutput.ChannelNumber, ruleTarget)
                         && !WouldCreateOutputDependencyCycle(ruleTarget, ownerOutput.ChannelNumber),
                     MathRuleNodeViewModel sourceRule => CanConnectMathRules(sourceRule, ruleTarget),
-                    MathSourceNodeViewModel chain => chain.OperandType == OutputChannel.MathOperandType.SystemValue
+                    MathSourceNodeViewModel mathSource => mathSource.OperandType == OutputChannel.MathOperandType.SystemValue
                         || (_settings?.CustomCanSignalsStaticData.Any(signal =>
-                            signal.Index == chain.SourceIndex && IsCanRxSignal(signal)) ?? false),
+                            signal.Index == mathSource.SourceIndex && IsCanRxSignal(signal)) ?? false),
                     _ => false
                 };
             }
@@ -3394,10 +3394,10 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             OutputNodeViewModel? outputNode = OutputNodes.FirstOrDefault(node => node.ChannelNumber == channel.ChannelNumber);
             if (outputNode == null)
             {
-                var ccLocation = useSpawnLocation ? ConsumeNextNodeSpawnLocation(new Point(830, 50), 310, 500) : new Point(830, 50);
+                var location = useSpawnLocation ? ConsumeNextNodeSpawnLocation(new Point(830, 50), 310, 500) : new Point(830, 50);
                 outputNode = new OutputNodeViewModel(
                     channel,
-                    ccLocation,
+                    location,
                     _settings?.AnalogueInputsStaticData ?? new ObservableCollection<AnalogueInput>(),
                     _settings?.ChannelsStaticData ?? new ObservableCollection<OutputChannel>(),
                     TrySelectOutputChannel) { CanvasId = canvasId ?? SelectedCanvas.Id };
@@ -3429,7 +3429,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 // Starts left of the output node by its width plus a gap. For an output at X=830
                 // and a 280-wide rule, that is X=430, then nudged to the nearest free spot.
                 ruleNode.Location = new Point(outputNode.Location.X - size.Width - 120, outputNode.Location.Y);
-                ruleNode.Location = FindNearestAvailableSpawnLocation(ruleNode.Location, size.Width, size.Height, preferRightColumnWhenBelowCC: true);
+                ruleNode.Location = FindNearestAvailableSpawnLocation(ruleNode.Location, size.Width, size.Height, preferRightColumnWhenBelowOutputs: true);
                 Nodes.Add(ruleNode);
             }
         }
@@ -3678,7 +3678,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         private void AddAtAvailableLocation(IoFlowNodeViewModel node)
         {
             NodeSize size = EstimateNodeSize(node);
-            node.Location = FindNearestAvailableSpawnLocation(node.Location, size.Width, size.Height, preferRightColumnWhenBelowCC: true);
+            node.Location = FindNearestAvailableSpawnLocation(node.Location, size.Width, size.Height, preferRightColumnWhenBelowOutputs: true);
             Nodes.Add(node);
         }
 
@@ -3711,9 +3711,9 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 return;
             }
 
-            IoFlowConnectorEndpoint target_connector = operandA ? target.OperandAConnector : target.OperandBConnector;
+            IoFlowConnectorEndpoint targetConnector = operandA ? target.OperandAConnector : target.OperandBConnector;
 
-            desiredConnections.Add(new IoFlowConnectionViewModel(source.OutputConnector, target_connector, "Operand " + (operandA ? "A" : "B")));
+            desiredConnections.Add(new IoFlowConnectionViewModel(source.OutputConnector, targetConnector, "Operand " + (operandA ? "A" : "B")));
         }
 
         private void RefreshMathSourceSelectors()
@@ -4665,7 +4665,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         // Keyed by physical pin, so digital, analogue and ignition nodes share one key space, and
         // a later node with the same pin replaces an earlier one.
-        var diInputNodeByPin = new Dictionary<byte, IoFlowNodeViewModel>();
+        var inputNodeByPin = new Dictionary<byte, IoFlowNodeViewModel>();
         foreach (var inputNode in Nodes)
         {
             if (inputNode is DigitalInputNodeViewModel digitalInput &&
@@ -4673,16 +4673,16 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             {
                 // InputNumber is 1-based and the range check keeps the index in bounds:
                 // InputNumber 1 reads DIChannelInputPins[0].
-                diInputNodeByPin[InputPinCatalog.DIChannelInputPins[digitalInput.InputNumber - 1]] = digitalInput;
+                inputNodeByPin[InputPinCatalog.DIChannelInputPins[digitalInput.InputNumber - 1]] = digitalInput;
             }
             else if (inputNode is AnalogueInputNodeViewModel analogueInput &&
                      analogueInput.InputNumber >= 1 && analogueInput.InputNumber <= InputPinCatalog.ANAChannelInputPins.Length)
             {
-                diInputNodeByPin[InputPinCatalog.ANAChannelInputPins[analogueInput.InputNumber - 1]] = analogueInput;
+                inputNodeByPin[InputPinCatalog.ANAChannelInputPins[analogueInput.InputNumber - 1]] = analogueInput;
             }
             else if (inputNode is IgnitionOnNodeViewModel)
             {
-                diInputNodeByPin[InputPinCatalog.IgnitionPin] = inputNode;
+                inputNodeByPin[InputPinCatalog.IgnitionPin] = inputNode;
             }
         }
 
@@ -4706,9 +4706,9 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
             // A valid pin with no matching node on the canvas is kept in the settings but draws no
             // link.
-            if (channelPin != 0 && diInputNodeByPin.TryGetValue(channelPin, out var digitalSource))
+            if (channelPin != 0 && inputNodeByPin.TryGetValue(channelPin, out var inputSource))
             {
-                AddConnection(desiredConnections, digitalSource, outputNode, $"{InputPinCatalog.GetLabelForPin(channelPin)} → OUT {outputNode.Channel.ChannelNumber}");
+                AddConnection(desiredConnections, inputSource, outputNode, $"{InputPinCatalog.GetLabelForPin(channelPin)} → OUT {outputNode.Channel.ChannelNumber}");
             }
             else if (outputNode.Channel.ChanType == OutputChannel.ChannelType.CAN ||
                      outputNode.Channel.ChanType == OutputChannel.ChannelType.CAN_PWM)
