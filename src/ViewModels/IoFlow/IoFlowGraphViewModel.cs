@@ -19,8 +19,8 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 {
     public const int MaximumCanvasCount = 20;
     private bool _restoringCanvasLayout;
-     Cortex.Models.DataStructures? _settings;
-     Cortex.Models.DataStructures? _live;
+     DataStructures? _settings;
+     DataStructures? _live;
         bool _isApplyingMathRulesFromGraph;
         public bool UseControllerConfigurationValues { get; set; }
         public IReadOnlyList<OutputChannel>? ControllerChannels { get; set; }
@@ -2155,7 +2155,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 return connection;
             }
 
-            if (value is Nodify.Avalonia.Connections.Connection nodifyConnection
+            if (value is Connection nodifyConnection
                 && nodifyConnection.DataContext is IoFlowConnectionViewModel nodifyConnectionViewModel)
             {
                 return nodifyConnectionViewModel;
@@ -2867,7 +2867,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         [RelayCommand]
         private void AutoArrangeNodes()
         {
-            Dictionary<IoFlowNodeViewModel, Avalonia.Point> beforePositions = CaptureNodeLocations();
+            Dictionary<IoFlowNodeViewModel, Point> beforePositions = CaptureNodeLocations();
             if (_settings != null)
                 RebuildConnections(_settings);
 
@@ -3448,9 +3448,8 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         {
             get
             {
-                DataStructures? settings = _settings;
-                return settings != null &&
-                    settings.CustomCanSignalsStaticData.Any(signal =>
+                return _settings != null &&
+                    _settings.CustomCanSignalsStaticData.Any(signal =>
                         IsCanRxSignal(signal) &&
                         !MathSourceNodes.Any(node =>
                             node.OperandType == OutputChannel.MathOperandType.CanSignal &&
