@@ -19,8 +19,8 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 {
     public const int MaximumCanvasCount = 20;
     private bool _restoringCanvasLayout;
-     Cortex.Models.DataStructures? _settings;
-     Cortex.Models.DataStructures? _live;
+     DataStructures? _settings;
+     DataStructures? _live;
         bool _isApplyingMathRulesFromGraph;
         public bool UseControllerConfigurationValues { get; set; }
         public IReadOnlyList<OutputChannel>? ControllerChannels { get; set; }
@@ -387,7 +387,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             if (snapshot.NodePositions is null
                 || snapshot.NodePositions.Any(position => position is null)
                 || snapshot.AnalogueInputNodes is { } analogueInputNodes
-                    && (analogueInputNodes.Any(id => id is < 1 or > 8)
+                    && (analogueInputNodes.Any(id => id is < 1 or > DataStructures.AnalogueInputCount)
                         || analogueInputNodes.Distinct().Count() != analogueInputNodes.Count)
                 || !IsCanvasLayoutValid(snapshot.ToGraphSnapshot()))
                 return false;
@@ -554,7 +554,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         /// <summary>
         /// Tries the points of a 20-unit grid around preferred, nearest first, and takes the first
         /// one whose box keeps clear of every node and drawn wire. The lists default to the
-        /// selected canvas. With preferRightColumnWhenBelowCC, a spot below the lowest output node
+        /// selected canvas. With preferRightColumnWhenBelowOutputs, a spot below the lowest output node
         /// costs one node width more, so spots beside the outputs win over stacking below them.
         /// </summary>
         Point FindNearestAvailableSpawnLocation(
@@ -563,7 +563,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             double height,
             IReadOnlyList<IoFlowNodeViewModel>? nodes = null,
             IReadOnlyList<IoFlowConnectionViewModel>? connections = null,
-            bool preferRightColumnWhenBelowCC = false)
+            bool preferRightColumnWhenBelowOutputs = false)
         {
             nodes ??= Nodes.Where(node => node.CanvasId == SelectedCanvas.Id).ToList();
             connections ??= Connections.Where(connection => connection.Source.Node.CanvasId == SelectedCanvas.Id
@@ -576,7 +576,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             // Wires the view has not laid out yet have both anchors at the origin and are skipped.
             var wires = connections.Select(connection => (connection.Source.Anchor, connection.Target.Anchor))
                 .Where(wire => wire.Item1 != default || wire.Item2 != default).ToList();
-            double belowOutputs = preferRightColumnWhenBelowCC
+            double belowOutputs = preferRightColumnWhenBelowOutputs
                 ? nodes.OfType<OutputNodeViewModel>().Select(node => node.Location.Y + EstimateNodeSize(node).Height)
                     .DefaultIfEmpty(double.PositiveInfinity).Max()
                 : double.PositiveInfinity;
@@ -737,7 +737,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 Nodes.Remove(node);
             }
 
-            int ruleCount = Math.Min((int)channel.MathRuleCount, channel.MathRules.Count);
+            int ruleCount = Math.Min(channel.MathRuleCount, channel.MathRules.Count);
             var kept = Enumerable.Range(0, ruleCount).Where(index => !ruleIndexes.Contains(index)).ToList();
             bool wasApplying = _isApplyingMathRulesFromGraph;
             _isApplyingMathRulesFromGraph = true;
@@ -756,8 +756,8 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 for (int slot = 0; slot < channel.MathRules.Count; slot++)
                 {
                     var value = slot < values.Count ? values[slot] : default;
-                    int operandA = value.OperandAType == 4 ? kept.IndexOf(value.OperandAIndex) : value.OperandAIndex;
-                    int operandB = value.OperandBType == 4 ? kept.IndexOf(value.OperandBIndex) : value.OperandBIndex;
+                    int operandA = value.OperandAType == (byte)MathOperandType.Rule ? kept.IndexOf(value.OperandAIndex) : value.OperandAIndex;
+                    int operandB = value.OperandBType == (byte)MathOperandType.Rule ? kept.IndexOf(value.OperandBIndex) : value.OperandBIndex;
                     value = operandA < 0
                         ? value with { OperandAType = 0, OperandAIndex = 0, OperandAConstant = 0f }
                         : value with { OperandAIndex = (byte)operandA };
@@ -835,7 +835,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         // Here only messages with TxTrigger below 14 get a node. ApplySnapshot filters with
         // IsConfiguredCanTxMessage instead.
-        foreach (var message in GetCanTxEligibleMessages().Where(message => message.TxTrigger < 14))
+        foreach (var message in GetCanTxEligibleMessages().Where(message => message.TxTrigger < DataStructures.OutputChannelCount))
         {
             Nodes.Add(CreateCanTxNode(message, new Point(1240, 300)));
         }
@@ -878,7 +878,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             return false;
         }
 
-        return _settings.ChannelsStaticData.Any(channel => channel.InputControlPin == 66);
+        return _settings.ChannelsStaticData.Any(channel => channel.InputControlPin == InputPinCatalog.IgnitionPin);
     }
 
     private HashSet<int> GetUsedDigitalInputNumbers()
@@ -915,7 +915,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             outputChannel.EnsureMathRuleSlots();
             // The count is clamped to the list length. A MathRuleCount of 5 over 4 rules reads 4,
             // and the loop never indexes past the end.
-            var ruleCount = Math.Min((int)outputChannel.MathRuleCount, outputChannel.MathRules.Count);
+            var ruleCount = Math.Min(outputChannel.MathRuleCount, outputChannel.MathRules.Count);
             for (var i = 0; i < ruleCount; i++)
             {
                 var rule = outputChannel.MathRules[i];
@@ -958,7 +958,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             }
 
             outputChannel.EnsureMathRuleSlots();
-            var ruleCount = Math.Min((int)outputChannel.MathRuleCount, outputChannel.MathRules.Count);
+            var ruleCount = Math.Min(outputChannel.MathRuleCount, outputChannel.MathRules.Count);
             for (var i = 0; i < ruleCount; i++)
             {
                 var rule = outputChannel.MathRules[i];
@@ -1273,7 +1273,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         // The prior value is restored in finally, so a throw or a nested call leaves the flag as
         // it was.
-        var previousFlag = _isApplyingMathRulesFromGraph;
+        var wasApplying = _isApplyingMathRulesFromGraph;
         _isApplyingMathRulesFromGraph = true;
         try
         {
@@ -1303,7 +1303,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         }
         finally
         {
-            _isApplyingMathRulesFromGraph = previousFlag;
+            _isApplyingMathRulesFromGraph = wasApplying;
         }
 
         // A root mapping is kept only if both the output node and the standalone logic node exist
@@ -1337,25 +1337,25 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         foreach (var node in snapshot.Nodes)
         {
-            var location = node.Kind switch
+            IoFlowNodeViewModel? matchingNode = node.Kind switch
             {
-                "Digital" => DigitalNodes.FirstOrDefault(item => item.InputNumber == node.Id) as IoFlowNodeViewModel,
-                "Analogue" => AnalogueNodes.FirstOrDefault(item => item.InputNumber == node.Id) as IoFlowNodeViewModel,
-                "Output" => OutputNodes.FirstOrDefault(item => item.ChannelNumber == node.Id) as IoFlowNodeViewModel,
-                "Can" => CanNodes.FirstOrDefault() as IoFlowNodeViewModel,
-                "CanTx" => CanTxNodes.FirstOrDefault(item => item.MessageIndex == node.Id - 1) as IoFlowNodeViewModel,
-                "Ignition" => IgnitionNodes.FirstOrDefault() as IoFlowNodeViewModel,
-                "Logic" => MathRuleNodes.FirstOrDefault(item => item.IsStandalone && item.LogicNodeId == node.Id) as IoFlowNodeViewModel,
-                "OutputMath" => MathRuleNodes.FirstOrDefault(item => !item.IsStandalone && item.OwnerChannelNumber == node.Id && item.RuleIndex == node.Option) as IoFlowNodeViewModel,
-                "CanRx" => MathSourceNodes.FirstOrDefault(item => item.OperandType == OutputChannel.MathOperandType.CanSignal && item.SourceIndex == node.Id) as IoFlowNodeViewModel,
-                "SystemValue" => MathSourceNodes.FirstOrDefault(item => item.OperandType == OutputChannel.MathOperandType.SystemValue && item.SourceIndex == node.Id) as IoFlowNodeViewModel,
+                "Digital" => DigitalNodes.FirstOrDefault(item => item.InputNumber == node.Id),
+                "Analogue" => AnalogueNodes.FirstOrDefault(item => item.InputNumber == node.Id),
+                "Output" => OutputNodes.FirstOrDefault(item => item.ChannelNumber == node.Id),
+                "Can" => CanNodes.FirstOrDefault(),
+                "CanTx" => CanTxNodes.FirstOrDefault(item => item.MessageIndex == node.Id - 1),
+                "Ignition" => IgnitionNodes.FirstOrDefault(),
+                "Logic" => MathRuleNodes.FirstOrDefault(item => item.IsStandalone && item.LogicNodeId == node.Id),
+                "OutputMath" => MathRuleNodes.FirstOrDefault(item => !item.IsStandalone && item.OwnerChannelNumber == node.Id && item.RuleIndex == node.Option),
+                "CanRx" => MathSourceNodes.FirstOrDefault(item => item.OperandType == OutputChannel.MathOperandType.CanSignal && item.SourceIndex == node.Id),
+                "SystemValue" => MathSourceNodes.FirstOrDefault(item => item.OperandType == OutputChannel.MathOperandType.SystemValue && item.SourceIndex == node.Id),
                 _ => null
             };
 
-            if (location is not null)
+            if (matchingNode is not null)
             {
-                location.CanvasId = node.CanvasId;
-                location.Location = new Point(node.X, node.Y);
+                matchingNode.CanvasId = node.CanvasId;
+                matchingNode.Location = new Point(node.X, node.Y);
             }
         }
 
@@ -1364,7 +1364,6 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         KeepConnectedNodesOnSameCanvas();
     }
 
-        #region Graph style buttons
         public void ApplyNodePositions(IoFlowGraphLayoutSnapshot snapshot)
         {
             // Validation runs before any node is added, so an invalid snapshot leaves the graph
@@ -1393,9 +1392,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
             ApplyNodeLocations(snapshot.ToGraphSnapshot());
         }
-        #endregion
 
-        #region Add buttons
         [RelayCommand]
         private void AddNextDigitalNode()
         {
@@ -1670,9 +1667,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
             NotifyGraphChanged();
         }
-        #endregion
 
-        #region Connect nodes
         [RelayCommand]
         private async Task ConnectSelectedNodes()
         {
@@ -1739,9 +1734,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             UpdateUndoAvailability();
             NotifyGraphChanged();
         }
-        #endregion
 
-        #region Delete connections
         private void SelectConnection(object? parameter)
         {
             IoFlowConnectionViewModel? connection = ExtractConnection(parameter);
@@ -1886,9 +1879,9 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                         && !IsOutputSourceUsedByTargetLogicTree(ownerOutput.ChannelNumber, ruleTarget)
                         && !WouldCreateOutputDependencyCycle(ruleTarget, ownerOutput.ChannelNumber),
                     MathRuleNodeViewModel sourceRule => CanConnectMathRules(sourceRule, ruleTarget),
-                    MathSourceNodeViewModel chain => chain.OperandType == OutputChannel.MathOperandType.SystemValue
+                    MathSourceNodeViewModel mathSource => mathSource.OperandType == OutputChannel.MathOperandType.SystemValue
                         || (_settings?.CustomCanSignalsStaticData.Any(signal =>
-                            signal.Index == chain.SourceIndex && IsCanRxSignal(signal)) ?? false),
+                            signal.Index == mathSource.SourceIndex && IsCanRxSignal(signal)) ?? false),
                     _ => false
                 };
             }
@@ -1915,9 +1908,9 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             // The rule count is clamped to the declared count, the rules actually stored and at
             // most 8, so a corrupt MathRuleCount cannot index past MathRules.
             int ruleCount = Math.Clamp(
-                (int)channel.MathRuleCount,
+                channel.MathRuleCount,
                 0,
-                Math.Min(channel.MathRules.Count, 8));
+                Math.Min(channel.MathRules.Count, MathRuleSlotCount));
             // visiting holds the rules on the current depth-first path, and visited holds every
             // rule already explored. Meeting a rule that is still in visiting means a loop.
             var visiting = new HashSet<int>();
@@ -1939,12 +1932,12 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 OutputChannel.MathRule rule = channel.MathRules[ruleIndex];
                 // Only type 4 operands are followed as rule references. Indexes at or beyond
                 // ruleCount are ignored rather than treated as a loop.
-                if (rule.OperandAType == 4 && rule.OperandAIndex < ruleCount && Visit(rule.OperandAIndex))
+                if (rule.OperandAType == (byte)MathOperandType.Rule && rule.OperandAIndex < ruleCount && Visit(rule.OperandAIndex))
                 {
                     return true;
                 }
 
-                if (rule.OperandBType == 4 && rule.OperandBIndex < ruleCount && Visit(rule.OperandBIndex))
+                if (rule.OperandBType == (byte)MathOperandType.Rule && rule.OperandBIndex < ruleCount && Visit(rule.OperandBIndex))
                 {
                     return true;
                 }
@@ -2015,11 +2008,11 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                     (ruleNode.Rule.OperandBType, ruleNode.Rule.OperandBIndex)
                 })
                 {
-                    if (operandType == 1 && HasOutputDependencyPath(operandIndex + 1, outputChannelNumber, new HashSet<int>()))
+                    if (operandType == (byte)MathOperandType.Channel && HasOutputDependencyPath(operandIndex + 1, outputChannelNumber, new HashSet<int>()))
                     {
                         return true;
                     }
-                    if (operandType == 4)
+                    if (operandType == (byte)MathOperandType.Rule)
                     {
                         // Standalone rules refer to each other by LogicNodeId, while owned rules
                         // refer to rules of the same owner channel by RuleIndex.
@@ -2077,9 +2070,9 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             }
 
             int ruleCount = Math.Clamp(
-                (int)channel.MathRuleCount,
+                channel.MathRuleCount,
                 0,
-                Math.Min(channel.MathRules.Count, 8));
+                Math.Min(channel.MathRules.Count, MathRuleSlotCount));
             // A root rule outside the clamped range means the channel has no usable rule tree.
             if (channel.MathRootRule >= ruleCount)
             {
@@ -2104,13 +2097,13 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 {
                     // Type 1 operands are passed on as channel numbers after adding one, so a
                     // zero-based index of 0 becomes channel 1.
-                    if (operandType == 1
+                    if (operandType == (byte)MathOperandType.Channel
                         && HasOutputDependencyPath(operandIndex + 1, targetChannelNumber, visitedChannels))
                     {
                         return true;
                     }
 
-                    if (operandType == 4
+                    if (operandType == (byte)MathOperandType.Rule
                         && operandIndex < ruleCount
                         && VisitRule(operandIndex))
                     {
@@ -2162,7 +2155,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 return connection;
             }
 
-            if (value is Nodify.Avalonia.Connections.Connection nodifyConnection
+            if (value is Connection nodifyConnection
                 && nodifyConnection.DataContext is IoFlowConnectionViewModel nodifyConnectionViewModel)
             {
                 return nodifyConnectionViewModel;
@@ -2186,7 +2179,6 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 () => ConnectNodesCoreAsync(source, target, operandA),
                 target as CanTxNodeViewModel);
         }
-        #endregion
 
         /// <summary>
         /// Applies a drawn connection to settings. Every rejected or vetoed path returns before the
@@ -2312,7 +2304,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 MathConnectedSourceOption? sourceOption = GetSourceOption(targetRule, source);
                 // With no explicit slot, operand A is filled while it is still a constant (type
                 // 0); otherwise operand B is.
-                if (sourceOption == null || !ApplyMathOperand(targetRule, operandA ?? targetRule.Rule.OperandAType == 0, sourceOption))
+                if (sourceOption == null || !ApplyMathOperand(targetRule, operandA ?? targetRule.Rule.OperandAType == (byte)MathOperandType.Constant, sourceOption))
                     return;
             }
             else if (target is CanTxNodeViewModel canTxTarget && source is OutputNodeViewModel canTxSourceOutput)
@@ -2459,11 +2451,11 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             {
                 return source switch
                 {
-                    DigitalInputNodeViewModel digital => operandType == 5 && operandIndex == (byte)(digital.InputNumber - 1),
+                    DigitalInputNodeViewModel digital => operandType == (byte)MathOperandType.DigitalInput && operandIndex == (byte)(digital.InputNumber - 1),
                     AnalogueInputNodeViewModel analogue =>
-                        operandType == 2 && operandIndex == (byte)(analogue.InputNumber - 1),
-                    OutputNodeViewModel output => operandType == 1 && operandIndex == (byte)(output.ChannelNumber - 1),
-                    MathRuleNodeViewModel ruleNode => operandType == 4 &&
+                        operandType == (byte)MathOperandType.AnalogueInput && operandIndex == (byte)(analogue.InputNumber - 1),
+                    OutputNodeViewModel output => operandType == (byte)MathOperandType.Channel && operandIndex == (byte)(output.ChannelNumber - 1),
+                    MathRuleNodeViewModel ruleNode => operandType == (byte)MathOperandType.Rule &&
                         operandIndex == (byte)(standalone || ruleNode.IsStandalone ? ruleNode.LogicNodeId : ruleNode.RuleIndex),
                     CanInputNodeViewModel => false,
                     MathSourceNodeViewModel mathSource => operandType == (byte)mathSource.OperandType && operandIndex == mathSource.SourceIndex,
@@ -2498,7 +2490,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             if (node is IgnitionOnNodeViewModel)
             {
                 // Ignition always reports pin 66, regardless of node data.
-                pin = 66;
+                pin = InputPinCatalog.IgnitionPin;
                 return true;
             }
 
@@ -2692,7 +2684,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             bool result = Visit(rootNode);
             ordered = ruleOrder;
             validationError = visitError;
-            if (!result || ordered.Count == 0 || ordered.Count > 8)
+            if (!result || ordered.Count == 0 || ordered.Count > MathRuleSlotCount)
             {
                 // With no visit error, the failure is the size limit.
                 if (string.IsNullOrEmpty(validationError))
@@ -2744,13 +2736,13 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                     // Operand references of type 4 hold LogicNodeIds on the graph node but slot
                     // indexes on the channel. For example, a reference to node 17 placed at slot 1
                     // becomes 1. A reference not in the chain is left as copied.
-                    if (targetRule.OperandAType == 4 &&
+                    if (targetRule.OperandAType == (byte)MathOperandType.Rule &&
                         ruleIndexByNodeId.TryGetValue(nodeRule.Rule.OperandAIndex, out int operandA))
                     {
                         targetRule.OperandAIndex = (byte)operandA;
                     }
 
-                    if (targetRule.OperandBType == 4 &&
+                    if (targetRule.OperandBType == (byte)MathOperandType.Rule &&
                         ruleIndexByNodeId.TryGetValue(nodeRule.Rule.OperandBIndex, out int operandB))
                     {
                         targetRule.OperandBIndex = (byte)operandB;
@@ -2802,16 +2794,16 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         /// </summary>
         private static IEnumerable<byte> GetRuleDependencies(MathRuleNodeViewModel node)
         {
-            if (node.Rule.OperandAType == 4)
+            if (node.Rule.OperandAType == (byte)MathOperandType.Rule)
                 yield return node.Rule.OperandAIndex;
-            if (node.Rule.OperandBType == 4)
+            if (node.Rule.OperandBType == (byte)MathOperandType.Rule)
                 yield return node.Rule.OperandBIndex;
         }
 
         private static bool UsesRuleIndex(OutputChannel.MathRule rule, int ruleIndex)
         {
-            return (rule.OperandAType == 4 && rule.OperandAIndex == ruleIndex) ||
-                   (rule.OperandBType == 4 && rule.OperandBIndex == ruleIndex);
+            return (rule.OperandAType == (byte)MathOperandType.Rule && rule.OperandAIndex == ruleIndex) ||
+                   (rule.OperandBType == (byte)MathOperandType.Rule && rule.OperandBIndex == ruleIndex);
         }
 
         /// <summary>
@@ -2875,7 +2867,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         [RelayCommand]
         private void AutoArrangeNodes()
         {
-            Dictionary<IoFlowNodeViewModel, Avalonia.Point> beforePositions = CaptureNodeLocations();
+            Dictionary<IoFlowNodeViewModel, Point> beforePositions = CaptureNodeLocations();
             if (_settings != null)
                 RebuildConnections(_settings);
 
@@ -3079,7 +3071,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             return $"LOGIC:{rootLogicNodeId:D4}";
 
         // Pin 66 gets a named key instead of a numbered one.
-        if (outputNode.Channel.InputControlPin == 66)
+        if (outputNode.Channel.InputControlPin == InputPinCatalog.IgnitionPin)
             return "INPUT:IGNITION";
 
         if (outputNode.Channel.InputControlPin != 0)
@@ -3148,7 +3140,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             var liveChannel = liveChannels[index];
             node.UpdateLiveState(liveChannel, ControllerChannels?.ElementAtOrDefault(index));
             node.UpdateLiveCurrent(liveChannel.CurrentValue);
-            node.LiveHistory.Record(now, (double)liveChannel.CurrentValue);
+            node.LiveHistory.Record(now, liveChannel.CurrentValue);
             // When the saved math setup differs from the controller's, the affected rules are only
             // flagged as pending. They keep the results cleared above rather than showing live
             // values for a different configuration.
@@ -3309,7 +3301,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         foreach (var message in settings.CustomCanMessagesStaticData)
         {
-            if (message.TxTrigger >= 14 ||
+            if (message.TxTrigger >= DataStructures.OutputChannelCount ||
                 !IsConfiguredCanTxMessage(message) ||
                 CanTxNodes.Any(node => node.MessageIndex == message.Index))
             {
@@ -3402,10 +3394,10 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             OutputNodeViewModel? outputNode = OutputNodes.FirstOrDefault(node => node.ChannelNumber == channel.ChannelNumber);
             if (outputNode == null)
             {
-                var ccLocation = useSpawnLocation ? ConsumeNextNodeSpawnLocation(new Point(830, 50), 310, 500) : new Point(830, 50);
+                var location = useSpawnLocation ? ConsumeNextNodeSpawnLocation(new Point(830, 50), 310, 500) : new Point(830, 50);
                 outputNode = new OutputNodeViewModel(
                     channel,
-                    ccLocation,
+                    location,
                     _settings?.AnalogueInputsStaticData ?? new ObservableCollection<AnalogueInput>(),
                     _settings?.ChannelsStaticData ?? new ObservableCollection<OutputChannel>(),
                     TrySelectOutputChannel) { CanvasId = canvasId ?? SelectedCanvas.Id };
@@ -3437,7 +3429,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 // Starts left of the output node by its width plus a gap. For an output at X=830
                 // and a 280-wide rule, that is X=430, then nudged to the nearest free spot.
                 ruleNode.Location = new Point(outputNode.Location.X - size.Width - 120, outputNode.Location.Y);
-                ruleNode.Location = FindNearestAvailableSpawnLocation(ruleNode.Location, size.Width, size.Height, preferRightColumnWhenBelowCC: true);
+                ruleNode.Location = FindNearestAvailableSpawnLocation(ruleNode.Location, size.Width, size.Height, preferRightColumnWhenBelowOutputs: true);
                 Nodes.Add(ruleNode);
             }
         }
@@ -3456,9 +3448,8 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         {
             get
             {
-                DataStructures? settings = _settings;
-                return settings != null &&
-                    settings.CustomCanSignalsStaticData.Any(signal =>
+                return _settings != null &&
+                    _settings.CustomCanSignalsStaticData.Any(signal =>
                         IsCanRxSignal(signal) &&
                         !MathSourceNodes.Any(node =>
                             node.OperandType == OutputChannel.MathOperandType.CanSignal &&
@@ -3487,7 +3478,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
             // A message index outside the message list gives null, so the signal is treated as not
             // RX.
-            CustomCanMessage? message = _settings?.CustomCanMessagesStaticData.ElementAtOrDefault((int)signal.MessageIndex);
+            CustomCanMessage? message = _settings?.CustomCanMessagesStaticData.ElementAtOrDefault(signal.MessageIndex);
             return message != null && !message.IsTx;
         }
 
@@ -3563,7 +3554,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             }
 
             CustomCanSignal? signal = _settings?.CustomCanSignalsStaticData.FirstOrDefault(signal => signal.Index == index);
-            CustomCanMessage? message = signal != null ? _settings?.CustomCanMessagesStaticData.ElementAtOrDefault((int)signal.MessageIndex) : null;
+            CustomCanMessage? message = signal != null ? _settings?.CustomCanMessagesStaticData.ElementAtOrDefault(signal.MessageIndex) : null;
             // Shown 1-based, so index 0 reads "CAN RX 1". A missing signal or message leaves the
             // name or hex id empty.
             return $"CAN RX {index + 1}: {signal?.Name} (0x{message?.Id:X})";
@@ -3686,7 +3677,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         private void AddAtAvailableLocation(IoFlowNodeViewModel node)
         {
             NodeSize size = EstimateNodeSize(node);
-            node.Location = FindNearestAvailableSpawnLocation(node.Location, size.Width, size.Height, preferRightColumnWhenBelowCC: true);
+            node.Location = FindNearestAvailableSpawnLocation(node.Location, size.Width, size.Height, preferRightColumnWhenBelowOutputs: true);
             Nodes.Add(node);
         }
 
@@ -3719,9 +3710,9 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                 return;
             }
 
-            IoFlowConnectorEndpoint target_connector = operandA ? target.OperandAConnector : target.OperandBConnector;
+            IoFlowConnectorEndpoint targetConnector = operandA ? target.OperandAConnector : target.OperandBConnector;
 
-            desiredConnections.Add(new IoFlowConnectionViewModel(source.OutputConnector, target_connector, "Operand " + (operandA ? "A" : "B")));
+            desiredConnections.Add(new IoFlowConnectionViewModel(source.OutputConnector, targetConnector, "Operand " + (operandA ? "A" : "B")));
         }
 
         private void RefreshMathSourceSelectors()
@@ -4617,7 +4608,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
                     InputPinCatalog.DIChannelInputPins[digitalInput.InputNumber - 1],
                 AnalogueInputNodeViewModel analogueInput =>
                     InputPinCatalog.ANAChannelInputPins[analogueInput.InputNumber - 1],
-                IgnitionOnNodeViewModel => (byte)66,
+                IgnitionOnNodeViewModel => InputPinCatalog.IgnitionPin,
                 _ => (byte)0,
             };
             if (removedInputPin != 0 && _settings is not null)
@@ -4673,7 +4664,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
         // Keyed by physical pin, so digital, analogue and ignition nodes share one key space, and
         // a later node with the same pin replaces an earlier one.
-        var diInputNodeByPin = new Dictionary<byte, IoFlowNodeViewModel>();
+        var inputNodeByPin = new Dictionary<byte, IoFlowNodeViewModel>();
         foreach (var inputNode in Nodes)
         {
             if (inputNode is DigitalInputNodeViewModel digitalInput &&
@@ -4681,16 +4672,16 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             {
                 // InputNumber is 1-based and the range check keeps the index in bounds:
                 // InputNumber 1 reads DIChannelInputPins[0].
-                diInputNodeByPin[InputPinCatalog.DIChannelInputPins[digitalInput.InputNumber - 1]] = digitalInput;
+                inputNodeByPin[InputPinCatalog.DIChannelInputPins[digitalInput.InputNumber - 1]] = digitalInput;
             }
             else if (inputNode is AnalogueInputNodeViewModel analogueInput &&
                      analogueInput.InputNumber >= 1 && analogueInput.InputNumber <= InputPinCatalog.ANAChannelInputPins.Length)
             {
-                diInputNodeByPin[InputPinCatalog.ANAChannelInputPins[analogueInput.InputNumber - 1]] = analogueInput;
+                inputNodeByPin[InputPinCatalog.ANAChannelInputPins[analogueInput.InputNumber - 1]] = analogueInput;
             }
             else if (inputNode is IgnitionOnNodeViewModel)
             {
-                diInputNodeByPin[66] = inputNode;
+                inputNodeByPin[InputPinCatalog.IgnitionPin] = inputNode;
             }
         }
 
@@ -4714,9 +4705,9 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
 
             // A valid pin with no matching node on the canvas is kept in the settings but draws no
             // link.
-            if (channelPin != 0 && diInputNodeByPin.TryGetValue(channelPin, out var digitalSource))
+            if (channelPin != 0 && inputNodeByPin.TryGetValue(channelPin, out var inputSource))
             {
-                AddConnection(desiredConnections, digitalSource, outputNode, $"{InputPinCatalog.GetLabelForPin(channelPin)} → OUT {outputNode.Channel.ChannelNumber}");
+                AddConnection(desiredConnections, inputSource, outputNode, $"{InputPinCatalog.GetLabelForPin(channelPin)} → OUT {outputNode.Channel.ChannelNumber}");
             }
             else if (outputNode.Channel.ChanType == OutputChannel.ChannelType.CAN ||
                      outputNode.Channel.ChanType == OutputChannel.ChannelType.CAN_PWM)
@@ -4816,7 +4807,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
         // The option value is the 0-based list position and the label is 1-based. Trim drops the
         // trailing space when there is no name, giving "CH3" for index 2.
         return _settings.ChannelsStaticData
-            .Select((OutputChannel channel, int index) => new MathOperandIndexOption((byte)index, $"CH{index + 1} {GetChannelNameSuffix(channel)}".Trim()))
+            .Select((channel, index) => new MathOperandIndexOption((byte)index, $"CH{index + 1} {GetChannelNameSuffix(channel)}".Trim()))
             .ToList();
     }
 
@@ -4826,7 +4817,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             return Array.Empty<MathOperandIndexOption>();
 
         return _settings.DigitalInputsStaticData
-            .Select((DigitalInput input) => new MathOperandIndexOption((byte)(input.InputNumber - 1), $"Digital input {input.InputNumber}"))
+            .Select(input => new MathOperandIndexOption((byte)(input.InputNumber - 1), $"Digital input {input.InputNumber}"))
             .ToList();
     }
 
@@ -4836,7 +4827,7 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             return Array.Empty<MathOperandIndexOption>();
 
         return _settings.AnalogueInputsStaticData
-            .Where((AnalogueInput input) => input.InputNumber > 0 && input.InputNumber <= byte.MaxValue)
+            .Where(input => input.InputNumber > 0 && input.InputNumber <= byte.MaxValue)
             .Select(input => new MathOperandIndexOption((byte)(input.InputNumber - 1), $"Analogue input {input.InputNumber}"))
             .ToList();
     }
