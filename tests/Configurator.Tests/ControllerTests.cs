@@ -202,6 +202,25 @@ public sealed class ControllerTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task LiveValuesReachALogicRuleWiredToAnOutput()
+    {
+        MainWindowViewModel vm = await ConnectedWindowAsync();
+        IoFlowGraphViewModel graph = vm.IoFlowGraph;
+        graph.AddNextDigitalNodeCommand.Execute(null);
+        graph.AddLogicNodeCommand.Execute(null);
+        MathRuleNodeViewModel rule = graph.MathRuleNodes.Single();
+        await graph.ConnectNodes(graph.DigitalNodes.Single(), rule);
+        await graph.ConnectNodes(rule, graph.OutputNodes.Single(node => node.ChannelNumber == 2));
+        Assert.True(await vm.SaveToControllerAsync());
+
+        await vm.RefreshLiveDataAsync();
+
+        Assert.Equal(OutputChannel.ChannelType.MATH, _controller.Stored.ChannelsStaticData[1].ChanType);
+        Assert.False(vm.HasIoFlowControllerMismatchWarning);
+        Assert.True(rule.HasLiveResult);
+    }
+
+    [AvaloniaFact]
     public async Task TheMismatchWarningShowsAfterAnUnsavedEditAndClearsAfterSaving()
     {
         MainWindowViewModel vm = await ConnectedWindowAsync();

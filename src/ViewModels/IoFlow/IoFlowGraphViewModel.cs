@@ -3165,10 +3165,10 @@ public sealed partial class IoFlowGraphViewModel : ObservableObject
             if (liveChannel.ChanType != OutputChannel.ChannelType.MATH)
                 continue;
 
-            var ownedRules = MathRuleNodes.Where(rule => rule.IsStandalone).ToArray();
+            var ownedRules = MathRuleNodes.Where(rule => rule.OwnerChannelNumber == node.ChannelNumber).ToArray();
             foreach (var ownedRule in ownedRules)
             {
-                // Standalone rules are indexed by RuleIndex straight into the channel's MathRules,
+                // A channel's own rules are indexed by RuleIndex straight into its MathRules,
                 // which is why the slot mapper passed below is the identity.
                 var usedRules = ownedRules
                     .Where(candidate => candidate.RuleIndex != ownedRule.RuleIndex &&
