@@ -192,73 +192,73 @@ namespace Cortex.Services
                 int channelCount = Math.Min(target.ChannelsStaticData.Count, snapshot.Channels.Count);
                 for (int i = 0; i < channelCount; i++)
                 {
-                    OutputChannel target_channel = target.ChannelsStaticData[i];
-                    OutputChannelSnapshot source_channel = snapshot.Channels[i];
+                    OutputChannel targetChannel = target.ChannelsStaticData[i];
+                    OutputChannelSnapshot sourceChannel = snapshot.Channels[i];
 
-                    target_channel.ChanType = source_channel.ChanType ?? target_channel.ChanType;
-                    target_channel.Category = source_channel.Category ?? target_channel.Category;
-                    target_channel.PWMSetDuty = source_channel.PWMSetDuty ?? target_channel.PWMSetDuty;
+                    targetChannel.ChanType = sourceChannel.ChanType ?? targetChannel.ChanType;
+                    targetChannel.Category = sourceChannel.Category ?? targetChannel.Category;
+                    targetChannel.PWMSetDuty = sourceChannel.PWMSetDuty ?? targetChannel.PWMSetDuty;
 
                     // Names are stored as three chars: "Fan1" becomes ['F','a','n'], and "A"
                     // becomes ['A','\0','\0'], which is saved again as "A".
-                    if (source_channel.Name is not null)
-                        target_channel.Name = ToFixedName(source_channel.Name);
+                    if (sourceChannel.Name is not null)
+                        targetChannel.Name = ToFixedName(sourceChannel.Name);
 
-                    target_channel.CurrentThresholdHigh =
-                        source_channel.CurrentThresholdHigh ?? target_channel.CurrentThresholdHigh;
-                    target_channel.CurrentThresholdLow =
-                        source_channel.CurrentThresholdLow ?? target_channel.CurrentThresholdLow;
-                    target_channel.RetryCount = source_channel.RetryCount ?? target_channel.RetryCount;
-                    target_channel.InrushDelay = source_channel.InrushDelay ?? target_channel.InrushDelay;
-                    target_channel.InrushCurrentLimit =
-                        source_channel.InrushCurrentLimit ?? target_channel.InrushCurrentLimit;
-                    target_channel.MultiChannel = source_channel.MultiChannel ?? target_channel.MultiChannel;
-                    target_channel.GroupNumber = source_channel.GroupNumber ?? target_channel.GroupNumber;
-                    target_channel.ControlPin = source_channel.ControlPin ?? target_channel.ControlPin;
-                    target_channel.CurrentSensePin = source_channel.CurrentSensePin ?? target_channel.CurrentSensePin;
+                    targetChannel.CurrentThresholdHigh =
+                        sourceChannel.CurrentThresholdHigh ?? targetChannel.CurrentThresholdHigh;
+                    targetChannel.CurrentThresholdLow =
+                        sourceChannel.CurrentThresholdLow ?? targetChannel.CurrentThresholdLow;
+                    targetChannel.RetryCount = sourceChannel.RetryCount ?? targetChannel.RetryCount;
+                    targetChannel.InrushDelay = sourceChannel.InrushDelay ?? targetChannel.InrushDelay;
+                    targetChannel.InrushCurrentLimit =
+                        sourceChannel.InrushCurrentLimit ?? targetChannel.InrushCurrentLimit;
+                    targetChannel.MultiChannel = sourceChannel.MultiChannel ?? targetChannel.MultiChannel;
+                    targetChannel.GroupNumber = sourceChannel.GroupNumber ?? targetChannel.GroupNumber;
+                    targetChannel.ControlPin = sourceChannel.ControlPin ?? targetChannel.ControlPin;
+                    targetChannel.CurrentSensePin = sourceChannel.CurrentSensePin ?? targetChannel.CurrentSensePin;
                     // The numeric pin wins, and the label is used only when the pin is absent.
                     // Files from BuildSnapshot carry both. A label that does not parse leaves the
                     // pin unchanged, but ValidateSnapshot has already rejected such labels.
-                    if (source_channel.InputControlPin.HasValue)
+                    if (sourceChannel.InputControlPin.HasValue)
                     {
-                        target_channel.InputControlPin = source_channel.InputControlPin.Value;
+                        targetChannel.InputControlPin = sourceChannel.InputControlPin.Value;
                     }
-                    else if (!string.IsNullOrWhiteSpace(source_channel.InputControlLabel) &&
-                             InputPinCatalog.TryParseLabel(source_channel.InputControlLabel) is byte parsed)
+                    else if (!string.IsNullOrWhiteSpace(sourceChannel.InputControlLabel) &&
+                             InputPinCatalog.TryParseLabel(sourceChannel.InputControlLabel) is byte parsed)
                     {
-                        target_channel.InputControlPin = parsed;
+                        targetChannel.InputControlPin = parsed;
                     }
-                    target_channel.SetImportedThresholds(source_channel.OnThreshold, source_channel.OffThreshold);
-                    target_channel.ScaleMin = source_channel.ScaleMin ?? target_channel.ScaleMin;
-                    target_channel.ScaleMax = source_channel.ScaleMax ?? target_channel.ScaleMax;
-                    target_channel.PWMMin = source_channel.PWMMin ?? target_channel.PWMMin;
-                    target_channel.PWMMax = source_channel.PWMMax ?? target_channel.PWMMax;
-                    target_channel.SoftStartEnabled =
-                        source_channel.SoftStartEnabled ?? target_channel.SoftStartEnabled;
-                    target_channel.SoftStartTime = source_channel.SoftStartTime ?? target_channel.SoftStartTime;
-                    target_channel.SoftStopEnabled = source_channel.SoftStopEnabled ?? target_channel.SoftStopEnabled;
-                    target_channel.SoftStopTime = source_channel.SoftStopTime ?? target_channel.SoftStopTime;
-                    target_channel.IntermittentOnTime =
-                        source_channel.IntermittentOnTime ?? target_channel.IntermittentOnTime;
-                    target_channel.IntermittentOffTime =
-                        source_channel.IntermittentOffTime ?? target_channel.IntermittentOffTime;
-                    target_channel.MathRuleCount = source_channel.MathRuleCount ?? target_channel.MathRuleCount;
-                    target_channel.MathRootRule = source_channel.MathRootRule ?? target_channel.MathRootRule;
+                    targetChannel.SetImportedThresholds(sourceChannel.OnThreshold, sourceChannel.OffThreshold);
+                    targetChannel.ScaleMin = sourceChannel.ScaleMin ?? targetChannel.ScaleMin;
+                    targetChannel.ScaleMax = sourceChannel.ScaleMax ?? targetChannel.ScaleMax;
+                    targetChannel.PWMMin = sourceChannel.PWMMin ?? targetChannel.PWMMin;
+                    targetChannel.PWMMax = sourceChannel.PWMMax ?? targetChannel.PWMMax;
+                    targetChannel.SoftStartEnabled =
+                        sourceChannel.SoftStartEnabled ?? targetChannel.SoftStartEnabled;
+                    targetChannel.SoftStartTime = sourceChannel.SoftStartTime ?? targetChannel.SoftStartTime;
+                    targetChannel.SoftStopEnabled = sourceChannel.SoftStopEnabled ?? targetChannel.SoftStopEnabled;
+                    targetChannel.SoftStopTime = sourceChannel.SoftStopTime ?? targetChannel.SoftStopTime;
+                    targetChannel.IntermittentOnTime =
+                        sourceChannel.IntermittentOnTime ?? targetChannel.IntermittentOnTime;
+                    targetChannel.IntermittentOffTime =
+                        sourceChannel.IntermittentOffTime ?? targetChannel.IntermittentOffTime;
+                    targetChannel.MathRuleCount = sourceChannel.MathRuleCount ?? targetChannel.MathRuleCount;
+                    targetChannel.MathRootRule = sourceChannel.MathRootRule ?? targetChannel.MathRootRule;
                     // Unlike the other fields, a missing value does not keep the target's value;
                     // it resets to 0xFF. BuildSnapshot writes 0xFF as null and JsonOptions omits
                     // nulls, so 0xFF round-trips as an absent property.
-                    target_channel.MathFollowChannel = source_channel.MathFollowChannel ?? 0xFF;
-                    target_channel.MathOutputMode = source_channel.MathOutputMode ?? target_channel.MathOutputMode;
+                    targetChannel.MathFollowChannel = sourceChannel.MathFollowChannel ?? 0xFF;
+                    targetChannel.MathOutputMode = sourceChannel.MathOutputMode ?? targetChannel.MathOutputMode;
                     // Called before MathRules is indexed below. Only the first eight source rules
                     // are copied, and target rules past the source count keep their values.
-                    target_channel.EnsureMathRuleSlots();
-                    if (source_channel.MathRules is not null)
+                    targetChannel.EnsureMathRuleSlots();
+                    if (sourceChannel.MathRules is not null)
                     {
-                        int ruleCount = Math.Min(8, source_channel.MathRules.Count);
+                        int ruleCount = Math.Min(8, sourceChannel.MathRules.Count);
                         for (int ruleIndex = 0; ruleIndex < ruleCount; ruleIndex++)
                         {
-                            OutputChannel.MathRule targetRule = target_channel.MathRules[ruleIndex];
-                            MathRuleSnapshot sourceRule = source_channel.MathRules[ruleIndex];
+                            OutputChannel.MathRule targetRule = targetChannel.MathRules[ruleIndex];
+                            MathRuleSnapshot sourceRule = sourceChannel.MathRules[ruleIndex];
                             targetRule.Operation = sourceRule.Operation ?? targetRule.Operation;
                             targetRule.HysteresisEnabled = sourceRule.HysteresisEnabled ?? targetRule.HysteresisEnabled;
                             targetRule.OnThreshold = sourceRule.OnThreshold ?? targetRule.OnThreshold;
@@ -271,27 +271,27 @@ namespace Cortex.Services
                             targetRule.OperandBConstant = sourceRule.OperandBConstant ?? targetRule.OperandBConstant;
                         }
                     }
-                    target_channel.DelayedOn = source_channel.DelayedOn ?? target_channel.DelayedOn;
-                    target_channel.DelayedOnTime = source_channel.DelayedOnTime ?? target_channel.DelayedOnTime;
+                    targetChannel.DelayedOn = sourceChannel.DelayedOn ?? targetChannel.DelayedOn;
+                    targetChannel.DelayedOnTime = sourceChannel.DelayedOnTime ?? targetChannel.DelayedOnTime;
 
                     // Any one of the three delayed-off fields marks the file as using the current
                     // schema. Only files with none of them fall back to the legacy RunOn fields.
-                    bool hasNewOffSchema = source_channel.DelayedOff is not null
-                        || source_channel.DelayedOffTime is not null
-                        || source_channel.DelayedOffTrigger is not null;
+                    bool hasNewOffSchema = sourceChannel.DelayedOff is not null
+                        || sourceChannel.DelayedOffTime is not null
+                        || sourceChannel.DelayedOffTrigger is not null;
 
-                    target_channel.DelayedOff = source_channel.DelayedOff ?? target_channel.DelayedOff;
-                    target_channel.DelayedOffTime = source_channel.DelayedOffTime ?? target_channel.DelayedOffTime;
-                    target_channel.DelayedOffTrigger = source_channel.DelayedOffTrigger ?? target_channel.DelayedOffTrigger;
+                    targetChannel.DelayedOff = sourceChannel.DelayedOff ?? targetChannel.DelayedOff;
+                    targetChannel.DelayedOffTime = sourceChannel.DelayedOffTime ?? targetChannel.DelayedOffTime;
+                    targetChannel.DelayedOffTrigger = sourceChannel.DelayedOffTrigger ?? targetChannel.DelayedOffTrigger;
 
                     // This runs after the three assignments above, so a nonzero legacy RunOn
                     // overrides the target's current delayed-off settings.
                     if (!hasNewOffSchema)
-                        ApplyLegacyRunOnFallback(target_channel, source_channel);
+                        ApplyLegacyRunOnFallback(targetChannel, sourceChannel);
 
                     // Called last so it sees the final delay values, including any legacy
                     // fallback.
-                    target_channel.RefreshDelayUiUnitsFromStoredValues();
+                    targetChannel.RefreshDelayUiUnitsFromStoredValues();
                 }
             }
 
@@ -301,11 +301,11 @@ namespace Cortex.Services
                 int digitalCount = Math.Min(target.DigitalInputsStaticData.Count, snapshot.DigitalInputs.Count);
                 for (int i = 0; i < digitalCount; i++)
                 {
-                    DigitalInput target_input = target.DigitalInputsStaticData[i];
-                    DigitalInputSnapshot source_input = snapshot.DigitalInputs[i];
+                    DigitalInput targetInput = target.DigitalInputsStaticData[i];
+                    DigitalInputSnapshot sourceInput = snapshot.DigitalInputs[i];
 
-                    target_input.InputNumber = source_input.InputNumber ?? target_input.InputNumber;
-                    target_input.IsActiveHigh = source_input.IsActiveHigh ?? target_input.IsActiveHigh;
+                    targetInput.InputNumber = sourceInput.InputNumber ?? targetInput.InputNumber;
+                    targetInput.IsActiveHigh = sourceInput.IsActiveHigh ?? targetInput.IsActiveHigh;
                 }
             }
 
@@ -315,25 +315,25 @@ namespace Cortex.Services
                 int analogueCount = Math.Min(target.AnalogueInputsStaticData.Count, snapshot.AnalogueInputs.Count);
                 for (int i = 0; i < analogueCount; i++)
                 {
-                    AnalogueInput target_input = target.AnalogueInputsStaticData[i];
-                    AnalogueInputSnapshot source_input = snapshot.AnalogueInputs[i];
+                    AnalogueInput targetInput = target.AnalogueInputsStaticData[i];
+                    AnalogueInputSnapshot sourceInput = snapshot.AnalogueInputs[i];
 
-                    target_input.InputNumber = source_input.InputNumber ?? target_input.InputNumber;
-                    target_input.ChanType = source_input.ChanType ?? target_input.ChanType;
-                    target_input.Units = source_input.Units ?? target_input.Units;
-                    target_input.CalibrationPoints = source_input.CalibrationPoints ?? target_input.CalibrationPoints;
-                    target_input.PullUpEnable = source_input.PullUpEnable ?? target_input.PullUpEnable;
-                    target_input.PullDownEnable = source_input.PullDownEnable ?? target_input.PullDownEnable;
-                    target_input.CalibrationVolt1 = source_input.CalibrationVolt1 ?? target_input.CalibrationVolt1;
-                    target_input.CalibrationValue1 = source_input.CalibrationValue1 ?? target_input.CalibrationValue1;
-                    target_input.CalibrationVolt2 = source_input.CalibrationVolt2 ?? target_input.CalibrationVolt2;
-                    target_input.CalibrationValue2 = source_input.CalibrationValue2 ?? target_input.CalibrationValue2;
-                    target_input.CalibrationVolt3 = source_input.CalibrationVolt3 ?? target_input.CalibrationVolt3;
-                    target_input.CalibrationValue3 = source_input.CalibrationValue3 ?? target_input.CalibrationValue3;
-                    target_input.ConfigRangeMin = source_input.ConfigRangeMin ?? target_input.ConfigRangeMin;
-                    target_input.ConfigRangeMax = source_input.ConfigRangeMax ?? target_input.ConfigRangeMax;
-                    target_input.NtcBeta = source_input.NTCBeta ?? target_input.NtcBeta;
-                    target_input.NtcNominalResistance = source_input.NTCNominalResistance ?? target_input.NtcNominalResistance;
+                    targetInput.InputNumber = sourceInput.InputNumber ?? targetInput.InputNumber;
+                    targetInput.ChanType = sourceInput.ChanType ?? targetInput.ChanType;
+                    targetInput.Units = sourceInput.Units ?? targetInput.Units;
+                    targetInput.CalibrationPoints = sourceInput.CalibrationPoints ?? targetInput.CalibrationPoints;
+                    targetInput.PullUpEnable = sourceInput.PullUpEnable ?? targetInput.PullUpEnable;
+                    targetInput.PullDownEnable = sourceInput.PullDownEnable ?? targetInput.PullDownEnable;
+                    targetInput.CalibrationVolt1 = sourceInput.CalibrationVolt1 ?? targetInput.CalibrationVolt1;
+                    targetInput.CalibrationValue1 = sourceInput.CalibrationValue1 ?? targetInput.CalibrationValue1;
+                    targetInput.CalibrationVolt2 = sourceInput.CalibrationVolt2 ?? targetInput.CalibrationVolt2;
+                    targetInput.CalibrationValue2 = sourceInput.CalibrationValue2 ?? targetInput.CalibrationValue2;
+                    targetInput.CalibrationVolt3 = sourceInput.CalibrationVolt3 ?? targetInput.CalibrationVolt3;
+                    targetInput.CalibrationValue3 = sourceInput.CalibrationValue3 ?? targetInput.CalibrationValue3;
+                    targetInput.ConfigRangeMin = sourceInput.ConfigRangeMin ?? targetInput.ConfigRangeMin;
+                    targetInput.ConfigRangeMax = sourceInput.ConfigRangeMax ?? targetInput.ConfigRangeMax;
+                    targetInput.NtcBeta = sourceInput.NTCBeta ?? targetInput.NtcBeta;
+                    targetInput.NtcNominalResistance = sourceInput.NTCNominalResistance ?? targetInput.NtcNominalResistance;
                 }
             }
 
@@ -341,71 +341,71 @@ namespace Cortex.Services
             // target's current value, so older config files still restore cleanly)
             if (snapshot.SystemParameters != null)
             {
-                var s = snapshot.SystemParameters;
-                target.SystemParamsStaticData.CANResEnabled = s.CANResEnabled ?? target.SystemParamsStaticData.CANResEnabled;
-                target.SystemParamsStaticData.CANBusBitrate = s.CANBusBitrate ?? target.SystemParamsStaticData.CANBusBitrate;
-                target.SystemParamsStaticData.SystemCurrentLimit = s.SystemCurrentLimit ?? target.SystemParamsStaticData.SystemCurrentLimit;
-                target.SystemParamsStaticData.ChannelDataCANID = s.ChannelDataCANID ?? target.SystemParamsStaticData.ChannelDataCANID;
-                target.SystemParamsStaticData.DigitalInputDataCANID = s.DigitalInputDataCANID ?? target.SystemParamsStaticData.DigitalInputDataCANID;
-                target.SystemParamsStaticData.AnalogueInputDataCANID = s.AnalogueInputDataCANID ?? target.SystemParamsStaticData.AnalogueInputDataCANID;
-                target.SystemParamsStaticData.SystemDataCANID = s.SystemDataCANID ?? target.SystemParamsStaticData.SystemDataCANID;
-                target.SystemParamsStaticData.SystemConfigCANID = s.SystemConfigCANID ?? target.SystemParamsStaticData.SystemConfigCANID;
-                target.SystemParamsStaticData.ConfigDataCANID = s.ConfigDataCANID ?? target.SystemParamsStaticData.ConfigDataCANID;
-                target.SystemParamsStaticData.IMUWakeWindow = s.IMUWakeWindow ?? target.SystemParamsStaticData.IMUWakeWindow;
-                target.SystemParamsStaticData.SpeedUnitPref = s.SpeedUnitPref ?? target.SystemParamsStaticData.SpeedUnitPref;
-                target.SystemParamsStaticData.DistanceUnitPref = s.DistanceUnitPref ?? target.SystemParamsStaticData.DistanceUnitPref;
-                target.SystemParamsStaticData.AllowData = s.AllowData ?? target.SystemParamsStaticData.AllowData;
-                target.SystemParamsStaticData.AllowGPS = s.AllowGPS ?? target.SystemParamsStaticData.AllowGPS;
-                target.SystemParamsStaticData.AllowMotionDetect = s.AllowMotionDetect ?? target.SystemParamsStaticData.AllowMotionDetect;
-                target.SystemParamsStaticData.TimeZoneId = s.TimeZoneId ?? target.SystemParamsStaticData.TimeZoneId;
-                target.SystemParamsStaticData.TimeZoneRule = s.TimeZoneRule ?? target.SystemParamsStaticData.TimeZoneRule;
+                var system = snapshot.SystemParameters;
+                target.SystemParamsStaticData.CANResEnabled = system.CANResEnabled ?? target.SystemParamsStaticData.CANResEnabled;
+                target.SystemParamsStaticData.CANBusBitrate = system.CANBusBitrate ?? target.SystemParamsStaticData.CANBusBitrate;
+                target.SystemParamsStaticData.SystemCurrentLimit = system.SystemCurrentLimit ?? target.SystemParamsStaticData.SystemCurrentLimit;
+                target.SystemParamsStaticData.ChannelDataCANID = system.ChannelDataCANID ?? target.SystemParamsStaticData.ChannelDataCANID;
+                target.SystemParamsStaticData.DigitalInputDataCANID = system.DigitalInputDataCANID ?? target.SystemParamsStaticData.DigitalInputDataCANID;
+                target.SystemParamsStaticData.AnalogueInputDataCANID = system.AnalogueInputDataCANID ?? target.SystemParamsStaticData.AnalogueInputDataCANID;
+                target.SystemParamsStaticData.SystemDataCANID = system.SystemDataCANID ?? target.SystemParamsStaticData.SystemDataCANID;
+                target.SystemParamsStaticData.SystemConfigCANID = system.SystemConfigCANID ?? target.SystemParamsStaticData.SystemConfigCANID;
+                target.SystemParamsStaticData.ConfigDataCANID = system.ConfigDataCANID ?? target.SystemParamsStaticData.ConfigDataCANID;
+                target.SystemParamsStaticData.IMUWakeWindow = system.IMUWakeWindow ?? target.SystemParamsStaticData.IMUWakeWindow;
+                target.SystemParamsStaticData.SpeedUnitPref = system.SpeedUnitPref ?? target.SystemParamsStaticData.SpeedUnitPref;
+                target.SystemParamsStaticData.DistanceUnitPref = system.DistanceUnitPref ?? target.SystemParamsStaticData.DistanceUnitPref;
+                target.SystemParamsStaticData.AllowData = system.AllowData ?? target.SystemParamsStaticData.AllowData;
+                target.SystemParamsStaticData.AllowGPS = system.AllowGPS ?? target.SystemParamsStaticData.AllowGPS;
+                target.SystemParamsStaticData.AllowMotionDetect = system.AllowMotionDetect ?? target.SystemParamsStaticData.AllowMotionDetect;
+                target.SystemParamsStaticData.TimeZoneId = system.TimeZoneId ?? target.SystemParamsStaticData.TimeZoneId;
+                target.SystemParamsStaticData.TimeZoneRule = system.TimeZoneRule ?? target.SystemParamsStaticData.TimeZoneRule;
             }
             if (snapshot.CellularParameters != null)
             {
-                var c = snapshot.CellularParameters;
-                target.CellularParamsStaticData.ConfigVersion = c.ConfigVersion ?? target.CellularParamsStaticData.ConfigVersion;
-                target.CellularParamsStaticData.Protocol = c.Protocol ?? target.CellularParamsStaticData.Protocol;
-                target.CellularParamsStaticData.UseTLS = c.UseTLS ?? target.CellularParamsStaticData.UseTLS;
-                target.CellularParamsStaticData.APN = c.APN ?? target.CellularParamsStaticData.APN;
-                target.CellularParamsStaticData.APNUser = c.APNUser ?? target.CellularParamsStaticData.APNUser;
-                target.CellularParamsStaticData.APNPassword = c.APNPassword ?? target.CellularParamsStaticData.APNPassword;
-                target.CellularParamsStaticData.OpenRemoteHost = c.OpenRemoteHost ?? target.CellularParamsStaticData.OpenRemoteHost;
-                target.CellularParamsStaticData.OpenRemotePort = c.OpenRemotePort ?? target.CellularParamsStaticData.OpenRemotePort;
-                target.CellularParamsStaticData.OpenRemoteRealm = c.OpenRemoteRealm ?? target.CellularParamsStaticData.OpenRemoteRealm;
-                target.CellularParamsStaticData.OpenRemoteAssetId = c.OpenRemoteAssetId ?? target.CellularParamsStaticData.OpenRemoteAssetId;
-                target.CellularParamsStaticData.OpenRemoteAssetName = c.OpenRemoteAssetName ?? target.CellularParamsStaticData.OpenRemoteAssetName;
-                target.CellularParamsStaticData.MQTTUsername = c.MQTTUsername ?? target.CellularParamsStaticData.MQTTUsername;
-                target.CellularParamsStaticData.MQTTPassword = c.MQTTPassword ?? target.CellularParamsStaticData.MQTTPassword;
-                target.CellularParamsStaticData.KeepAliveSeconds = c.KeepAliveSeconds ?? target.CellularParamsStaticData.KeepAliveSeconds;
-                target.CellularParamsStaticData.PublishIntervalMs = c.PublishIntervalMs ?? target.CellularParamsStaticData.PublishIntervalMs;
-                target.CellularParamsStaticData.TelemetryUploadMask = c.TelemetryUploadMask ?? target.CellularParamsStaticData.TelemetryUploadMask;
+                var cellular = snapshot.CellularParameters;
+                target.CellularParamsStaticData.ConfigVersion = cellular.ConfigVersion ?? target.CellularParamsStaticData.ConfigVersion;
+                target.CellularParamsStaticData.Protocol = cellular.Protocol ?? target.CellularParamsStaticData.Protocol;
+                target.CellularParamsStaticData.UseTLS = cellular.UseTLS ?? target.CellularParamsStaticData.UseTLS;
+                target.CellularParamsStaticData.APN = cellular.APN ?? target.CellularParamsStaticData.APN;
+                target.CellularParamsStaticData.APNUser = cellular.APNUser ?? target.CellularParamsStaticData.APNUser;
+                target.CellularParamsStaticData.APNPassword = cellular.APNPassword ?? target.CellularParamsStaticData.APNPassword;
+                target.CellularParamsStaticData.OpenRemoteHost = cellular.OpenRemoteHost ?? target.CellularParamsStaticData.OpenRemoteHost;
+                target.CellularParamsStaticData.OpenRemotePort = cellular.OpenRemotePort ?? target.CellularParamsStaticData.OpenRemotePort;
+                target.CellularParamsStaticData.OpenRemoteRealm = cellular.OpenRemoteRealm ?? target.CellularParamsStaticData.OpenRemoteRealm;
+                target.CellularParamsStaticData.OpenRemoteAssetId = cellular.OpenRemoteAssetId ?? target.CellularParamsStaticData.OpenRemoteAssetId;
+                target.CellularParamsStaticData.OpenRemoteAssetName = cellular.OpenRemoteAssetName ?? target.CellularParamsStaticData.OpenRemoteAssetName;
+                target.CellularParamsStaticData.MQTTUsername = cellular.MQTTUsername ?? target.CellularParamsStaticData.MQTTUsername;
+                target.CellularParamsStaticData.MQTTPassword = cellular.MQTTPassword ?? target.CellularParamsStaticData.MQTTPassword;
+                target.CellularParamsStaticData.KeepAliveSeconds = cellular.KeepAliveSeconds ?? target.CellularParamsStaticData.KeepAliveSeconds;
+                target.CellularParamsStaticData.PublishIntervalMs = cellular.PublishIntervalMs ?? target.CellularParamsStaticData.PublishIntervalMs;
+                target.CellularParamsStaticData.TelemetryUploadMask = cellular.TelemetryUploadMask ?? target.CellularParamsStaticData.TelemetryUploadMask;
             }
 
             if (snapshot.CustomCanSignalMetadata != null)
             {
-                foreach (var m in snapshot.CustomCanSignalMetadata)
+                foreach (var metadata in snapshot.CustomCanSignalMetadata)
                 {
                     // Missing or out-of-range identity fields are clamped rather than rejected:
                     // indices to 0–99, StartBit to 0–63 and BitLength to 1–64. Factor defaults to
                     // 1 and Offset to 0.
                     var imported = new CustomCanSignalMetadata
                     {
-                        SignalIndex = Math.Clamp(m.SignalIndex ?? 0, 0, 99),
-                        MessageIndex = (byte)Math.Clamp(m.MessageIndex ?? 0, 0, 99),
-                        MessageId = m.MessageId,
-                        IsExtended = m.IsExtended ?? false,
-                        StartBit = Math.Clamp(m.StartBit ?? (byte)0, (byte)0, (byte)63),
-                        BitLength = Math.Clamp(m.BitLength ?? (byte)1, (byte)1, (byte)64),
-                        IsMotorola = m.IsMotorola ?? false,
-                        IsSigned = m.IsSigned ?? false,
-                        Factor = m.Factor ?? 1f,
-                        Offset = m.Offset ?? 0f,
-                        Name = m.Name ?? string.Empty,
-                        MessageName = m.MessageName ?? string.Empty,
-                        MinValue = m.MinValue,
-                        MaxValue = m.MaxValue,
-                        Units = m.Units ?? string.Empty,
-                        IdentityFingerprint = m.IdentityFingerprint ?? string.Empty
+                        SignalIndex = Math.Clamp(metadata.SignalIndex ?? 0, 0, 99),
+                        MessageIndex = (byte)Math.Clamp(metadata.MessageIndex ?? 0, 0, 99),
+                        MessageId = metadata.MessageId,
+                        IsExtended = metadata.IsExtended ?? false,
+                        StartBit = Math.Clamp(metadata.StartBit ?? (byte)0, (byte)0, (byte)63),
+                        BitLength = Math.Clamp(metadata.BitLength ?? (byte)1, (byte)1, (byte)64),
+                        IsMotorola = metadata.IsMotorola ?? false,
+                        IsSigned = metadata.IsSigned ?? false,
+                        Factor = metadata.Factor ?? 1f,
+                        Offset = metadata.Offset ?? 0f,
+                        Name = metadata.Name ?? string.Empty,
+                        MessageName = metadata.MessageName ?? string.Empty,
+                        MinValue = metadata.MinValue,
+                        MaxValue = metadata.MaxValue,
+                        Units = metadata.Units ?? string.Empty,
+                        IdentityFingerprint = metadata.IdentityFingerprint ?? string.Empty
                     };
                     // Matching runs against the current list, which includes entries added earlier
                     // in this loop. So a later file entry with the same identity replaces the
@@ -859,24 +859,24 @@ namespace Cortex.Services
                 TelemetryUploadMask = cell.TelemetryUploadMask
             };
 
-            snapshot.CustomCanSignalMetadata = settingsData.CustomCanSignalsMetadata.Select(m => new CustomCanSignalMetadataSnapshot
+            snapshot.CustomCanSignalMetadata = settingsData.CustomCanSignalsMetadata.Select(metadata => new CustomCanSignalMetadataSnapshot
             {
-                SignalIndex = m.SignalIndex,
-                MessageIndex = m.MessageIndex,
-                MessageId = m.MessageId,
-                IsExtended = m.IsExtended,
-                StartBit = m.StartBit,
-                BitLength = m.BitLength,
-                IsMotorola = m.IsMotorola,
-                IsSigned = m.IsSigned,
-                Factor = m.Factor,
-                Offset = m.Offset,
-                Name = m.Name,
-                MessageName = m.MessageName,
-                MinValue = m.MinValue,
-                MaxValue = m.MaxValue,
-                Units = m.Units,
-                IdentityFingerprint = m.IdentityFingerprint
+                SignalIndex = metadata.SignalIndex,
+                MessageIndex = metadata.MessageIndex,
+                MessageId = metadata.MessageId,
+                IsExtended = metadata.IsExtended,
+                StartBit = metadata.StartBit,
+                BitLength = metadata.BitLength,
+                IsMotorola = metadata.IsMotorola,
+                IsSigned = metadata.IsSigned,
+                Factor = metadata.Factor,
+                Offset = metadata.Offset,
+                Name = metadata.Name,
+                MessageName = metadata.MessageName,
+                MinValue = metadata.MinValue,
+                MaxValue = metadata.MaxValue,
+                Units = metadata.Units,
+                IdentityFingerprint = metadata.IdentityFingerprint
             }).ToList();
 
             return snapshot;
