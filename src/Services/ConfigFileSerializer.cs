@@ -254,7 +254,7 @@ namespace Cortex.Services
                     targetChannel.EnsureMathRuleSlots();
                     if (sourceChannel.MathRules is not null)
                     {
-                        int ruleCount = Math.Min(8, sourceChannel.MathRules.Count);
+                        int ruleCount = Math.Min(OutputChannel.MathRuleSlotCount, sourceChannel.MathRules.Count);
                         for (int ruleIndex = 0; ruleIndex < ruleCount; ruleIndex++)
                         {
                             OutputChannel.MathRule targetRule = targetChannel.MathRules[ruleIndex];
@@ -438,9 +438,9 @@ namespace Cortex.Services
             Require(snapshot.FormatVersion == 1,
                 $"Unsupported configuration format version {snapshot.FormatVersion}.");
             // At most 14 output channels, 8 digital inputs and 8 analogue inputs.
-            Require(snapshot.Channels?.Count is null or <= 14, "Too many output channels.");
-            Require(snapshot.DigitalInputs?.Count is null or <= 8, "Too many digital inputs.");
-            Require(snapshot.AnalogueInputs?.Count is null or <= 8, "Too many analogue inputs.");
+            Require(snapshot.Channels?.Count is null or <= DataStructures.OutputChannelCount, "Too many output channels.");
+            Require(snapshot.DigitalInputs?.Count is null or <= DataStructures.DigitalInputCount, "Too many digital inputs.");
+            Require(snapshot.AnalogueInputs?.Count is null or <= DataStructures.AnalogueInputCount, "Too many analogue inputs.");
             if (snapshot.Channels is not null)
             {
                 foreach (var channel in snapshot.Channels)
@@ -471,8 +471,8 @@ namespace Cortex.Services
                             channel.InrushCurrentLimit, channel.OnThreshold, channel.OffThreshold, channel.ScaleMin,
                             channel.ScaleMax, channel.SoftStartTime, channel.SoftStopTime, channel.IntermittentOnTime,
                             channel.IntermittentOffTime), "A channel setting is not finite.");
-                    Require(channel.MathRuleCount is null or <= 8 &&
-                            channel.MathRootRule is null or < 8,
+                    Require(channel.MathRuleCount is null or <= OutputChannel.MathRuleSlotCount &&
+                            channel.MathRootRule is null or < OutputChannel.MathRuleSlotCount,
                         "Invalid math rule count or root.");
                     // The root must be below the rule count unless the count is 0. With 3 rules,
                     // roots 0–2 pass and root 3 fails.
@@ -480,7 +480,7 @@ namespace Cortex.Services
                             channel.MathRuleCount == 0 ||
                             channel.MathRootRule < channel.MathRuleCount, "Math root is outside the configured rules.");
                     // 255 means no follower; any other value must be a channel 0–13.
-                    Require(channel.MathFollowChannel is null or 255 or < 14,
+                    Require(channel.MathFollowChannel is null or 255 or < DataStructures.OutputChannelCount,
                         "Invalid math follower channel.");
                     Require(channel.MathOutputMode is null or <= 1, "Invalid math output mode.");
                     Require(channel.DelayedOnTime is null or >= 0 and <= 3600000 &&
@@ -495,7 +495,7 @@ namespace Cortex.Services
                         "Invalid channel flag.");
                     if (channel.MathRules is not null)
                     {
-                        Require(channel.MathRules.Count <= 8, "Too many math rules.");
+                        Require(channel.MathRules.Count <= OutputChannel.MathRuleSlotCount, "Too many math rules.");
                         foreach (var rule in channel.MathRules)
                         {
                             Require(rule is not null, "A math rule is null.");
@@ -510,13 +510,13 @@ namespace Cortex.Services
             }
             if (snapshot.DigitalInputs is not null)
                 foreach (var input in snapshot.DigitalInputs)
-                    Require(input is not null && input.InputNumber is null or >= 1 and <= 8, "Invalid digital input.");
+                    Require(input is not null && input.InputNumber is null or >= 1 and <= DataStructures.DigitalInputCount, "Invalid digital input.");
             if (snapshot.AnalogueInputs is not null)
             {
                 foreach (var input in snapshot.AnalogueInputs)
                 {
                     Require(input is not null, "An analogue input is null.");
-                    Require(input!.InputNumber is null or >= 1 and <= 8, "Invalid analogue input number.");
+                    Require(input!.InputNumber is null or >= 1 and <= DataStructures.AnalogueInputCount, "Invalid analogue input number.");
                     Require(input.ChanType is null || Enum.IsDefined(input.ChanType.Value), "Invalid analogue input type.");
                     Require(input.Units is null || Enum.IsDefined(input.Units.Value), "Invalid analogue input units.");
                     Require(input.CalibrationPoints is null or >= 2 and <= 3, "Invalid calibration point count.");
@@ -534,7 +534,7 @@ namespace Cortex.Services
                     Require(message is not null, "A CAN message is null.");
                     // HashSet.Add returns false for a repeated Index, so duplicate slots are
                     // rejected along with slots outside 0–99.
-                    Require(message!.Index is >= 0 and < 100 && seen.Add(message.Index), "Invalid or duplicate CAN message slot.");
+                    Require(message!.Index is >= 0 and < DataStructures.CustomCanSlotCount && seen.Add(message.Index), "Invalid or duplicate CAN message slot.");
                     // Flag bit 0x02 selects the 29-bit identifier limit 0x1FFFFFFF; otherwise the
                     // 11-bit limit 0x7FF applies. DLC is at most 8.
                     Require(message.Dlc <= 8 && message.Id <= ((message.Flags & 0x02) != 0
@@ -543,7 +543,7 @@ namespace Cortex.Services
                     // TxTrigger must be 255 or a channel 0–13.
                     Require((message.Flags & ~0x0F) == 0 &&
                             ((message.Flags & 0x08) == 0 || (message.Flags & 0x04) != 0) &&
-                            (message.TxTrigger == 255 || message.TxTrigger < 14),
+                            (message.TxTrigger == 255 || message.TxTrigger < DataStructures.OutputChannelCount),
                         "Invalid CAN message flags or trigger.");
                 }
             }
@@ -553,16 +553,16 @@ namespace Cortex.Services
                 foreach (var signal in snapshot.CanSignals)
                 {
                     Require(signal is not null, "A CAN signal is null.");
-                    Require(signal!.Index is >= 0 and < 100 && seen.Add(signal.Index), "Invalid or duplicate CAN signal slot.");
+                    Require(signal!.Index is >= 0 and < DataStructures.CustomCanSlotCount && seen.Add(signal.Index), "Invalid or duplicate CAN signal slot.");
                     // A signal with flag bit 0x01 needs a nonzero length. Its occupied-bit count
                     // from GetOccupiedBits, with bit 0x02 passed as the layout flag, must then
                     // equal BitLength.
-                    Require(signal.MessageIndex < 100 && signal.StartBit < 64 &&
+                    Require(signal.MessageIndex < DataStructures.CustomCanSlotCount && signal.StartBit < 64 &&
                             signal.BitLength <= 64 &&
                             ((signal.Flags & 0x01) == 0 || signal.BitLength > 0),
                         "Invalid CAN signal reference or bit range.");
                     Require((signal.Flags & ~0x0F) == 0 &&
-                            (signal.ValueSource == 255 || signal.ValueSource < 14) &&
+                            (signal.ValueSource == 255 || signal.ValueSource < DataStructures.OutputChannelCount) &&
                             ((signal.Flags & 0x01) == 0 ||
                              CustomCanBitLayout.GetOccupiedBits(signal.StartBit, signal.BitLength,
                                  (signal.Flags & 0x02) != 0).Count == signal.BitLength),
@@ -579,8 +579,8 @@ namespace Cortex.Services
                 {
                     Require(metadata is not null, "A CAN metadata entry is null.");
                     // MessageId is checked against the 29-bit limit whatever IsExtended says.
-                    Require(metadata!.SignalIndex is null or (>= 0 and < 100) &&
-                            metadata.MessageIndex is null or (>= 0 and < 100) && metadata.StartBit is null or < 64 &&
+                    Require(metadata!.SignalIndex is null or (>= 0 and < DataStructures.CustomCanSlotCount) &&
+                            metadata.MessageIndex is null or (>= 0 and < DataStructures.CustomCanSlotCount) && metadata.StartBit is null or < 64 &&
                             metadata.BitLength is null or (>= 1 and <= 64) && metadata.MessageId is null or <= 0x1FFFFFFFu,
                         "Invalid CAN metadata identity.");
                     Require(IsFinite(metadata.Factor, metadata.Offset, metadata.MinValue, metadata.MaxValue),
@@ -629,15 +629,15 @@ namespace Cortex.Services
                     throw new ArgumentException("Custom CAN multiplex rules are unavailable; refresh the controller before creating a backup.");
                 return;
             }
-            if (snapshot.CanMuxRanges.Count > 26)
+            if (snapshot.CanMuxRanges.Count > CustomCanTransactionCodec.MaximumRanges)
                 throw new ArgumentException("Too many Custom CAN multiplex ranges.");
             // With no multiplexed signals and no ranges there is nothing left to check, and a
             // partial Custom CAN bank is allowed.
             if (!hasConditionedSignal && snapshot.CanMuxRanges.Count == 0) return;
             // Ranges look up signals and messages by slot, so once any range or multiplexed signal
             // exists, all 100 message and all 100 signal slots must be present.
-            if (snapshot.CanMessages?.Count != 100 ||
-                snapshot.CanSignals?.Count != 100)
+            if (snapshot.CanMessages?.Count != DataStructures.CustomCanSlotCount ||
+                snapshot.CanSignals?.Count != DataStructures.CustomCanSlotCount)
             {
                 throw new ArgumentException("A multiplexed configuration requires a complete Custom CAN bank.");
             }
@@ -698,7 +698,7 @@ namespace Cortex.Services
                 throw new ArgumentException("A multiplexed Custom CAN signal has no selector condition.");
             }
             // Reject cycles before either controller or desktop evaluation can recurse.
-            var visiting = new byte[100];
+            var visiting = new byte[DataStructures.CustomCanSlotCount];
             // Depth-first search along edges from a multiplexed signal to its selector. A slot is
             // 0 when unvisited, 1 while it is on the current path and 2 once it is finished.
             // Reaching a 1 again means a loop: signal 5 selected by 7 while 7 is selected by 5, or
@@ -774,7 +774,7 @@ namespace Cortex.Services
                 MathRootRule = channel.MathRootRule,
                 MathFollowChannel = channel.MathFollowChannel != 0xFF ? channel.MathFollowChannel : null,
                 MathOutputMode = channel.MathOutputMode,
-                MathRules = channel.MathRules.Take(8).Select(rule => new MathRuleSnapshot
+                MathRules = channel.MathRules.Take(OutputChannel.MathRuleSlotCount).Select(rule => new MathRuleSnapshot
                 {
                     Operation = rule.Operation,
                     HysteresisEnabled = rule.HysteresisEnabled,
