@@ -10,7 +10,7 @@ internal static class CustomCanTransactionCodec
     /// Fixed size: 10 header bytes + 900 message bytes + 1300 signal bytes + 1 count byte + 468
     /// range bytes + 4 CRC bytes = 2683 bytes, whatever the number of ranges.
     /// </summary>
-    internal const int RequestLength = 2 + 4 + 4 + 100 * 9 + 100 * 13 + 1 + MaximumRanges * 18 + 4;
+    internal const int RequestLength = 2 + 4 + 4 + DataStructures.CustomCanSlotCount * 9 + DataStructures.CustomCanSlotCount * 13 + 1 + MaximumRanges * 18 + 4;
 
     internal static byte[] Encode(
         DataStructures settings,
@@ -21,8 +21,8 @@ internal static class CustomCanTransactionCodec
     {
         ArgumentNullException.ThrowIfNull(settings);
         ArgumentNullException.ThrowIfNull(ranges);
-        if (settings.CustomCanMessagesStaticData.Count != 100 ||
-            settings.CustomCanSignalsStaticData.Count != 100 || ranges.Count > MaximumRanges || transactionId == 0)
+        if (settings.CustomCanMessagesStaticData.Count != DataStructures.CustomCanSlotCount ||
+            settings.CustomCanSignalsStaticData.Count != DataStructures.CustomCanSlotCount || ranges.Count > MaximumRanges || transactionId == 0)
             throw new ArgumentException("Custom CAN transaction has an invalid slot count, range count or transaction ID.");
 
         var request = new byte[RequestLength];
@@ -32,7 +32,7 @@ internal static class CustomCanTransactionCodec
         BinaryPrimitives.WriteUInt32LittleEndian(request.AsSpan(6), expectedRevision);
         var offset = 10;
 
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < DataStructures.CustomCanSlotCount; i++)
         {
             var message = settings.CustomCanMessagesStaticData[i];
             // Each slot's Index must match its position, because the slots are written by
@@ -46,7 +46,7 @@ internal static class CustomCanTransactionCodec
             offset += 9;
         }
 
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < DataStructures.CustomCanSlotCount; i++)
         {
             var signal = settings.CustomCanSignalsStaticData[i];
             if (signal.Index != i || !float.IsFinite(signal.Factor) || !float.IsFinite(signal.Offset))
@@ -65,7 +65,7 @@ internal static class CustomCanTransactionCodec
         request[offset++] = (byte)ranges.Count;
         foreach (var range in ranges)
         {
-            if (range.SignalIndex >= 100 || range.SelectorIndex >= 100)
+            if (range.SignalIndex >= DataStructures.CustomCanSlotCount || range.SelectorIndex >= DataStructures.CustomCanSlotCount)
                 throw new ArgumentException("A multiplex rule references an invalid signal slot.");
             request[offset] = range.SignalIndex;
             request[offset + 1] = range.SelectorIndex;
