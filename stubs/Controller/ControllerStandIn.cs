@@ -51,12 +51,12 @@ public sealed class ControllerStandIn : IControllerLink
 
     public uint Revision { get; private set; } = 1;
 
-    public bool[] DigitalInputLevels { get; } = new bool[8];
+    public bool[] DigitalInputLevels { get; } = new bool[DataStructures.DigitalInputCount];
 
-    public float[] AnalogueInputVoltages { get; } = new float[8];
+    public float[] AnalogueInputVoltages { get; } = new float[DataStructures.AnalogueInputCount];
 
     /// <summary>The current each output's load draws while the output is on, in amps.</summary>
-    public float[] OutputLoadCurrents { get; } = new float[14];
+    public float[] OutputLoadCurrents { get; } = new float[DataStructures.OutputChannelCount];
 
     public Task<ControllerLockStatus> ConnectAsync()
     {
@@ -124,7 +124,7 @@ public sealed class ControllerStandIn : IControllerLink
         snapshot.CanSignals = [];
         snapshot.CanMuxRanges = [];
         int offset = 10;
-        for (int i = 0; i < 100; i++, offset += 9)
+        for (int i = 0; i < DataStructures.CustomCanSlotCount; i++, offset += 9)
         {
             snapshot.CanMessages.Add(new CanMessageConfigSnapshot
             {
@@ -133,7 +133,7 @@ public sealed class ControllerStandIn : IControllerLink
                 Dlc = request[offset + 6], Flags = request[offset + 7], TxTrigger = request[offset + 8]
             });
         }
-        for (int i = 0; i < 100; i++, offset += 13)
+        for (int i = 0; i < DataStructures.CustomCanSlotCount; i++, offset += 13)
         {
             snapshot.CanSignals.Add(new CanSignalConfigSnapshot
             {
@@ -228,7 +228,7 @@ public sealed class ControllerStandIn : IControllerLink
     public Task<bool> SetCustomCanTxStateAsync(int messageIndex, byte txTrigger, bool enabled)
     {
         CustomCanMessage? message = GetTxMessage(messageIndex);
-        if (message is null || txTrigger != 0xFF && txTrigger >= 14)
+        if (message is null || txTrigger != 0xFF && txTrigger >= DataStructures.OutputChannelCount)
             return Task.FromResult(false);
         message.TxTrigger = txTrigger;
         message.IsEnabled = enabled;
@@ -246,7 +246,7 @@ public sealed class ControllerStandIn : IControllerLink
     }
 
     private CustomCanMessage? GetTxMessage(int messageIndex) =>
-        !_isLocked && messageIndex is >= 0 and < 100 && Stored.CustomCanMessagesStaticData[messageIndex].IsTx
+        !_isLocked && messageIndex is >= 0 and < DataStructures.CustomCanSlotCount && Stored.CustomCanMessagesStaticData[messageIndex].IsTx
             ? Stored.CustomCanMessagesStaticData[messageIndex]
             : null;
 
