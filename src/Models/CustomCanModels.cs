@@ -187,7 +187,7 @@ public sealed class CustomCanMessage : ObservableObject
     /// The trigger is a 0-based channel, e.g. 0 shows CH1 and 13 shows CH14. 0xFF and any value of
     /// 14 or more show "-", as do RX and disabled messages.
     /// </summary>
-    public string TriggerLabel => IsTx && IsEnabled && TxTrigger < 14 ? $"CH{TxTrigger + 1}" : "-";
+    public string TriggerLabel => IsTx && IsEnabled && TxTrigger < DataStructures.OutputChannelCount ? $"CH{TxTrigger + 1}" : "-";
 
     /// <summary>
     /// A blank or whitespace name falls back to the 1-based slot. For example, Index 2 with Id 0x1A
