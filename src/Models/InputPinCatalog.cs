@@ -49,8 +49,8 @@ public static class InputPinCatalog
             return null;
         return parts[0].ToUpperInvariant() switch
         {
-            "DIN" when number is >= 1 and <= 8 => DIChannelInputPins[number - 1],
-            "AIN" when number is >= 1 and <= 8 => ANAChannelInputPins[number - 1],
+            "DIN" when number is >= 1 and <= DataStructures.DigitalInputCount => DIChannelInputPins[number - 1],
+            "AIN" when number is >= 1 and <= DataStructures.AnalogueInputCount => ANAChannelInputPins[number - 1],
             "PIN" when number is >= 0 and <= 255 => (byte)number,
             _ => null
         };
